@@ -83,6 +83,8 @@ public sealed record DuelSeatView
     public required bool Connected { get; init; }
     public string? DisplayName { get; init; }
     public string? Avatar { get; init; }
+    /// <summary>The seat's rating as the listing was made, where the server gives one.</summary>
+    public int? Rating { get; init; }
     /// <summary>
     /// Both ratings are optional; a null RatingAfter means no post-match rating is included.
     /// </summary>

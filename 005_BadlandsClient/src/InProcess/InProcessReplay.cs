@@ -221,6 +221,12 @@ internal static class NativeMethods
         return Exchange(arguments => call(arguments[0]), [text]);
     }
 
+    /// A call that takes no words in, such as the bot's list of decks or its next move.
+    internal static string Exchange(Func<nint[], nint> call)
+    {
+        return Exchange(call, []);
+    }
+
     /// <summary>
     /// Each argument is marshalled as UTF-8 into CoTaskMem, and all of them are freed in the outer
     /// finally, whatever the call does.

@@ -1,4 +1,5 @@
 using System;
+using Badlands.Client.Wire;
 
 
 namespace Badlands.Client.Session;

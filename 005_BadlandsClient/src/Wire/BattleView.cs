@@ -1,7 +1,6 @@
 namespace Badlands.Client.Wire;
 
 using System.Collections.Generic;
-using Badlands.Core.Cards;
 
 /// <summary>
 /// The presentation of the current battle, as the viewer sees it.

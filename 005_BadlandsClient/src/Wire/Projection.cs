@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Badlands.Client.Bridge;
 
 namespace Badlands.Client.Wire;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using Badlands.Content;
 
 namespace Badlands.Client.Wire;
 

@@ -1,4 +1,3 @@
-using Badlands.Content;
 
 namespace Badlands.Client.Wire;
 
