@@ -566,9 +566,9 @@ namespace Badlands.Unity.Duel
                     }
                     continue;
                 }
-                // An unrecognised handle on an answer gets one more answer to the same question,
+                // An answer naming no offered option gets one more answer to the same question,
                 // redrawn from choices, instead of a refused command.
-                if (outcome is Submitted.Refused refused && refused.Rule == ProtocolRule.HandleNotRecognized && asked != null)
+                if (outcome is Submitted.Refused refused && refused.Rule == ProtocolRule.NoSuchOption && asked != null)
                 {
                     submission = Answered(choices, player, asked);
                     if (submission == null)
