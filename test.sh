@@ -2,7 +2,10 @@
 # Builds the solution and runs every test: the .NET tests with dotnet test, the launcher's (net48) under Mono.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet test Badlands.sln
+# The engine stand-in first, once, so that no two projects publish it at the same time.
+stubs/Engine/publish.sh
+dotnet build Badlands.sln
+dotnet test Badlands.sln --no-build
 
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
 mono "${packages}xunit.runner.console/2.9.3/tools/net452/xunit.console.exe" \
