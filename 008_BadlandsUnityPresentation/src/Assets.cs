@@ -1,5 +1,4 @@
 using System;
-using Badlands.Client.Content;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -1,5 +1,4 @@
 using Badlands.Client.Wire;
-using Badlands.Unity.ClientGlue;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -360,7 +359,7 @@ namespace Badlands.Unity.Presentation
                 MarkSlots(ZoneKind.TrapZone);
                 return;
             }
-            if (card.Printing != null && card.Printing.Kind == CardKind.Legend && Carries<DuelAction.PlayCard>())
+            if (card.Printing != null && card.Printing.Kind == CardKind.LegendaryCreature && Carries<DuelAction.PlayCard>())
             {
                 MarkSlots(ZoneKind.Legend);
                 return;

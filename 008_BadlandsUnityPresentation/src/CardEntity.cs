@@ -1,6 +1,5 @@
 using Badlands.Client.Session;
 using Badlands.Client.Wire;
-using Badlands.Unity.ClientGlue;
 using UnityEngine;
 
 namespace Badlands.Unity.Presentation
@@ -34,7 +33,7 @@ namespace Badlands.Unity.Presentation
 
         public CardView Card => card;
         public CatalogueEntry Printing => printing;
-        public Finish Finish => card?.Finish ?? Finish.Standard;
+        public Finish Finish => card?.Finish ?? Finish.NonFoil;
         public bool IsBlank => card == null;
         public CardInstanceId? Id => card?.Id;
         public bool? FaceDown => card?.FaceDown;
@@ -89,7 +88,7 @@ namespace Badlands.Unity.Presentation
             // draws a released texture.
             var stale = showcased;
             showcased = over;
-            Glimpsed(CardFace.OfLive(printing, over, Finish.Standard));
+            Glimpsed(CardFace.OfLive(printing, over, Finish.NonFoil));
             CardArt.Release(stale);
         }
 

@@ -18,7 +18,7 @@ namespace Badlands.Unity.Presentation
         readonly Finish finish;
 
         CardFace(CardFaceKind kind, Texture2D texture, string resourceName, Color colour,
-            CatalogueEntry printing = null, Finish finish = Finish.Standard)
+            CatalogueEntry printing = null, Finish finish = Finish.NonFoil)
         {
             this.kind = kind;
             this.texture = texture;

@@ -687,13 +687,13 @@ namespace Badlands.Unity.Presentation
         private static readonly Dictionary<StatusName, StickerStyle> StickerStyles
             = new Dictionary<StatusName, StickerStyle>
             {
-                [StatusName.Burn] = new StickerStyle(
+                [StatusName.Ignite] = new StickerStyle(
                     new Color32(255, 74, 42, 255), StickerEffect.Flames, IgniteResource),
-                [StatusName.Gold] = new StickerStyle(
+                [StatusName.Golden] = new StickerStyle(
                     new Color32(255, 200, 61, 255), StickerEffect.Sparkles, GoldenResource),
                 [StatusName.Poison] = new StickerStyle(
                     new Color32(124, 230, 52, 255), StickerEffect.Bubbles, PoisonResource),
-                [StatusName.Freeze] = new StickerStyle(
+                [StatusName.Frozen] = new StickerStyle(
                     new Color32(150, 214, 255, 255), StickerEffect.Snowflakes, FrozenResource),
                 [StatusName.Frostbite] = new StickerStyle(
                     new Color32(40, 84, 232, 255), StickerEffect.Cracks, FrostbiteResource),

@@ -497,14 +497,14 @@ namespace Badlands.Unity.Presentation
 
                 DisclosedEvent.DamageMarked marked = one == null
                     ? null : one.Event as DisclosedEvent.DamageMarked;
-                if (marked != null && marked.DamageType == DamageType.Combat)
+                if (marked != null && marked.DamageType == DamageType.Battle)
                 {
                     struck = marked.Source;
                 }
 
                 DisclosedEvent.PlayerHpChanged hp = one == null
                     ? null : one.Event as DisclosedEvent.PlayerHpChanged;
-                if (hp != null && hp.DamageType == DamageType.Combat)
+                if (hp != null && hp.DamageType == DamageType.Battle)
                 {
                     struck = hp.Source;
                 }
@@ -1167,7 +1167,7 @@ namespace Badlands.Unity.Presentation
             PromptSort? prompt = presenter.Prompt;
             // This relies on the declaration order of PromptSort. Every value from ChooseCards to
             // ChooseOption counts as choosing.
-            return prompt.HasValue && prompt.Value >= PromptSort.ChooseCards && prompt.Value <= PromptSort.ChooseOption;
+            return prompt.HasValue && prompt.Value >= PromptSort.OptionalStep && prompt.Value <= PromptSort.BranchChoice;
         }
 
         private bool StandsNamed(CardInstanceId card, out Standing named)
@@ -2871,7 +2871,7 @@ namespace Badlands.Unity.Presentation
                 // A pending effect pushed for AcceptCoinFlip marks its card as used from the hand.
                 // Such cards are taken out of shownToBoth below and handled by the hold-and-swap
                 // path instead of the glimpse path.
-                if (pushed?.Entry is Resolvable.PendingEffect effect && pushed.Trigger == Trigger.AcceptCoinFlip)
+                if (pushed?.Entry is Resolvable.PendingEffect effect && pushed.Trigger == Trigger.Hand)
                 {
                     drawn.Add(effect.Card);
 

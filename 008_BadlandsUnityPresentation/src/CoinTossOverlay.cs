@@ -461,7 +461,7 @@ namespace Badlands.Unity.Presentation
                 case TossStage.Decided:
                 {
                     shown = true;
-                    role = Narration.Say(first == chair ? Phrase.TossFirst : Phrase.TossSecond);
+                    role = Narration.Say(first == chair ? Phrase.TossRoleFirst : Phrase.TossRoleSecond);
                     break;
                 }
                 default:

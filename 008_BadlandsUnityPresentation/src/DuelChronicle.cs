@@ -67,18 +67,18 @@ namespace Badlands.Unity.Presentation
 
         private static readonly Dictionary<PileKeyword, Phrase> Verbs = new Dictionary<PileKeyword, Phrase>
         {
-            { PileKeyword.Searched, Phrase.KeywordSearched },
-            { PileKeyword.Recruited, Phrase.KeywordRecruited },
-            { PileKeyword.Resurrected, Phrase.KeywordResurrected },
-            { PileKeyword.Recycled, Phrase.KeywordRecycled },
-            { PileKeyword.Bounced, Phrase.KeywordBounced },
-            { PileKeyword.Spun, Phrase.KeywordSpun },
-            { PileKeyword.Stole, Phrase.KeywordStole },
-            { PileKeyword.Equipped, Phrase.KeywordEquipped },
-            { PileKeyword.Refunded, Phrase.KeywordRefunded },
-            { PileKeyword.Dumped, Phrase.KeywordDumped },
-            { PileKeyword.PlayedLegend, Phrase.KeywordPlayedLegend },
-            { PileKeyword.Swapped, Phrase.KeywordSwapped },
+            { PileKeyword.Search, Phrase.KeywordSearched },
+            { PileKeyword.Recruit, Phrase.KeywordRecruited },
+            { PileKeyword.Resurrect, Phrase.KeywordResurrected },
+            { PileKeyword.Recycle, Phrase.KeywordRecycled },
+            { PileKeyword.Bounce, Phrase.KeywordBounced },
+            { PileKeyword.Spin, Phrase.KeywordSpun },
+            { PileKeyword.Steal, Phrase.KeywordStole },
+            { PileKeyword.FreeEquip, Phrase.KeywordEquipped },
+            { PileKeyword.Refund, Phrase.KeywordRefunded },
+            { PileKeyword.Dump, Phrase.KeywordDumped },
+            { PileKeyword.PlayLegend, Phrase.KeywordPlayedLegend },
+            { PileKeyword.Swap, Phrase.KeywordSwapped },
         };
 
         private const string CurseFiredUnsaid = "To Never See You Again";
@@ -434,17 +434,17 @@ namespace Badlands.Unity.Presentation
                     break;
 
                 case DisclosedEvent.CreatureStolen stolen:
-                    Line(Say(stolen.UntilEndOfTurn ? Phrase.LogStolenUntilEot : Phrase.LogStolen,
+                    Line(Say(stolen.UntilEndOfTurn ? Phrase.LogStolenForTheTurn : Phrase.LogStolen,
                         "name", Name(stolen.Thief), "card", Card(stolen.Card)),
                         stolen.Thief, false);
                     break;
 
                 case DisclosedEvent.DamageMarked dealt:
                     Line(Say(dealt.StatusType == StatusDamageType.Poison
-                            ? Phrase.LogPoisonDealt
+                            ? Phrase.LogPoisonDamaged
                             : dealt.StatusType == StatusDamageType.Frostbite
-                                ? Phrase.LogFrostbiteDealt
-                                : Phrase.LogMarkedDamage,
+                                ? Phrase.LogFrostbiteDamaged
+                                : Phrase.LogCreatureDamaged,
                         "card", Card(dealt.Creature), "n", Number(dealt.Amount),
                         "source", Card(dealt.Source)), Controller(dealt.Source), false);
                     break;
@@ -498,9 +498,9 @@ namespace Badlands.Unity.Presentation
                     break;
 
                 case DisclosedEvent.DuelResultDeclared declared:
-                    Line(Say(declared.Result == DuelResult.Loss
-                            ? Phrase.LogThereForDefeated
-                            : Phrase.LogThereForVictorious,
+                    Line(Say(declared.Result == DuelResult.Lose
+                            ? Phrase.LogWillLose
+                            : Phrase.LogWillWin,
                         "name", Name(declared.Player)), doing, false);
                     break;
 
@@ -612,7 +612,7 @@ namespace Badlands.Unity.Presentation
                         branched.Player, true);
                     break;
                 case DisclosedEvent.MulliganDecided mulligan:
-                    Line(Say(mulligan.Mulligan ? Phrase.LogMulligan : Phrase.LogKept,
+                    Line(Say(mulligan.Mulligan ? Phrase.LogMulliganed : Phrase.LogKeptHand,
                         "name", Name(mulligan.Player)), mulligan.Player, true);
                     break;
                 case DisclosedEvent.AttackLetThrough letThrough:
@@ -750,11 +750,11 @@ namespace Badlands.Unity.Presentation
 
             switch (hp.Cause)
             {
-                case HpChangeCause.Payment:
+                case HpChangeCause.Paid:
                     Line(Say(Phrase.LogHpPaid, "name", who, "n", amount),
                         hp.Player, false);
                     break;
-                case HpChangeCause.Heal:
+                case HpChangeCause.Healing:
                     Line(Say(Phrase.LogHpHealed, "name", who, "n", amount),
                         doing ?? hp.Player, false);
                     break;
@@ -763,10 +763,10 @@ namespace Badlands.Unity.Presentation
                     // put on whoever is acting.
                     if (hp.Source.HasValue)
                     {
-                        // Poison is worded as such; any other source as a plain loss.
+                        // Poison is worded as such; any other source as damage from it.
                         Line(Say(hp.StatusType == StatusDamageType.Poison
-                                ? Phrase.LogHpFunnel
-                                : Phrase.LogHpLost, "name", who, "n", amount,
+                                ? Phrase.LogHpPoisoned
+                                : Phrase.LogHpDamaged, "name", who, "n", amount,
                             "source", Card(hp.Source.Value)),
                             Controller(hp.Source.Value), false);
                     }
@@ -795,7 +795,7 @@ namespace Badlands.Unity.Presentation
             string n = Number(status.Value);
             switch (status.Name)
             {
-                case StatusName.Freeze:
+                case StatusName.Frozen:
                     return Say(Phrase.LogFrozen, "unit", who, "n", n);
                 case StatusName.Frostbite:
                     return Say(Phrase.LogFrostbitten, "unit", who, "n", n);
@@ -826,10 +826,10 @@ namespace Badlands.Unity.Presentation
             heard.Value = adjusted.Value;
             switch (heard.Name)
             {
-                case StatusName.Freeze:
+                case StatusName.Frozen:
                     // For freeze a rise reads as still frozen and a fall or no change reads as
                     // frozen less.
-                    return Say(adjusted.Value > was ? Phrase.LogStillFrozen : Phrase.LogFrozenLess,
+                    return Say(adjusted.Value > was ? Phrase.LogFrozenLonger : Phrase.LogThawing,
                         "unit", who, "n", n);
                 // Poison only gets its own wording when it rises; any other change is said
                 // plainly.
@@ -852,7 +852,7 @@ namespace Badlands.Unity.Presentation
             standing.Remove(removed.Order);
             switch (heard.Name)
             {
-                case StatusName.Freeze:
+                case StatusName.Frozen:
                     return Say(Phrase.LogThawed, "unit", who);
                 case StatusName.Frostbite:
                     return Say(Phrase.LogFrostbiteEnded, "unit", who);
@@ -1151,8 +1151,8 @@ namespace Badlands.Unity.Presentation
         /// <summary>
         /// Any player that is not Player1 is treated as Player1's opponent.
         /// </summary>
-        private static PlayerId Other(PlayerId player) => player == PlayerId.Player1
-            ? PlayerId.Player2 : PlayerId.Player1;
+        private static PlayerId Other(PlayerId player) => player == PlayerId.One
+            ? PlayerId.Two : PlayerId.One;
         #endregion
         #region Small things
 

@@ -151,7 +151,7 @@ namespace Badlands.Unity.Presentation
                 entity,
                 zone == null ? null : zone.transform,
                 entity.Printing == null ? (Trigger?)null
-                : entity.Printing.Kind == CardKind.Trap ? Trigger.ActivatedTrap : Trigger.ActivatedSpell);
+                : entity.Printing.Kind == CardKind.Trap ? Trigger.Trap : Trigger.ActivatedSpell);
         }
 
         /// <summary>An effect just pushed on to the chain: its card (or the card wearing it) is activated, and a trigger sound plays unless the push is a chain.</summary>

@@ -381,7 +381,7 @@ namespace Badlands.Unity.Presentation
             if (badge != null && !string.IsNullOrEmpty(badge.Avatar))
                 portrait = Resources.Load<Texture2D>(AvatarFolder + badge.Avatar);
             if (portrait == null)
-                portrait = Resources.Load<Texture2D>(chair == PlayerId.Player1
+                portrait = Resources.Load<Texture2D>(chair == PlayerId.One
                     ? FirstAvatarResource
                     : SecondAvatarResource);
             // With neither image found, the style is reset to its keyword rather than left showing
@@ -544,7 +544,7 @@ namespace Badlands.Unity.Presentation
             // The sounds play only when the panel opens, never on a repaint of the open one.
             if (fresh && heard)
             {
-                Sounds.Play(draw ? SoundCue.Draw : victory ? SoundCue.UiVictory : SoundCue.UiDefeat);
+                Sounds.Play(draw ? SoundCue.Draw : victory ? SoundCue.Victory : SoundCue.Defeat);
                 // The rating sound comes from the near side only, and none plays when that side is
                 // unrated or unmoved.
                 if (placed != 0)
@@ -618,7 +618,7 @@ namespace Badlands.Unity.Presentation
             // Score above one half means this side won. Under a draw both sides score 0.5 and
             // neither is styled as winner or loser.
             var won = !draw && score > 0.5;
-            verdict.text = draw ? Narration.Say(Phrase.OutcomeDraw) : Narration.Say(won ? Phrase.OutcomeWon : Phrase.OutcomeLost);
+            verdict.text = draw ? Narration.Say(Phrase.OutcomeDraw) : Narration.Say(won ? Phrase.OutcomeWinner : Phrase.OutcomeLoser);
             verdict.EnableInClassList(WinnerClass, !draw && won);
             verdict.EnableInClassList(LoserClass, !draw && !won);
             return reads ? placed : 0;

@@ -52,11 +52,11 @@ namespace Badlands.Unity.Presentation
                 {
                     if (disclosed.Event is DisclosedEvent.TimedOut timedOut && timedOut.Player == loser)
                     {
-                        return Narration.Say(loser == near ? Phrase.OutcomeYouTimedOut : Phrase.OutcomeOpponentTimedOut);
+                        return Narration.Say(loser == near ? Phrase.OutcomeYouTimedOut : Phrase.OutcomeTheyTimedOut);
                     }
                     if (disclosed.Event is DisclosedEvent.Conceded conceded && conceded.Player == loser)
                     {
-                        return Narration.Say(loser == near ? Phrase.OutcomeYouConceded : Phrase.OutcomeOpponentConceded);
+                        return Narration.Say(loser == near ? Phrase.OutcomeYouConceded : Phrase.OutcomeTheyConceded);
                     }
                     if (disclosed.Event is DisclosedEvent.Abandoned abandoned && abandoned.Player == loser)
                     {
@@ -64,7 +64,7 @@ namespace Badlands.Unity.Presentation
                         // side, so the loser is named by account instead.
                         if (!presenter.Watching)
                         {
-                            return Narration.Say(loser == near ? Phrase.OutcomeYouAbandoned : Phrase.OutcomeOpponentAbandoned);
+                            return Narration.Say(loser == near ? Phrase.OutcomeYouAbandoned : Phrase.OutcomeTheyAbandoned);
                         }
                         return Narration.Say(Phrase.OutcomePlayerAbandoned, OutcomeDuelistName, Account(loser));
                     }
@@ -75,7 +75,7 @@ namespace Badlands.Unity.Presentation
             // damage, otherwise some effect ended the duel.
             if ((loser == near ? presenter.OwnHp : presenter.OpponentHp) <= 0)
             {
-                return Narration.Say(loser == near ? Phrase.OutcomeYourHpReduced : Phrase.OutcomeOpponentHpReduced);
+                return Narration.Say(loser == near ? Phrase.OutcomeYourHpReduced : Phrase.OutcomeTheirHpReduced);
             }
             return Narration.Say(Phrase.OutcomeDecidedByEffect);
         }
@@ -624,9 +624,9 @@ namespace Badlands.Unity.Presentation
         {
             return new[]
             {
-                Upper(Narration.Word(TurnPhase.Start)),
-                Upper(Narration.Word(TurnPhase.Main)),
-                Upper(Narration.Word(TurnPhase.End)),
+                Upper(Narration.Word(TurnPhase.Setup)),
+                Upper(Narration.Word(TurnPhase.Action)),
+                Upper(Narration.Word(TurnPhase.Cleanup)),
             };
         }
 
@@ -648,7 +648,7 @@ namespace Badlands.Unity.Presentation
         private static string Seat(PlayerId chair)
         {
             // The default player id is taken as the first seat; any other is the second.
-            return Narration.Say(chair == default(PlayerId) ? Phrase.SeatFirst : Phrase.SeatSecond);
+            return Narration.Say(chair == default(PlayerId) ? Phrase.SeatOne : Phrase.SeatTwo);
         }
 
         private static void Labelled(Button control, string words)
@@ -717,7 +717,7 @@ namespace Badlands.Unity.Presentation
                 return other != null && other.Card == Card && other.Zone == Zone;
             }
 
-            internal readonly List<(CardEntity, PlayAffordance, Trigger)> Entries = new List<(CardEntity, PlayAffordance, Trigger)>();
+            internal readonly List<(CardEntity Card, PlayAffordance Play, Trigger Trigger)> Entries = new List<(CardEntity Card, PlayAffordance Play, Trigger Trigger)>();
         }
 
         /// <summary>Finds the keywords in card text, explains them once each, and sets them in bold.</summary>

@@ -334,7 +334,7 @@ namespace Badlands.Unity.Presentation
             get => tutorial;
             // The tutorial flag swaps the leave question's wording. The setter then refreshes,
             // like Demo's.
-            set{tutorial = value; LeaveTitle.text = Narration.Say(value ? Phrase.TutorialLeaveQuestion : Phrase.LeaveQuestion); Refresh();}
+            set{tutorial = value; LeaveTitle.text = Narration.Say(value ? Phrase.LeaveTutorialQuestion : Phrase.LeaveQuestion); Refresh();}
         }
         /// <summary>
         /// Auto-choosing the only option is never done in the tutorial, whatever the preference

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Badlands.Client.AssetBundle;
-using Badlands.Client.Layout;
 using Badlands.Client.Session;
-using Badlands.Client.Text;
 using Badlands.Client.Wire;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -592,8 +589,6 @@ namespace Badlands.Unity.Presentation
         public CardEntity Inspecting => inspecting;
 
         internal DuelPresenter Board => presenter;
-
-        public DuelCallout Callout { get; }
 
         /// <summary>A card's bound on the panel — or nothing while there is no camera or panel, or
         /// the card projects smaller than a unit either way.</summary>

@@ -532,9 +532,6 @@ public sealed partial class DuelScreen : System.IDisposable
         return false;
     }
 
-    /// <summary>The status a chip shows, and whether it is one of the held ones.</summary>
-    private sealed record Carried(StatusInstance Status, bool Held);
-
     /// <summary>Refills one side's row of statuses — the carried ones, then the held
     /// ones — each its own styled chip, and hides the row when it is empty.</summary>
     private void Statused(VisualElement row,
@@ -616,7 +613,7 @@ public sealed partial class DuelScreen : System.IDisposable
             onlyChoice = offered;
         }
         return onlyChoice is { Action: DuelAction.EndPhase }
-            && phase == TurnPhase.MainPhaseOne ? null : onlyChoice;
+            && phase == TurnPhase.Action ? null : onlyChoice;
     }
 
     /// <summary>The answer a question admits when it admits exactly one.</summary>
@@ -641,16 +638,16 @@ public sealed partial class DuelScreen : System.IDisposable
     }
 
     /// <summary>The standing phase, as far as the offer can say: the presenter's own
-    /// phase while the offer is the one it shows, and <see cref="TurnPhase.MainPhaseOne"/>
+    /// phase while the offer is the one it shows, and <see cref="TurnPhase.Action"/>
     /// otherwise, so that ending the phase is never taken on a stale reading.</summary>
     private TurnPhase OfferedIn(ActionOffer offer)
     {
-        if (!presenter.HasView) return TurnPhase.MainPhaseOne;
+        if (!presenter.HasView) return TurnPhase.Action;
         int? shown = presenter.ShownRevision;
         // When the shown revision differs from the offer's, the phase falls back to MainPhaseOne
         // so an EndPhase offer is not taken.
         return shown.HasValue && shown.Value != offer.Revision
-            ? TurnPhase.MainPhaseOne
+            ? TurnPhase.Action
             : presenter.Phase;
     }
 

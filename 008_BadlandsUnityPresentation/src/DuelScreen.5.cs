@@ -160,7 +160,7 @@ public sealed partial class DuelScreen : IDisposable
 
         foreach (var offered in offer.Actions)
         {
-            if (offered.Action is not (Pass or Concede))
+            if (offered.Action is not (Pass or DuelAction.Concede))
             {
                 return true;
             }
@@ -205,7 +205,7 @@ public sealed partial class DuelScreen : IDisposable
             {
                 // The latest event about the cards with pending triggers comes first. Only when
                 // there is none does it fall back to the window text.
-                return Happened(presenter, Asking()) ?? (window.Step == WindowStep.FastEffectWindow ? Narration.Say(Phrase.LineFastEffectWindow) : Waiting());
+                return Happened(presenter, AskingCards()) ?? (window.Step == WindowStep.QuickEffects ? Narration.Say(Phrase.LineFastEffectWindow) : Waiting());
             }
 
             return presenter.Expected ?? Narration.Say(Phrase.LineYourMove);
@@ -216,7 +216,7 @@ public sealed partial class DuelScreen : IDisposable
 
     public static string? Happened(DuelPresenter board, IReadOnlyList<CardInstanceId> about) => EventWords.Latest(board, about);
 
-    private List<CardInstanceId> Asking() => cardItems.Select(item => item.userData as PlayAffordance).Select(play => play is null ? null : Pending(play.Action)).OfType<PendingTrigger>().Select(trigger => trigger.Card).ToList();
+    private List<CardInstanceId> AskingCards() => cardItems.Select(item => item.userData as PlayAffordance).Select(play => play is null ? null : Pending(play.Action)).OfType<PendingTrigger>().Select(trigger => trigger.Card).ToList();
 
     private string Waiting()
     {
@@ -317,7 +317,7 @@ public sealed partial class DuelScreen : IDisposable
         Bannered();
     }
 
-    private static bool Up(DuelLink state) => state is DuelLink.Connected or DuelLink.Slow;
+    private static bool Up(DuelLink state) => state is DuelLink.Healthy or DuelLink.Slow;
 
     private static int Chair(PlayerId chair) => chair == PlayerId.One ? 0 : 1;
 
@@ -369,8 +369,8 @@ public sealed partial class DuelScreen : IDisposable
 
         if (over)
         {
-            LinkTitle.text = Narration.Say(link == DuelLink.EndedWhileAway ? Phrase.LineConnectionLostTitle : link == DuelLink.DidNotReturnInTime ? Phrase.LineDidNotReturnTitle : Phrase.LineConnectionFailedTitle);
-            LinkBody.text = Narration.Say(link == DuelLink.EndedWhileAway ? Phrase.LineConnectionLostYours : link == DuelLink.DidNotReturnInTime ? Phrase.LineDidNotReturnBody : Phrase.LineConnectionFailedBody);
+            LinkTitle.text = Narration.Say(link == DuelLink.EndedWhileAway ? Phrase.LinkEndedTitle : link == DuelLink.DidNotReturnInTime ? Phrase.LinkAbandonedTitle : Phrase.LinkLostTitle);
+            LinkBody.text = Narration.Say(link == DuelLink.EndedWhileAway ? Phrase.LinkEndedBody : link == DuelLink.DidNotReturnInTime ? Phrase.LinkAbandonedBody : Phrase.LinkLostBody);
         }
 
         Bannered();
@@ -537,7 +537,7 @@ public sealed partial class DuelScreen : IDisposable
         // dialog layer it is appended last.
         frame.Insert(dialogLayer == null ? frame.childCount : frame.IndexOf(dialogLayer), declareLayer);
 
-        ReserveView = ReserveButton(ReserveViewName, ViewReserve);
+        ReserveView = ReserveButton(ReserveViewName, () => ViewReserve());
 
         var touch = new VisualElement
         {

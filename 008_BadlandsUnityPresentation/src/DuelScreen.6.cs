@@ -142,7 +142,7 @@ namespace Badlands.Unity.Presentation
 
         private static PlayerId Across(PlayerId player)
         {
-            return player == PlayerId.Near ? PlayerId.Far : PlayerId.Near;
+            return player == PlayerId.One ? PlayerId.Two : PlayerId.One;
         }
 
         /// <summary>Lets each quest seal be pressed while its target is not shown, and lays

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Badlands.Client.Session;
-using Badlands.Client.Settings;
 using Badlands.Client.Wire;
 using static Badlands.Client.Wire.Asking;
 using static Badlands.Client.Wire.DuelAction;
@@ -421,7 +420,7 @@ namespace Badlands.Unity.Presentation
 
         public static bool ActivatedSort(Trigger trigger)
         {
-            return trigger == Trigger.Activated || trigger == Trigger.Quick
+            return trigger == Trigger.Active || trigger == Trigger.Quick
                 || trigger == Trigger.Played;
         }
 
@@ -784,7 +783,7 @@ namespace Badlands.Unity.Presentation
 
             QuestionOffer asking = presenter.Question;
             bool taken = asking != null ? asking.Question.Asks is RevealedCard : Takes(presenter.Plays) is PlayAffordance { Action: TakeScriedCard };
-            return Narration.Say(taken ? Phrase.PileRevealed : Phrase.PileFound);
+            return Narration.Say(taken ? Phrase.PileRevealedCards : Phrase.PileFoundCards);
         }
     }
 }

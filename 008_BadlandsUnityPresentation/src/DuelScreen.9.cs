@@ -125,7 +125,7 @@ namespace Badlands.Unity.Presentation
             // The nexus deck has its own fixed word; every other kind takes its general word.
             var word = at.Kind is ZoneKind.NexusDeck ? Narration.Say(Phrase.PileNexusDeck) : WordFor(at.Kind);
             // Piles with an owner are worded by whether that owner is the viewer.
-            return at.Owner is { } seat ? Narration.Say(seat == presenter.Viewer ? Phrase.PileYourReserve : Phrase.PileTheirReserve, PileName, word) : word;
+            return at.Owner is { } seat ? Narration.Say(seat == presenter.Viewer ? Phrase.PileYours : Phrase.PileTheirs, PileName, word) : word;
         }
 
         // Every pile card a tile in the same drawer: face, offered edge, number. A press the

@@ -30,14 +30,14 @@ public static class DuelSounds
         {
             DisclosedEvent.CoinFlipped => SoundCue.CoinFlip,
             DisclosedEvent.CardMoved { Cast: true } cast => Cast(cast),
-            DisclosedEvent.ReserveCardFlipped flipped => flipped.Direction == FlipDirection.ToReady
-                ? SoundCue.FlipReady
-                : SoundCue.FlipReserve,
+            DisclosedEvent.ReserveCardFlipped flipped => flipped.Direction == FlipDirection.FaceDown
+                ? SoundCue.ReserveTurnDown
+                : SoundCue.ReserveFlip,
             DisclosedEvent.CreatureSacrificed => SoundCue.Sacrifice,
-            DisclosedEvent.StackPushed { Trigger: Trigger.TrapsAndEffectProcessing } => SoundCue.TrapSpring,
+            DisclosedEvent.StackPushed { Trigger: Trigger.Trap } => SoundCue.TrapSpring,
             DisclosedEvent.CardTargeted or DisclosedEvent.StackTargetSubstituted => SoundCue.TargetLock,
             DisclosedEvent.TurnAdvanced advanced =>
-                advanced.ActivePlayer == viewer ? SoundCue.TurnMine : SoundCue.TurnNotMine,
+                advanced.ActivePlayer == viewer ? SoundCue.TurnStartMine : SoundCue.TurnStartTheirs,
             DisclosedEvent.WindowOpened { Priority: var priority } when priority == viewer =>
                 SoundCue.PriorityMine,
             _ => null

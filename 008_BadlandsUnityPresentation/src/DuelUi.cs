@@ -827,7 +827,7 @@ namespace Badlands.Unity.Presentation
                 return play;
             }
 
-            if (dragged.Printing?.Kind == CardKind.Equip)
+            if (dragged.Printing?.Kind == CardKind.Equipment)
             {
                 // An equip card must be dropped on a creature.
                 var creature = Under(camera, screenPosition, dragged);

@@ -127,7 +127,7 @@ namespace Badlands.Unity.Presentation
                 case DisclosedEvent.ReserveCardFlipped flipped:
                     // Only a flip to face up is said; a flip face down names nothing new, so it
                     // yields no line.
-                    if (flipped.Direction != FlipDirection.ToFaceUp)
+                    if (flipped.Direction != FlipDirection.FaceUp)
                     {
                         return null;
                     }

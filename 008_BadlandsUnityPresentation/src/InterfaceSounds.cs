@@ -69,7 +69,7 @@ namespace Badlands.Unity.Presentation
             // A click that answered a question stays silent here, as does one on nothing pressable
             // or on a disabled control.
             if (asked || pressed == null || !pressed.enabledInHierarchy) return;
-            Sounds.Play(IsAWayBack(pressed) ? SoundCue.UiCancel : SoundCue.UiConfirm);
+            Sounds.Play(IsAWayBack(pressed) ? SoundCue.UiClickBack : SoundCue.UiClick);
         }
 
         int askedAtPress = -1;

@@ -1,4 +1,3 @@
-using Badlands.Build;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

@@ -40,6 +40,54 @@ namespace Badlands.Unity.Presentation
             return mat != null && mat.FindPass("PlaymatState") >= 0;
         }
 
+        /// <summary>
+        /// Moves the state on by one frame: the PlaymatState pass reads the last picture and
+        /// writes the other, at the default size times <paramref name="scale"/>. Sprites given
+        /// as (x, y, size, shade) instances are drawn into the sprite pictures by the
+        /// PlaymatSprites pass; with none the sprite pictures are left as they were.
+        /// </summary>
+        public void Step(Material mat, Vector4 aspect, float time, Vector4[] instances, float scale)
+        {
+            int pass = mat.FindPass("PlaymatState");
+            if (pass < 0)
+                return;
+            int wide = Mathf.Max(1, Mathf.RoundToInt(DefaultSize.x * scale));
+            int tall = Mathf.Max(1, Mathf.RoundToInt(DefaultSize.y * scale));
+            // Fresh pictures hold no state, so the material reads none until the first step.
+            if (Made(pictures, wide, tall, RenderTextureFormat.ARGBHalf, FilterMode.Bilinear,
+                    "Playmat's state"))
+                current = 0;
+            int next = 1 - current;
+
+            mat.SetVector(AspectId, aspect);
+            mat.SetFloat(TimeId, time);
+            mat.SetVector(SizeId, new Vector4(wide, tall, 1f / wide, 1f / tall));
+            mat.SetTexture(PrevId, pictures[current]);
+            commands.Clear();
+            commands.SetRenderTarget(pictures[next]);
+            commands.DrawProcedural(Matrix4x4.identity, mat, pass, MeshTopology.Triangles, 3);
+
+            int spritePass = mat.FindPass("PlaymatSprites");
+            if (instances != null && instances.Length > 0 && spritePass >= 0)
+            {
+                Made(sprites, wide, tall, RenderTextureFormat.ARGBHalf, FilterMode.Bilinear,
+                    "Playmat's sprites");
+                for (int i = 0; i < sprites.Length; ++i)
+                    spriteTargets[i] = new RenderTargetIdentifier(sprites[i]);
+                own.Clear();
+                own.SetVectorArray(SpritesInstancesId, instances);
+                own.SetFloat(SpritesSizeId, instances.Length);
+                own.SetVector(SpritesPixelsId, new Vector4(wide, tall, 1f / wide, 1f / tall));
+                commands.SetRenderTarget(spriteTargets, spriteTargets[0]);
+                commands.ClearRenderTarget(false, true, Color.clear);
+                commands.DrawProcedural(Matrix4x4.identity, mat, spritePass,
+                    MeshTopology.Triangles, 6 * instances.Length, 1, own);
+                drewSprites = true;
+            }
+            Graphics.ExecuteCommandBuffer(commands);
+            current = next;
+        }
+
         public void Apply(Material mat)
         {
             // Unconditional: with no picture the material is told it is not

@@ -17,7 +17,7 @@ namespace Badlands.Unity.Presentation
     /// A phrase a language's table does not hold is an error rather than a
     /// silent fallback, so a missing sentence is seen for what it is.
     /// </summary>
-    public static class Narration
+    public static partial class Narration
     {
         /// <summary>The language sentences are said in.</summary>
         public static GameLanguage Language { get; set; }
@@ -144,6 +144,9 @@ namespace Badlands.Unity.Presentation
         private static readonly HashSet<Phrase> Countable = new HashSet<Phrase>
         {
             Phrase.YourDualBoot, Phrase.OpponentDualBoot,
+            Phrase.LineTriggersWaiting, Phrase.InspectForMoreTurns, Phrase.OptionDraws,
+            Phrase.OptionPayHpForMany, Phrase.OptionPayHpForManyDetail,
+            Phrase.CostDiscardMany, Phrase.CostSacrificeMany, Phrase.CostExileMany,
         };
 
         /// <summary>
@@ -173,6 +176,15 @@ namespace Badlands.Unity.Presentation
         private static readonly Dictionary<Phrase, Counts> RussianCounts = new Dictionary<Phrase, Counts>
         {
             { Phrase.YourDualBoot, new Counts("_i", "_a") }, { Phrase.OpponentDualBoot, new Counts("_i", "_a") },
+            // The Russian table holds the English sentences, so each form is the English many form.
+            { Phrase.LineTriggersWaiting, new Counts("{n} triggers waiting", "{n} triggers waiting") },
+            { Phrase.InspectForMoreTurns, new Counts("for {n} more turns", "for {n} more turns") },
+            { Phrase.OptionDraws, new Counts("Draw {n} cards", "Draw {n} cards") },
+            { Phrase.OptionPayHpForMany, new Counts("Pay {n} HP", "Pay {n} HP") },
+            { Phrase.OptionPayHpForManyDetail, new Counts("Lose {n} HP instead of paying the rest of the cost.", "Lose {n} HP instead of paying the rest of the cost.") },
+            { Phrase.CostDiscardMany, new Counts("discard {n} cards", "discard {n} cards") },
+            { Phrase.CostSacrificeMany, new Counts("sacrifice {n} creatures", "sacrifice {n} creatures") },
+            { Phrase.CostExileMany, new Counts("exile {n} cards from your archive", "exile {n} cards from your archive") },
         };
         private sealed class Counts
         {
@@ -648,10 +660,48 @@ namespace Badlands.Unity.Presentation
         private static readonly Dictionary<string, string> SwedishCards;
         private static readonly Dictionary<string, string> EnglishCards;
 
-        private static readonly Dictionary<Trigger, Phrase> Triggers;
-        private static readonly Dictionary<CardKind, Phrase> Kinds;
-        private static readonly Dictionary<ResourceType, Phrase> ResourceTerms;
-        private static readonly Dictionary<Subtype, Phrase> Tribes;
+        private static readonly Dictionary<Trigger, Phrase> Triggers = new Dictionary<Trigger, Phrase>
+        {
+            { Trigger.Entrance, Phrase.TriggerEntrance },
+            { Trigger.Passive, Phrase.TriggerPassive },
+            { Trigger.Battle, Phrase.TriggerBattle },
+            { Trigger.Active, Phrase.TriggerActive },
+            { Trigger.Curse, Phrase.TriggerCurse },
+            { Trigger.Haunt, Phrase.TriggerHaunt },
+            { Trigger.Reveal, Phrase.TriggerReveal },
+            { Trigger.Hand, Phrase.TriggerHand },
+            { Trigger.Wish, Phrase.TriggerWish },
+            { Trigger.Trap, Phrase.TriggerTrap },
+        };
+        private static readonly Dictionary<CardKind, Phrase> Kinds = new Dictionary<CardKind, Phrase>
+        {
+            { CardKind.Creature, Phrase.KindCreature },
+            { CardKind.Spell, Phrase.KindSpell },
+            { CardKind.Trap, Phrase.KindTrap },
+            { CardKind.Equipment, Phrase.KindEquipment },
+            { CardKind.Arena, Phrase.KindArena },
+            { CardKind.LegendaryCreature, Phrase.KindLegendaryCreature },
+            { CardKind.Wish, Phrase.KindWish },
+        };
+        private static readonly Dictionary<ResourceType, Phrase> ResourceTerms = new Dictionary<ResourceType, Phrase>
+        {
+            { ResourceType.Mana, Phrase.ResourceMana },
+            { ResourceType.Fury, Phrase.ResourceFury },
+            { ResourceType.Gold, Phrase.ResourceGold },
+            { ResourceType.Sparks, Phrase.ResourceSparks },
+            { ResourceType.Universal, Phrase.ResourceUniversal },
+        };
+        private static readonly Dictionary<Subtype, Phrase> Tribes = new Dictionary<Subtype, Phrase>
+        {
+            { Subtype.Beast, Phrase.TribeBeast },
+            { Subtype.Warrior, Phrase.TribeWarrior },
+            { Subtype.Elemental, Phrase.TribeElemental },
+            { Subtype.Machine, Phrase.TribeMachine },
+            { Subtype.Angel, Phrase.TribeAngel },
+            { Subtype.Demon, Phrase.TribeDemon },
+            { Subtype.Draconic, Phrase.TribeDraconic },
+            { Subtype.Mage, Phrase.TribeMage },
+        };
 
         private static readonly Dictionary<TurnPhase, Phrase> Phases = new Dictionary<TurnPhase, Phrase>
         {
@@ -664,8 +714,8 @@ namespace Badlands.Unity.Presentation
 
         private static readonly Dictionary<CoinFace, Phrase> Faces = new Dictionary<CoinFace, Phrase>
         {
-            { CoinFace.Heads, Phrase.FaceHeads },
-            { CoinFace.Tails, Phrase.FaceTails },
+            { CoinFace.Heads, Phrase.CoinHeads },
+            { CoinFace.Tails, Phrase.CoinTails },
             { CoinFace.Raider, Phrase.FaceRaider },
             { CoinFace.Glyph, Phrase.FaceGlyph },
             { CoinFace.Kinesis, Phrase.FaceKinesis },

@@ -602,4 +602,12 @@ public enum Phrase
     RefusedStale,
     RefusedChoiceGone,
     RefusedOther,
+
+    // ===== Lines the duel's own files say, added after the rest so no number moves =====
+    YourDualBoot, OpponentDualBoot,
+    PhaseDraw, PhaseTwo, PhaseThree, PhaseFour, PhaseFive,
+    FaceRaider, FaceGlyph, FaceKinesis, FaceAura, FaceShield, FaceBounty, FacePerception,
+    StatusDeathTouch, StatusCannotAttackOrBlock, StatusCannotAttackOrBlockRecover, StatusSummoningSickness, StatusKillReactionEnabled, StatusRaidAttackSick, StatusStunnedSick,
+    AbilityFlying, AbilityReach, AbilityHexproof, AbilityGhostWalk, AbilityIntangible,
+    RefusalEngineUp, RefusalNotIn, RefusalInsufficientResources, RefusalInsufficientEnergyPower, RefusalInsufficientBones, RefusalInsufficientFavor, RefusalInsufficientRenown, RefusalExamineFirst, RefusalAffinityRequired, RefusalTargetNotYours, RefusalTargetNotAlly, RefusalTargetNotInField, RefusalInvalidSynthesis, RefusalAttachedCannotAttack, RefusalNotAnAttacker, RefusalNotATarget, RefusalBlockedByHexproof, RefusalBlockedByPerception, RefusalRaidDisabled, RefusalNotLegendary, RefusalCredoDenied, RefusalUnknownCard,
 }

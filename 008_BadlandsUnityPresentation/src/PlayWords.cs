@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using Badlands.Client.Session;
 using Badlands.Client.Wire;
-using Badlands.Client.Wire.Resolvable;
+using static Badlands.Client.Wire.Resolvable;
 
 namespace Badlands.Unity.Presentation
 {
@@ -183,7 +183,7 @@ namespace Badlands.Unity.Presentation
             {
                 clauses.Add(Narration.Say(Holds<DuelAction.TakeFoundCard>(arms)
                     ? Phrase.ExpectFoundCardOrCancel
-                    : Phrase.ExpectFoundCardCancelOnly));
+                    : Phrase.ExpectCancelUpTo));
             }
             else
             {
@@ -212,8 +212,8 @@ namespace Badlands.Unity.Presentation
             if (Holds<DuelAction.PlayCard>(arms))
             {
                 clauses.Add(Narration.Say(FromTheHand(arms, board)
-                    ? Phrase.ExpectPlayHandousCard
-                    : Phrase.ExpectPlayCardGeneric));
+                    ? Phrase.ExpectPlayFromHand
+                    : Phrase.ExpectPlay));
             }
 
             Single<DuelAction.Attack>(arms, clauses, Phrase.ExpectAttack);
@@ -231,7 +231,7 @@ namespace Badlands.Unity.Presentation
                 // Pass is read last, so a clause count of zero here means Pass is the only move on
                 // offer; it then reads as waiting or passing, and otherwise as the plain pass
                 // clause that closes the list.
-                clauses.Add(Narration.Say(clauses.Count == 0 ? Phrase.ExpectWaitOrPass : Phrase.ExpectPass));
+                clauses.Add(Narration.Say(clauses.Count == 0 ? Phrase.ExpectOnlyPass : Phrase.ExpectPass));
             }
 
             // An empty clause list returns null rather than an empty string, and callers can use
@@ -412,8 +412,8 @@ namespace Badlands.Unity.Presentation
                 return payload.Slot switch
                 {
                     OfferedChoice.Target target => Narration.Say(Phrase.AskTarget, "filter", Filtered(target.Spec)),
-                    OfferedChoice.DiscardedCard => Narration.Say(Phrase.AskDiscardedCard),
-                    _ => Narration.Say(Phrase.AskPayloadChoice),
+                    OfferedChoice.DiscardedCard => Narration.Say(Phrase.AskDiscard),
+                    _ => Narration.Say(Phrase.AskEffectChoice),
                 };
             }
 
@@ -719,7 +719,7 @@ namespace Badlands.Unity.Presentation
         /// </summary>
         private static string Seat(PlayerId player, PlayerId viewer)
         {
-            return Narration.Say(player == viewer ? Phrase.SeatYou : Phrase.SeatOpposing);
+            return Narration.Say(player == viewer ? Phrase.OptionYou : Phrase.OptionYourOpponent);
         }
 
         #endregion
@@ -771,7 +771,7 @@ namespace Badlands.Unity.Presentation
         {
             // A legend's resource value is read as a bounty with no resource word. Every other
             // kind reads that same value as a cost in its resource.
-            return printing.Kind == CardKind.Legend
+            return printing.Kind == CardKind.LegendaryCreature
                 ? Narration.Say(Phrase.CardEconomyBounty, "n", Number(printing.ResourceValue))
                 : Narration.Say(Phrase.CardEconomyCost, "n", Number(printing.ResourceValue),
                     "resource", Narration.Word(printing.ResourceType));
@@ -843,7 +843,7 @@ namespace Badlands.Unity.Presentation
             {
                 switch (filter.Controller.Value)
                 {
-                    case PlayerRef.You:
+                    case PlayerRef.Controller:
                         controller = Narration.Say(Phrase.FilterYourOwn);
                         break;
                     case PlayerRef.Opponent:
@@ -944,7 +944,7 @@ namespace Badlands.Unity.Presentation
                     case Zone.Field:
                         yield return Narration.Say(Phrase.CostFromField);
                         break;
-                    case Zone.Archive:
+                    case Zone.Discard:
                         yield return Narration.Say(Phrase.CostFromArchive);
                         break;
                     default:
@@ -989,7 +989,7 @@ namespace Badlands.Unity.Presentation
         {
             return kind switch
             {
-                CardKind.Legend => Narration.LegendKind(Narration.Language),
+                CardKind.LegendaryCreature => Narration.LegendKind(Narration.Language),
                 _ => Narration.Word(kind),
             };
         }

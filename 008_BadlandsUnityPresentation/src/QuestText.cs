@@ -4,10 +4,6 @@ using UnityEngine.UIElements;
 
 namespace Badlands.Unity.Presentation
 {
-    /// <summary>What a line of a quest's text is, not what it says: the heading, an objective,
-    /// or the reward line.</summary>
-    public enum QuestPart { Heading, Objective, Reward }
-
     /// <summary>One written line of a quest, with the part it plays.</summary>
     public readonly struct WrittenLine
     {
@@ -148,7 +144,7 @@ namespace Badlands.Unity.Presentation
         {
             int count = said?.Count ?? 0;
             // Roles apply only when the English has exactly as many lines as the translated text;
-            // otherwise every line stays a heading by default and none is bulleted.
+            // otherwise every line stays unmarked and none is bulleted.
             QuestPart[] parts = english != null && english.Count == count ? Parts(english) : new QuestPart[count];
             var lines = new WrittenLine[count];
             for (int line = 0; line < count; line++)

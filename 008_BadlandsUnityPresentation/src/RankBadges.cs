@@ -31,7 +31,7 @@ namespace Badlands.Unity.Presentation
     /// <summary>A seat's rank, read off a payload by the file that builds its player chip.</summary>
     public sealed class SeatBadge
     {
-        public SeatBadge(string tier, int division, string avatar) { Tier = tier; Division = division; Avatar = avatar; }
+        public SeatBadge(string tier, int division, string avatar = null) { Tier = tier; Division = division; Avatar = avatar; }
 
         /// <summary>The rank's tier name, unvalidated — it is read through <see cref="RankBadges.Of"/> — or null for an unranked seat.</summary>
         public string Tier { get; }

@@ -81,7 +81,7 @@ namespace Badlands.Unity.Presentation
             // 0.18 s and so 0.45 s, a change of 5 gives 0.45 s, and a change of 40 gives 3.6 s and
             // so 1.2 s.
             counting = Math.Min(LongestCount, Math.Max(ShortestCount, Math.Abs(value - from) * SecondsPerPoint));
-            Roll = value < from ? NumberRoll.Falling : NumberRoll.Rolling;
+            Roll = value < from ? NumberRoll.Falling : NumberRoll.Rising;
             // Advancing at the same time turns the count to moving at once, so Swell and Roll are
             // set before the next frame.
             Advance(at);

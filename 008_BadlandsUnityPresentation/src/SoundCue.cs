@@ -96,4 +96,5 @@ public enum SoundCue
     MatTapTheDarkWoods,
     MatTapSuperfactory,
     MatTapGraveyard,
+    PriorityOther,
 }

@@ -23,6 +23,11 @@ public enum AbilityFlag
     KilledAtEndOfTurn,
     CantAttack,
     Negated,
+    Flying,
+    Reach,
+    Hexproof,
+    GhostWalk,
+    Intangible,
 }
 
 public enum ArrivalRoute
@@ -54,12 +59,23 @@ public enum CardKind
     Arena,
     LegendaryCreature,
     Wish,
+    Art,
+    Player,
+    Artefact,
+    Team,
 }
 
 public enum CoinFace
 {
     Heads,
     Tails,
+    Raider,
+    Glyph,
+    Kinesis,
+    Aura,
+    Shield,
+    Bounty,
+    Perception,
 }
 
 public enum ComparisonOp
@@ -191,6 +207,7 @@ public enum ProtocolRule
     AnswersNothing,
     NotOneAnswer,
     NoSuchSet,
+    AttackCardInvalid,
 }
 
 /// <summary>
@@ -241,6 +258,13 @@ public enum StatusName
     Frozen,
     Frostbite,
     Poison,
+    DeathTouch,
+    CannotAttackOrBlock,
+    CannotAttackOrBlockRecover,
+    SummoningSickness,
+    KillReactionEnabled,
+    RaidAttackSick,
+    StunnedSick,
 }
 
 public enum Subtype
@@ -267,6 +291,10 @@ public enum Trigger
     Hand,
     Wish,
     Trap,
+    Quick,
+    Played,
+    Chain,
+    ActivatedSpell,
 }
 
 public enum TurnPhase
@@ -274,6 +302,11 @@ public enum TurnPhase
     Setup,
     Action,
     Cleanup,
+    Draw,
+    Two,
+    Three,
+    Four,
+    Five,
 }
 
 public enum VariableName

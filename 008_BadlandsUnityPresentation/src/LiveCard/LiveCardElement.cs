@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Badlands.Client.Wire;
-using Badlands.Unity.Presentation.Adapters;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Unity.Profiling;

@@ -212,7 +212,7 @@ public sealed class LiveCardFoil
         {
             case Finish.Foil:
                 return Plain;
-            case Finish.Signed:
+            case Finish.Signature:
                 // A signed printing without a calibrated entry, or with no serial, still gets the
                 // plain foil rather than none.
                 return serial != null && Printings.TryGetValue(serial, out var signed) ? signed : Plain;

@@ -112,7 +112,7 @@ namespace Badlands.Unity.Presentation.LiveCard
 
          var face = new Face( language ) ;
          var styled = CardStyler.Style( printing.RulesText , language ) ;
-         var legend = printing.Kind == CardKind.LEGEND ;
+         var legend = printing.Kind == CardKind.LegendaryCreature ;
 
          // The art's place, dark until Render fills it with the printing's art.
          face.Layers.Add(
@@ -145,7 +145,7 @@ namespace Badlands.Unity.Presentation.LiveCard
 
          // Only creatures and legends get the stats ribbon. Equipment may still show stats on
          // plates without a ribbon.
-         if (printing.Kind == CardKind.CREATURE || legend)
+         if (printing.Kind == CardKind.Creature || legend)
             {
             face.Layers.Add(
                new CardLayer( CardLayerKind.Image , "statsribbon.png" , Artboard ) ) ;
@@ -170,8 +170,8 @@ namespace Badlands.Unity.Presentation.LiveCard
       public static string Frame ( CatalogueEntry printing )
          => printing.Kind switch
             {
-            CardKind.LEGEND => "Legend BG fullbleed.png" ,
-            CardKind.WISH => "Wish BG fullbleed.png" ,
+            CardKind.LegendaryCreature => "Legend BG fullbleed.png" ,
+            CardKind.Wish => "Wish BG fullbleed.png" ,
             _ => $"{printing.ResourceType} BG fullbleed.png"
             } ;
 
@@ -179,7 +179,7 @@ namespace Badlands.Unity.Presentation.LiveCard
       /// The type-line icon for a printing.
       /// </summary>
       private static string TypeIcon ( CardKind kind )
-         => kind == CardKind.LEGEND ? "legendary.png" : Lower( kind ) + ".png" ;
+         => kind == CardKind.LegendaryCreature ? "legendary.png" : Lower( kind ) + ".png" ;
 
       /// <summary>
       /// The lower-cased enum name is used directly as an image file name, so renaming an enum
@@ -220,8 +220,8 @@ namespace Badlands.Unity.Presentation.LiveCard
          // White ink is used on the dark discs (legend, FURY, MANA) and black on the rest. The
          // same ink colours the resource icon.
          var ink = legend
-                      || printing.ResourceType == ResourceType.FURY
-                      || printing.ResourceType == ResourceType.MANA
+                      || printing.ResourceType == ResourceType.Fury
+                      || printing.ResourceType == ResourceType.Mana
                       ? White
                       : Black ;
 
@@ -268,7 +268,7 @@ namespace Badlands.Unity.Presentation.LiveCard
          {
          var parts = new List<string>
                      {
-                        printing.Kind == CardKind.LEGEND ? Narration.LegendKind( language ) : Narration.Template( language , KindPhrase( printing.Kind ) ) ,
+                        printing.Kind == CardKind.LegendaryCreature ? Narration.LegendKind( language ) : Narration.Template( language , KindPhrase( printing.Kind ) ) ,
                      } ;
 
          // Tribes are listed only when the printing has creature stats. Other kinds show the kind
@@ -280,11 +280,11 @@ namespace Badlands.Unity.Presentation.LiveCard
                   tribe => Narration.Template( language , TribePhrase( tribe ) ) ) ) ;
             }
 
-         if (printing.Kind == CardKind.LEGEND)
+         if (printing.Kind == CardKind.LegendaryCreature)
             {
             var bounty = language switch
                {
-               GameLanguage.ENGLISH => $"{printing.ResourceValue} Bounty" ,
+               GameLanguage.English => $"{printing.ResourceValue} Bounty" ,
                _ => Narration.Template( language , Phrase.CardEconomyBounty ).Replace( "{n}" , printing.ResourceValue.ToString( CultureInfo.InvariantCulture ) )
                } ;
             parts.Add( bounty ) ;
@@ -334,35 +334,35 @@ namespace Badlands.Unity.Presentation.LiveCard
       private static Phrase KindPhrase ( CardKind kind )
          => kind switch
             {
-            CardKind.SPELL => Phrase.KindSpell ,
-            CardKind.TRAP => Phrase.KindTrap ,
-            CardKind.EQUIPMENT => Phrase.KindEquipment ,
-            CardKind.ARENA => Phrase.KindArena ,
-            CardKind.LEGEND => Phrase.KindLegendaryCreature ,
-            CardKind.WISH => Phrase.KindWish ,
+            CardKind.Spell => Phrase.KindSpell ,
+            CardKind.Trap => Phrase.KindTrap ,
+            CardKind.Equipment => Phrase.KindEquipment ,
+            CardKind.Arena => Phrase.KindArena ,
+            CardKind.LegendaryCreature => Phrase.KindLegendaryCreature ,
+            CardKind.Wish => Phrase.KindWish ,
             _ => Phrase.KindCreature
             } ;
 
       private static Phrase TribePhrase ( Subtype tribe )
          => tribe switch
             {
-            Subtype.WARRIOR => Phrase.TribeWarrior ,
-            Subtype.ELEMENTAL => Phrase.TribeElemental ,
-            Subtype.MACHINE => Phrase.TribeMachine ,
-            Subtype.ANGEL => Phrase.TribeAngel ,
-            Subtype.DEMON => Phrase.TribeDemon ,
-            Subtype.DRACONIC => Phrase.TribeDraconic ,
-            Subtype.MAGE => Phrase.TribeMage ,
+            Subtype.Warrior => Phrase.TribeWarrior ,
+            Subtype.Elemental => Phrase.TribeElemental ,
+            Subtype.Machine => Phrase.TribeMachine ,
+            Subtype.Angel => Phrase.TribeAngel ,
+            Subtype.Demon => Phrase.TribeDemon ,
+            Subtype.Draconic => Phrase.TribeDraconic ,
+            Subtype.Mage => Phrase.TribeMage ,
             _ => Phrase.TribeBeast
             } ;
 
       private static Phrase ResourcePhrase ( ResourceType resource )
          => resource switch
             {
-            ResourceType.FURY => Phrase.ResourceFury ,
-            ResourceType.GOLD => Phrase.ResourceGold ,
-            ResourceType.SPARKS => Phrase.ResourceSparks ,
-            ResourceType.UNIVERSAL => Phrase.ResourceUniversal ,
+            ResourceType.Fury => Phrase.ResourceFury ,
+            ResourceType.Gold => Phrase.ResourceGold ,
+            ResourceType.Sparks => Phrase.ResourceSparks ,
+            ResourceType.Universal => Phrase.ResourceUniversal ,
             _ => Phrase.ResourceMana
             } ;
 
@@ -572,7 +572,7 @@ namespace Badlands.Unity.Presentation.LiveCard
       public static string TriggerIcon ( Trigger trigger )
          => trigger switch
             {
-            Trigger.POWER => "sword.svg" ,
+            Trigger.Battle => "sword.svg" ,
             _ => Lower( trigger ) + ".svg"
             } ;
 
@@ -589,7 +589,7 @@ namespace Badlands.Unity.Presentation.LiveCard
             atk = printing.Stats.BaseAtk ;
             hp = printing.Stats.BaseMaxHp ;
             }
-         else if (printing.Kind == CardKind.EQUIPMENT && printing.EquipmentStats != null)
+         else if (printing.Kind == CardKind.Equipment && printing.EquipmentStats != null)
             {
             // Equipment shows a stat only when it is non-zero, and adds that stat's plate image in
             // the same step. A zero value draws neither the number nor its plate.
@@ -797,7 +797,7 @@ namespace Badlands.Unity.Presentation.LiveCard
       private static string Translated ( string english , GameLanguage language )
          {
          // English, or a word missing from the language's table, returns the input unchanged.
-         if (language == GameLanguage.ENGLISH || !Narration.CardWords( language ).TryGetValue( english , out var translated ))
+         if (language == GameLanguage.English || !Narration.CardWords( language ).TryGetValue( english , out var translated ))
             {
             return english ;
             }

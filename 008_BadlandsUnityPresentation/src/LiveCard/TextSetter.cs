@@ -112,7 +112,7 @@ namespace Badlands.Unity.Presentation.LiveCard
             // Line height comes from the first span's face, or the humanist face when there are no
             // spans, times the size.
             var height = CardFonts.MetricsOf(spans.Count > 0 ? spans[0].Face
-                : CardTypeface.Humanist).Height * size;
+                : CardTypeface.Text).Height * size;
 
             // A character missing from its own face takes a fallback face that carries it; only
             // characters no face carries are reported, with their text. U+2060 shapes no glyph.

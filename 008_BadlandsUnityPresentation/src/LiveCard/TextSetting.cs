@@ -8,7 +8,7 @@ namespace Badlands.Unity.Presentation.LiveCard
 {
     public struct Span
     {
-        public Span(string text, CardTypeface face, CardInk ink, bool unbroken)
+        public Span(string text, CardTypeface face, CardInk ink, bool unbroken = false)
         {
             Text = text;
             Face = face;
