@@ -604,6 +604,7 @@ namespace Badlands.Unity.Presentation
                 { Phrase.RefusalNotLegendary, "That card isn't legendary." },
                 { Phrase.RefusalCredoDenied, "Your credo doesn't allow that." },
                 { Phrase.RefusalUnknownCard, "The rules engine doesn't know that card." },
+                { Phrase.SpectateKickOutro, "You can no longer watch this match." },
             };
 
             // Cards are named by their English names in English; a card the table has no entry

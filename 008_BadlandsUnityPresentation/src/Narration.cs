@@ -705,6 +705,9 @@ namespace Badlands.Unity.Presentation
 
         private static readonly Dictionary<TurnPhase, Phrase> Phases = new Dictionary<TurnPhase, Phrase>
         {
+            { TurnPhase.Setup, Phrase.PhaseSetup },
+            { TurnPhase.Action, Phrase.PhaseAction },
+            { TurnPhase.Cleanup, Phrase.PhaseCleanup },
             { TurnPhase.Draw, Phrase.PhaseDraw },
             { TurnPhase.Two, Phrase.PhaseTwo },
             { TurnPhase.Three, Phrase.PhaseThree },
@@ -727,6 +730,11 @@ namespace Badlands.Unity.Presentation
 
         private static readonly Dictionary<StatusName, Phrase> Statuses = new Dictionary<StatusName, Phrase>
         {
+            { StatusName.Ignite, Phrase.StatusIgnite },
+            { StatusName.Golden, Phrase.StatusGolden },
+            { StatusName.Frozen, Phrase.StatusFrozen },
+            { StatusName.Frostbite, Phrase.StatusFrostbite },
+            { StatusName.Poison, Phrase.StatusPoison },
             { StatusName.DeathTouch, Phrase.StatusDeathTouch },
             { StatusName.CannotAttackOrBlock, Phrase.StatusCannotAttackOrBlock },
             { StatusName.CannotAttackOrBlockRecover, Phrase.StatusCannotAttackOrBlockRecover },
@@ -738,6 +746,23 @@ namespace Badlands.Unity.Presentation
 
         private static readonly Dictionary<AbilityFlag, Phrase> Abilities = new Dictionary<AbilityFlag, Phrase>
         {
+            { AbilityFlag.CantBlock, Phrase.AbilityCantBlock },
+            { AbilityFlag.MustBlock, Phrase.AbilityMustBlock },
+            { AbilityFlag.ExtraAttackPerTurn, Phrase.AbilityExtraAttackPerTurn },
+            { AbilityFlag.CantDamagePlayers, Phrase.AbilityCantDamagePlayers },
+            { AbilityFlag.Immortal, Phrase.AbilityImmortal },
+            { AbilityFlag.Overrun, Phrase.AbilityOverrun },
+            { AbilityFlag.Cleave, Phrase.AbilityCleave },
+            { AbilityFlag.Overheal, Phrase.AbilityOverheal },
+            { AbilityFlag.Lifesteal, Phrase.AbilityLifesteal },
+            { AbilityFlag.Fragile, Phrase.AbilityFragile },
+            { AbilityFlag.Gilding, Phrase.AbilityGilding },
+            { AbilityFlag.HalfDamageToPlayers, Phrase.AbilityHalfDamageToPlayers },
+            { AbilityFlag.ChoosesItsBlocker, Phrase.AbilityChoosesItsBlocker },
+            { AbilityFlag.MustAttack, Phrase.AbilityMustAttack },
+            { AbilityFlag.KilledAtEndOfTurn, Phrase.AbilityKilledAtEndOfTurn },
+            { AbilityFlag.CantAttack, Phrase.AbilityCantAttack },
+            { AbilityFlag.Negated, Phrase.AbilityNegated },
             { AbilityFlag.Flying, Phrase.AbilityFlying },
             { AbilityFlag.Reach, Phrase.AbilityReach },
             { AbilityFlag.Hexproof, Phrase.AbilityHexproof },

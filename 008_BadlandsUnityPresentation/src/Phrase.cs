@@ -610,4 +610,5 @@ public enum Phrase
     StatusDeathTouch, StatusCannotAttackOrBlock, StatusCannotAttackOrBlockRecover, StatusSummoningSickness, StatusKillReactionEnabled, StatusRaidAttackSick, StatusStunnedSick,
     AbilityFlying, AbilityReach, AbilityHexproof, AbilityGhostWalk, AbilityIntangible,
     RefusalEngineUp, RefusalNotIn, RefusalInsufficientResources, RefusalInsufficientEnergyPower, RefusalInsufficientBones, RefusalInsufficientFavor, RefusalInsufficientRenown, RefusalExamineFirst, RefusalAffinityRequired, RefusalTargetNotYours, RefusalTargetNotAlly, RefusalTargetNotInField, RefusalInvalidSynthesis, RefusalAttachedCannotAttack, RefusalNotAnAttacker, RefusalNotATarget, RefusalBlockedByHexproof, RefusalBlockedByPerception, RefusalRaidDisabled, RefusalNotLegendary, RefusalCredoDenied, RefusalUnknownCard,
+    SpectateKickOutro,
 }

@@ -20,7 +20,7 @@ namespace UnityEngine
         {
             var line = $"[{type}] {message}";
             Console.Error.WriteLine(line);
-            if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert) Badlands.Stubs.UnityHost.Errors.Add(message?.ToString());
+            if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert) lock (Badlands.Stubs.UnityHost.Errors) Badlands.Stubs.UnityHost.Errors.Add(message?.ToString());
         }
         public static void Log(object m) => Write(LogType.Log, m, null);
         public static void Log(object m, Object context) => Write(LogType.Log, m, context);
@@ -50,8 +50,9 @@ namespace UnityEngine
         public static bool isFocused { get; internal set; } = true;
         public static bool runInBackground { get; set; } = true;
         public static int targetFrameRate { get; set; } = -1;
-        public static string persistentDataPath => Badlands.Stubs.UnityHost.DataFolder;
-        public static string temporaryCachePath => Path.Combine(Badlands.Stubs.UnityHost.DataFolder, "Temp");
+        // Both folders exist once asked for, as the engine makes them.
+        public static string persistentDataPath => Directory.CreateDirectory(Badlands.Stubs.UnityHost.DataFolder).FullName;
+        public static string temporaryCachePath => Directory.CreateDirectory(Path.Combine(Badlands.Stubs.UnityHost.DataFolder, "Temp")).FullName;
         public static string dataPath => AppContext.BaseDirectory;
         public static string streamingAssetsPath => Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
         public static string version { get; set; } = "1.0.0";

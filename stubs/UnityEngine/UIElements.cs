@@ -324,6 +324,7 @@ namespace UnityEngine.UIElements
     public static class PointerCaptureHelper
     {
         static readonly Dictionary<int, IEventHandler> captured = new Dictionary<int, IEventHandler>();
+        internal static void Reset() => captured.Clear();
         public static void CapturePointer(this IEventHandler h, int id)
         {
             if (captured.TryGetValue(id, out var was) && was == h) return;
@@ -476,6 +477,7 @@ namespace UnityEngine.UIElements
             if (!hooked) { hooked = true; PlayerLoop.PanelUpdate += Tick; }
             start = last = next = Now; Resume();
         }
+        internal static void Reset() => live.Clear();
         public void Resume() { if (!isActive) { isActive = true; live.Add(this); } }
         public void Pause() { if (isActive) { isActive = false; live.Remove(this); } }
         public void ExecuteLater(long delay) { next = Now + delay; Resume(); }

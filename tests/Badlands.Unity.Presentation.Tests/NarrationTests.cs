@@ -35,11 +35,15 @@ public class NarrationTests : IDisposable
     }
 
     [Fact]
-    public void A_term_is_named_through_its_table()
+    public void A_term_is_named_through_its_table_or_else_by_its_spelling()
     {
         Assert.True(Narration.Names(CardKind.LegendaryCreature));
         Assert.Equal(Narration.Say(Phrase.KindLegendaryCreature), Narration.Word(CardKind.LegendaryCreature));
         Assert.Equal("Legendary Creature", Narration.Word(CardKind.LegendaryCreature));
+
+        // A member its table does not hold is named as the protocol spells it, spaced out.
+        Assert.False(Narration.Names(Trigger.ActivatedSpell));
+        Assert.Equal("Activated Spell", Narration.Word(Trigger.ActivatedSpell));
     }
 
     [Fact]
