@@ -102,7 +102,7 @@ namespace Badlands.Unity.Player
         {
             // A limit that is off and a touch platform are treated as the foreground whatever the
             // window reports, so the asked rate and vSync pass through untouched.
-            if (window == WindowState.Foreground || !limit ||
+            if (window == WindowState.Focused || !limit ||
                 TouchLayout.On(platform))
             {
                 return new Pace(frameRate, vSyncCount, renderFrameInterval: 1);

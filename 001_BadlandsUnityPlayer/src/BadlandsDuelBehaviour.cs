@@ -384,12 +384,12 @@ namespace Badlands.Unity.Player
             PlayerTwoAccount = seating.Two;
             if (chairs != null)
             {
-                chairs.Write(PlayerId.PlayerOne, seating.One);
-                chairs.Write(PlayerId.PlayerTwo, seating.Two);
+                chairs.Write(PlayerId.One, seating.One);
+                chairs.Write(PlayerId.Two, seating.Two);
             }
 
             // This seat's sleeve goes first, the opponent's second.
-            bool one = Seat.Value == PlayerId.PlayerOne;
+            bool one = Seat.Value == PlayerId.One;
             presenter.SetSleeves(
                 one ? seating.OneSleeve : seating.TwoSleeve,
                 one ? seating.TwoSleeve : seating.OneSleeve);
@@ -503,10 +503,10 @@ namespace Badlands.Unity.Player
             {
                 through.Halt(
                     failure is ServerUnreachableException
-                        ? Narration.Say(Phrase.ServerUnreachable)
+                        ? Narration.Say(Phrase.LineConnectionLost)
                         : failure is TutorialDivergedException
-                            ? Narration.Say(Phrase.TutorialDiverged)
-                            : Narration.Say(Phrase.MatchStopped));
+                            ? Narration.Say(Phrase.LineTutorialOutOfDate)
+                            : Narration.Say(Phrase.LineSeatStopped));
             }
         }
 
@@ -870,7 +870,7 @@ namespace Badlands.Unity.Player
 
             SeatedPlay play = string.IsNullOrEmpty(ticket)
                 ? SeatedPlay.Sit(endpoint, account, opening, fingerprint,
-                    library: null, vouchingKey: null, vouch: null,
+                    sleeve: null, playmat: null, arena: null,
                     joining: Joining(), interval: Interval())
                 : SeatedPlay.Redeem(endpoint, ticket, opening, fingerprint, null,
                     Interval(), null);

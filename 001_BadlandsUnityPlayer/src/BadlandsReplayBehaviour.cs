@@ -169,7 +169,7 @@ namespace Badlands.Unity.Player
 
             if (surface != null)
             {
-                surface.MatchmakingTab = DuelDestination.Replays;
+                surface.MatchmakingTab = DuelDestination.RecentMatches;
                 surface.Leaving += Leave;
                 surface.Screen.Paced += Paced;
                 surface.Screen.Pausing += Pause;
@@ -313,7 +313,7 @@ namespace Badlands.Unity.Player
         {
             Close();
             // The return target is set before loading, so the menus open on the replays tab.
-            DuelReturn.To(DuelDestination.Replays);
+            DuelReturn.To(DuelDestination.RecentMatches);
             LoadScene("Menus");
         }
 

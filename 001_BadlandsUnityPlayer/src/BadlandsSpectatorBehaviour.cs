@@ -87,7 +87,7 @@ namespace Badlands.Unity.Player
             leavingBy = surface;
             if (surface != null)
             {
-                surface.MatchmakingTab = DuelDestination.Spectate;
+                surface.MatchmakingTab = DuelDestination.LiveMatches;
                 surface.Leaving += Leave;
             }
         }
@@ -96,7 +96,7 @@ namespace Badlands.Unity.Player
         public void Leave()
         {
             Stop();
-            DuelReturn.To(DuelDestination.Spectate);
+            DuelReturn.To(DuelDestination.LiveMatches);
             LoadScene("Menus");
         }
 
@@ -233,7 +233,7 @@ namespace Badlands.Unity.Player
             LinkShown.Stopped(screen, failure, DuelPresenter.Now);
             // A server that cannot be reached gets its own message. Every other failure gets the
             // kick message.
-            if (screen != null) screen.Halt(failure is ServerUnreachableException ? Narration.Say(Phrase.SpectateServerUnreachable) : Narration.Say(Phrase.SpectateKickOutro));
+            if (screen != null) screen.Halt(failure is ServerUnreachableException ? Narration.Say(Phrase.LineConnectionLost) : Narration.Say(Phrase.SpectateKickOutro));
         }
 
         private void Stop()

@@ -25,6 +25,8 @@ namespace Badlands.Unity.Player
 		ShownCallout drew;
 		TutorialMoment read;
 		int resolvedAt;
+		SeatedPlay connection;
+		IDuelSession session;
 		public int PollMilliseconds { get; set; } = 250;
 		public TimeSpan Pace { get; set; } = TutorialChoices.FramePace;
 		public Action<string> LoadScene { get; set; } = delegate (string scene) { SceneCrossing.Route.Return(scene); };
@@ -89,8 +91,7 @@ namespace Badlands.Unity.Player
 			}
 			string baseSet = StagedBaseSet.CardSet(BaseSetOpening.Document());
 			string opening = tutorial.Opening(baseSet);
-			IDuelSession session;
-			SeatedPlay connection;
+			Close();
 			// A boundary failure while opening the staged duel is shown as an out-of-date tutorial
 			// instead of being thrown; nothing is hosted in that case.
 			try { session = InProcessDuelSession.Open(opening); }
@@ -176,7 +177,18 @@ namespace Badlands.Unity.Player
 			DuelReturn.To(DuelDestination.Dashboard);
 			LoadScene("Menus");
 		}
-		void OnDestroy() { Unwire(); DuelStakes.Clear(); }
+		void OnDestroy() { Unwire(); DuelStakes.Clear(); Close(); }
+		/// <summary>
+		/// The hosted seat leaves the staged duel to this component, so the seat is stopped first and
+		/// the duel closed after it.
+		/// </summary>
+		void Close()
+		{
+			if (connection != null) connection.Dispose();
+			if (session != null) session.Dispose();
+			connection = null;
+			session = null;
+		}
 		void Finish()
 		{
 			Finished = true;
@@ -223,7 +235,7 @@ namespace Badlands.Unity.Player
 			if (!(why is TutorialDivergedException)) Debug.LogException(why, this);
 			if (presenter != null) presenter.Narrow(null, null, null);
 			DuelScreen screen = surface == null ? null : surface.Screen;
-			if (screen != null) screen.Halt(Narration.Say(Phrase.TutorialOutOfDate));
+			if (screen != null) screen.Halt(Narration.Say(Phrase.LineTutorialOutOfDate));
 		}
 		void Unwire()
 		{

@@ -39,12 +39,12 @@ namespace Badlands.Unity.Player
 			// Only the player gets a badge; the bot's slot is always null.
 			board.SetBadges(person == (PlayerId)0 ? badge : null, person == (PlayerId)0 ? null : badge);
 			DuelStakes.Clear();
-			if (ui != null) ui.MatchmakingTab = DuelDestination.Play;
+			if (ui != null) ui.MatchmakingTab = DuelDestination.VsAi;
 			string opening = playing.Opening(StagedBaseSet.CardSet(BaseSetOpening.Document()));
 			Debug.Log("Badlands: opening " + playing, this);
 			InProcessDuelSession duel;
 			try { duel = InProcessDuelSession.Open(opening); }
-			catch (BadlandsBoundaryException error) { Stopped = error; Debug.LogException(error, this); DuelReturn.To(DuelDestination.Play); LoadScene("Menus"); return; }
+			catch (BadlandsBoundaryException error) { Stopped = error; Debug.LogException(error, this); DuelReturn.To(DuelDestination.VsAi); LoadScene("Menus"); return; }
 			SeatedPlay connection;
 			try { connection = SeatedPlay.Host(duel, StagedBaseSet.Describe(opening).Catalogue, person, TimeSpan.FromMilliseconds(Mathf.Max(1, PollMilliseconds))); }
 			catch (Exception) { duel.Dispose(); throw; }

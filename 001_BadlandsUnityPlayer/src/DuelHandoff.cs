@@ -549,7 +549,7 @@ namespace Badlands.Unity.Player
         public bool Rated { get; private set; }
 
         /// <summary>The chair of the given player: player one's for the first seat, player two's otherwise.</summary>
-        public ReplayChair In(PlayerId player) => player != PlayerId.ONE ? PlayerTwo : PlayerOne;
+        public ReplayChair In(PlayerId player) => player != PlayerId.One ? PlayerTwo : PlayerOne;
     }
 
     /// <summary>
@@ -587,10 +587,10 @@ namespace Badlands.Unity.Player
             // drawing code can iterate over it without checks.
             return new SpectatorView
             {
-                Seat = PlayerId.ONE,
+                Seat = PlayerId.One,
                 TurnNumber = 0,
-                Phase = TurnPhase.Start,
-                ActivePlayer = PlayerId.ONE,
+                Phase = TurnPhase.Setup,
+                ActivePlayer = PlayerId.One,
                 Result = new GameResult.Ongoing(),
                 ToAct = null,
                 Prompt = null,
@@ -1026,7 +1026,7 @@ namespace Badlands.Unity.Player
     public sealed class HeldVsAi
     {
         /// <summary>The seat the person plays from.</summary>
-        public const PlayerId PersonSeat = PlayerId.ONE;
+        public const PlayerId PersonSeat = PlayerId.One;
 
         public HeldVsAi(
             Badlands.Client.InProcess.BotTier tier, DecklistDocument person, string personDeck,

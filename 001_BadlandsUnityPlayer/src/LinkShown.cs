@@ -21,7 +21,7 @@ namespace Badlands.Unity.Player
                 case LinkHealth.Slow: return DuelLink.Slow;
                 case LinkHealth.Reconnecting: return DuelLink.Reconnecting;
                 case LinkHealth.Lost: return DuelLink.Lost;
-                default: return DuelLink.Normal;
+                default: return DuelLink.Healthy;
             }
         }
 
@@ -35,9 +35,9 @@ namespace Badlands.Unity.Player
             var ended = failure as SeatEndedException;
             if (ended == null) return null;
             // Any reason other than Ended is shown as abandoned.
-            return ended.Reason == SeatEnd.Ended
-                ? DuelLink.Ended
-                : DuelLink.Abandoned;
+            return ended.Reason == SeatEnd.DuelEndedWhileAway
+                ? DuelLink.EndedWhileAway
+                : DuelLink.DidNotReturnInTime;
         }
 
         /// <summary>
@@ -53,9 +53,9 @@ namespace Badlands.Unity.Player
             // with a live state.
             if (screen == null || Final(screen.Link)) return;
             screen.Linked(Said(health));
-            // Two seats only: the opponent is whichever of Zero and One this seat is not.
+            // Two seats only: the opponent is whichever of One and Two this seat is not.
             if (seat != null) screen.Away(
-                seat.Value == PlayerId.Zero ? PlayerId.One : PlayerId.Zero,
+                seat.Value == PlayerId.One ? PlayerId.Two : PlayerId.One,
                 opponentAway, now);
         }
 
@@ -69,8 +69,8 @@ namespace Badlands.Unity.Player
         {
             if (screen == null) return;
             screen.Linked(Said(health));
-            screen.Away(PlayerId.Zero, oneAway, now);
-            screen.Away(PlayerId.One, twoAway, now);
+            screen.Away(PlayerId.One, oneAway, now);
+            screen.Away(PlayerId.Two, twoAway, now);
         }
 
         /// <summary>
@@ -82,19 +82,19 @@ namespace Badlands.Unity.Player
         {
             if (screen == null) return false;
             // A null allowance turns the away window off for that seat.
-            screen.Away(PlayerId.Zero, null, now);
             screen.Away(PlayerId.One, null, now);
+            screen.Away(PlayerId.Two, null, now);
             var ended = Ended(failure);
             // A failure that did not end the seat leaves the line at normal rather than a stale
             // slow or reconnecting.
-            screen.Linked(ended ?? DuelLink.Normal);
+            screen.Linked(ended ?? DuelLink.Healthy);
             return ended != null;
         }
 
         /// <summary>Whether the line already says something final.</summary>
         private static bool Final(DuelLink link)
         {
-            return link == DuelLink.Ended || link == DuelLink.Abandoned;
+            return link == DuelLink.EndedWhileAway || link == DuelLink.DidNotReturnInTime;
         }
     }
 
@@ -131,7 +131,7 @@ namespace Badlands.Unity.Player
 
         private static string Explain(SeatEnd reason)
         {
-            return reason == SeatEnd.Ended
+            return reason == SeatEnd.DuelEndedWhileAway
                 ? "the duel ended while this seat was away, so there is no seat to take back"
                 : "this seat did not come back within its reconnect allowance and has abandoned the duel, so it cannot be taken back";
         }

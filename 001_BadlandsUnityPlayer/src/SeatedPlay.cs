@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Threading;
 using Badlands.Client.Remote;
 using Badlands.Client.Session;
-using Badlands.Client.Session.Recount;
 using Badlands.Client.Wire;
 using Badlands.ServerClient;
 using Badlands.Unity.Duel;
@@ -396,9 +395,13 @@ namespace Badlands.Unity.Player
             finally
             {
                 // Runs on every exit, including a normal return, so Standing always ends at
-                // Stopped and the link and session are closed.
+                // Stopped and the link and session are closed. A hosted seat's duel belongs to the
+                // caller, as in Dispose, so it is left open for the caller to close.
                 Stand(SeatStanding.Stopped);
-                Close();
+                if (!hosted)
+                {
+                    Close();
+                }
             }
         }
 
@@ -979,7 +982,7 @@ namespace Badlands.Unity.Player
         static IReadOnlyList<EventView> Recounted(IDuelSession session, PlayerId seat, int revision)
         {
             // Any answer other than Since yields null events rather than failing the board.
-            return session.EventsSince(revision, seat) is Since caught ? caught.Events : null;
+            return session.EventsSince(revision, seat) is Recount.Since caught ? caught.Events : null;
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
-using Badlands.Client.Choices;
 using Badlands.Client.InProcess;
 using Badlands.Client.Session;
 using Badlands.Client.Wire;

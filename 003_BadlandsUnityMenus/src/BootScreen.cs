@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Globalization;
-using Badlands.Runtime;
 using Badlands.Unity.Player;
 using UnityEngine;
 using UnityEngine.SceneManagement;

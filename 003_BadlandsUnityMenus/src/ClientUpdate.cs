@@ -755,7 +755,7 @@ namespace Badlands.Unity.Menus
         public static bool Printed(Badlands.Client.Wire.CatalogueEntry printing, Badlands.Client.Wire.Finish finish)
         {
             if (printing == null) throw new ArgumentNullException(nameof(printing));
-            return finish != Badlands.Client.Wire.Finish.Foil || Badlands.Unity.Presentation.LiveCard.LiveCardFoil.HasSignature(printing.Metadata.Serial);
+            return finish != Badlands.Client.Wire.Finish.Signature || Badlands.Unity.Presentation.LiveCard.LiveCardFoil.HasSignature(printing.Metadata.Serial);
         }
 
         /// <summary>The most that may be placed: none for a finish that was never printed, as many as a deck may hold in any other case.</summary>

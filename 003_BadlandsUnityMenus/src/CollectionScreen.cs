@@ -408,7 +408,7 @@ namespace Badlands.Unity.Menus
             // The position moves at once; the animation only dresses the change, so a settle
             // anywhere lands on the new position.
             Position = next;
-            Badlands.Unity.Presentation.Sounds.Play(Badlands.Unity.Presentation.SoundCue.PageTurn);
+            Badlands.Unity.Presentation.Sounds.Play(Badlands.Unity.Presentation.SoundCue.CardFlip);
             // Without a panel there is no scheduler to animate with, and single pages have no leaf
             // to turn, so the change is drawn straight away.
             if (root.panel == null || Reduced() || !Facing)

@@ -748,8 +748,8 @@ namespace Badlands.Unity.Menus
 
             Terms = root.Q<Button>("terms");
             Privacy = root.Q<Button>("privacy");
-            Terms.clicked += () => read(LegalDocumentName.TermsOfService);
-            Privacy.clicked += () => read(LegalDocumentName.PrivacyPolicy);
+            Terms.clicked += () => read(LegalDocumentName.Terms);
+            Privacy.clicked += () => read(LegalDocumentName.Privacy);
         }
 
         private static Label Caption(string name, string text)

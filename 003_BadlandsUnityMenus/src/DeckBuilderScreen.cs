@@ -441,7 +441,7 @@ namespace Badlands.Unity.Menus
             {
                 return DeckLane.Main;
             }
-            if (kind == CardKind.Legend)
+            if (kind == CardKind.LegendaryCreature)
             {
                 return DeckLane.Legends;
             }
@@ -693,7 +693,7 @@ namespace Badlands.Unity.Menus
         }
         public void Select(string definitionId)
         {
-            Select(definitionId, Finish.Normal);
+            Select(definitionId, Finish.NonFoil);
         }
         /// Showing a card armed for Add.
         public void Select(string definitionId, Finish finish)
@@ -705,7 +705,7 @@ namespace Badlands.Unity.Menus
             }
             Hero = printing;
             // A finish the printing has no copy in falls back to non-foil.
-            aloneIn = Collection.Printed(printing, finish) ? finish : Finish.Normal;
+            aloneIn = Collection.Printed(printing, finish) ? finish : Finish.NonFoil;
             // Showing a card from the collection drops any lane tile that was chosen.
             Forget();
             Mark();
@@ -748,7 +748,7 @@ namespace Badlands.Unity.Menus
         /// A copy of it, into the lane its kind belongs to.
         public bool AddCopy(string definitionId)
         {
-            return AddCopy(definitionId, Finish.Normal);
+            return AddCopy(definitionId, Finish.NonFoil);
         }
         public bool AddCopy(string definitionId, Finish finish)
         {
@@ -771,7 +771,7 @@ namespace Badlands.Unity.Menus
             Of(to.Value).Cards.Add(new DeckCopy(printing.Id.Value, finish));
             Commit();
             Redraw();
-            Sounds.Play(SoundCue.Click);
+            Sounds.Play(SoundCue.UiClick);
             return true;
         }
         public bool RemoveAt(DeckLane lane, int index)
@@ -791,7 +791,7 @@ namespace Badlands.Unity.Menus
             cards.RemoveAt(index);
             Commit();
             Redraw();
-            Sounds.Play(SoundCue.Cancel);
+            Sounds.Play(SoundCue.UiClickBack);
             return true;
         }
         /// Reorders all three lanes by type, cost and name, then finish.
@@ -817,15 +817,15 @@ namespace Badlands.Unity.Menus
         {
             switch (kind)
             {
-                case CardKind.Phase:
+                case CardKind.Arena:
                     return 0;
                 case CardKind.Equipment:
                     return 1;
-                case CardKind.Rune:
+                case CardKind.Trap:
                     return 2;
                 case CardKind.Spell:
                     return 3;
-                case CardKind.Unit:
+                case CardKind.Creature:
                     return 4;
                 default:
                     return 5;
@@ -898,7 +898,7 @@ namespace Badlands.Unity.Menus
             // This path edits the document directly, without Commit, so the redraw rebuilds the
             // lanes from the document.
             Redraw();
-            Sounds.Play(SoundCue.Cancel);
+            Sounds.Play(SoundCue.UiClickBack);
             return true;
         }
         /// Removes the first copy of the card in the given finish.
@@ -928,7 +928,7 @@ namespace Badlands.Unity.Menus
             stored = Editing.Write();
             Redraw();
             ShowSaved();
-            Sounds.Play(SoundCue.Confirm);
+            Sounds.Play(SoundCue.ConfirmOk);
             // The save callback runs only after the store is written and the screen has redrawn.
             saved?.Invoke();
             return true;
@@ -1996,7 +1996,7 @@ namespace Badlands.Unity.Menus
         }
         public bool StartDrag(string definitionId)
         {
-            return StartDrag(definitionId, Finish.Normal);
+            return StartDrag(definitionId, Finish.NonFoil);
         }
         /// Picks a card up from the vault.
         public bool StartDrag(string definitionId, Finish finish)
@@ -2489,13 +2489,13 @@ namespace Badlands.Unity.Menus
             foreach (CardKind kind in Enum.GetValues(typeof(CardKind)))
             {
                 // The Legend kind is written out as LEGEND rather than by its enum name.
-                names.Add(kind == CardKind.Legend ? "LEGEND" : PrintedFace.Caps(kind.ToString()));
+                names.Add(kind == CardKind.LegendaryCreature ? "LEGEND" : PrintedFace.Caps(kind.ToString()));
             }
             return names;
         }
         private static string KindWords(int at)
         {
-            if (at != (int)CardKind.Legend)
+            if (at != (int)CardKind.LegendaryCreature)
             {
                 return PrintedFace.KindWord((CardKind)at);
             }
@@ -2551,7 +2551,7 @@ namespace Badlands.Unity.Menus
             new ProfilerMarker("DeckBuilder.DrawVault");
         public static readonly IReadOnlyList<Finish> Finishes = new[]
         {
-            Finish.Normal, Finish.Foil, Finish.Signature,
+            Finish.NonFoil, Finish.Foil, Finish.Signature,
         };
         private static readonly Color32 Gold = new Color32(255, 209, 102, 255);
 

@@ -9,6 +9,9 @@ using Badlands.Client.Wire;
 
 namespace Badlands.Unity.Menus
 {
+    /// <summary>How reading a deck code ended.</summary>
+    public enum DeckCodeOutcome { Read, Empty, NotACode, Damaged, UnknownCards, AccountFull }
+
     /// <summary>What decoding a deck code came to, beside the deck: there is more than one sentence
     /// to say about a paste that didn't land, and a retry wants the code back.</summary>
     public sealed class DeckCodeReading

@@ -73,10 +73,10 @@ namespace Badlands.Unity.Menus
             // deck already held for a card before falling back to the standard one.
             var held = new Dictionary<string, Queue<Finish>>(StringComparer.Ordinal);
             // Each call takes one queued finish, so a card rebuilt with three copies reuses up to
-            // three held finishes, and a copy with none left gets Finish.Standard.
+            // three held finishes, and a copy with none left gets Finish.NonFoil.
             Finish Kept(string card) => held.TryGetValue(card, out var queue) && queue.Count > 0
                 ? queue.Dequeue()
-                : Finish.Standard;
+                : Finish.NonFoil;
             foreach (var lane in new[] { deck.MainDeck, deck.NexusDeck })
                 foreach (var copy in lane.Copies)
                 {
@@ -160,7 +160,7 @@ namespace Badlands.Unity.Menus
             || kind == CardKind.Equipment || kind == CardKind.Arena;
 
         public static bool NexusDeckKind(CardKind kind)
-            => kind == CardKind.Legend || kind == CardKind.Wish;
+            => kind == CardKind.LegendaryCreature || kind == CardKind.Wish;
 
         /// <summary>
         /// Checks the deck-building rules and that every card is in this build's set.
@@ -206,7 +206,7 @@ namespace Badlands.Unity.Menus
                 }
                 // Legends and Wishes add every copy, so a Wish held twice counts two toward the
                 // Wish total and also raises a copies problem.
-                if (printing.Kind == CardKind.Legend) legends += count.Value;
+                if (printing.Kind == CardKind.LegendaryCreature) legends += count.Value;
                 else if (printing.Kind == CardKind.Wish) wishes += count.Value;
                 else
                 {

@@ -552,7 +552,7 @@ namespace Badlands.Unity.Menus
             decks.ActiveDeck = Selected.Id;
             Draw();
             // A write that landed: the confirm. With nothing showing the button is disabled.
-            Badlands.Unity.Presentation.Sounds.Play(Badlands.Unity.Presentation.SoundCue.AffirmtiveButton1);
+            Badlands.Unity.Presentation.Sounds.Play(Badlands.Unity.Presentation.SoundCue.ConfirmOk);
         }
 
         /// <summary>Open the card editor on the showing deck.</summary>
@@ -772,7 +772,7 @@ namespace Badlands.Unity.Menus
 
         private VisualElement Row(DeckDocument deck, bool active)
         {
-            var row = DeckVisuals.Cell("deck-" + deck.Id, deck);
+            var row = DeckVisuals.Cell("deck-" + deck.Id, deck, null);
             row.AddToClassList(CellClass);
             DeckVisuals.Select(row, string.Equals(deck.Id, Selected?.Id, StringComparison.Ordinal));
 

@@ -514,7 +514,7 @@ namespace Badlands.Unity.Menus
 						if (printing == null)
 							slot.ShowNothing();
 						else
-							slot.Show(printing, ArtOf(printing, tier, cache, fabrics), Finish.Pending);
+							slot.Show(printing, ArtOf(printing, tier, cache, fabrics), copies[index].Finish);
 						row.Add(tile);
 						slots.Add(slot);
 					}

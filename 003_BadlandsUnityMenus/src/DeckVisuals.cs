@@ -101,7 +101,7 @@ namespace Badlands.Unity.Menus
             // A null id never reaches the lookup; an unknown card paints the slot empty at the
             // standard finish.
             var card = definitionId == null ? null : printing(definitionId);
-            Face(slot, card, card == null ? Finish.Standard : deck?.Finest(definitionId) ?? Finish.Standard);
+            Face(slot, card, card == null ? Finish.NonFoil : deck?.Finest(definitionId) ?? Finish.NonFoil);
         }
 
         // The one place a slot's art layer is live-painted, at the finish it is given.
@@ -186,7 +186,7 @@ namespace Badlands.Unity.Menus
         {
             var walking = ByCost(deck, printing);
             foreach (var card in walking)
-                if (card.Kind == CardKind.Hero)
+                if (card.Kind == CardKind.LegendaryCreature)
                     return card;
             // An empty or fully unresolved deck yields null.
             return walking.Count > 0 ? walking[0] : null;

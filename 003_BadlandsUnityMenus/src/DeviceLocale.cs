@@ -25,22 +25,22 @@ namespace Badlands.Unity.Menus
         // Portuguese from Brazil rides its own palette; any other Portuguese falls to Portugal's.
         public static GameLanguage Of(SystemLanguage system, string country) => system switch
         {
-            SystemLanguage.Spanish => GameLanguage.Es,
-            SystemLanguage.Portuguese => string.Equals(country, "BR", System.StringComparison.OrdinalIgnoreCase) ? GameLanguage.PtBr : GameLanguage.PtPt,
-            SystemLanguage.Italian => GameLanguage.It,
-            SystemLanguage.French => GameLanguage.Fr,
-            SystemLanguage.German => GameLanguage.De,
-            SystemLanguage.Dutch => GameLanguage.Nl,
-            SystemLanguage.Catalan => GameLanguage.Ca,
-            SystemLanguage.Danish => GameLanguage.Da,
-            SystemLanguage.Norwegian => GameLanguage.Nb,
-            SystemLanguage.Swedish => GameLanguage.Sv,
-            SystemLanguage.Icelandic => GameLanguage.Is,
-            SystemLanguage.Russian => GameLanguage.Ru,
-            SystemLanguage.Japanese => GameLanguage.Ja,
-            SystemLanguage.Korean => GameLanguage.Ko,
-            SystemLanguage.Chinese or SystemLanguage.ChineseSimplified or SystemLanguage.ChineseTraditional => GameLanguage.ZhHans,
-            _ => GameLanguage.En,
+            SystemLanguage.Spanish => GameLanguage.Spanish,
+            SystemLanguage.Portuguese => string.Equals(country, "BR", System.StringComparison.OrdinalIgnoreCase) ? GameLanguage.BrazilianPortuguese : GameLanguage.Portuguese,
+            SystemLanguage.Italian => GameLanguage.Italian,
+            SystemLanguage.French => GameLanguage.French,
+            SystemLanguage.German => GameLanguage.German,
+            SystemLanguage.Dutch => GameLanguage.Dutch,
+            SystemLanguage.Catalan => GameLanguage.Catalan,
+            SystemLanguage.Danish => GameLanguage.Danish,
+            SystemLanguage.Norwegian => GameLanguage.Norwegian,
+            SystemLanguage.Swedish => GameLanguage.Swedish,
+            SystemLanguage.Icelandic => GameLanguage.Icelandic,
+            SystemLanguage.Russian => GameLanguage.Russian,
+            SystemLanguage.Japanese => GameLanguage.Japanese,
+            SystemLanguage.Korean => GameLanguage.Korean,
+            SystemLanguage.Chinese or SystemLanguage.ChineseSimplified or SystemLanguage.ChineseTraditional => GameLanguage.SimplifiedChinese,
+            _ => GameLanguage.English,
         };
 
         /// <summary>

@@ -52,7 +52,7 @@ namespace Badlands.Unity.Menus
             // Recorded before entering, so SceneLoaded reads the name as soon as Take begins the
             // crossing.
             SceneLoaded = SceneName;
-            Sounds.Play(SoundCue.Begin);
+            Sounds.Play(SoundCue.DuelLoad);
             Crossing.Enter(SceneName, left, right);
         }
     }

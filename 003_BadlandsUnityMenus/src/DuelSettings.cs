@@ -162,7 +162,7 @@ namespace Badlands.Unity.Menus
             Store = store;
             Decks = decks;
             var re = MenuSession.CarriedAccount;
-            if (re != null) decks.Open(re);
+            if (re != null) decks.Open(re, null);
             tree = MenuShell.Instantiated(settings, MenuScreen.Settings.ToString());
             Scrim(tree);
             // The tree starts hidden; only Open shows it, so building from Start or Open never
@@ -172,7 +172,7 @@ namespace Badlands.Unity.Menus
             // The store is attached only after the tree is in the root, so it reaches the settings
             // elements that were just added.
             store.Attach(Root);
-            InterfaceSounds.Attach(Root, enterFromSettings: true);
+            InterfaceSounds.Attach(Root, hovering: true);
             SettingsScreen = new SettingsScreen(tree, new PlaceholderRegistry(), store, decks, Closed);
             SettingsScreen.InTheDuel();
             store.Displayed();

@@ -289,7 +289,7 @@ namespace Badlands.Unity.Menus
             var target = login.Stage == LoginStage.Reset ? ResetMessage : ForgotMessage;
             MenuWords.Put(target, () => sentence);
             target.style.display = DisplayStyle.Flex;
-            if (refusal) Sounds.Play(SoundCue.Refusal);
+            if (refusal) Sounds.Play(SoundCue.Error);
         }
 
         /// <summary>

@@ -143,7 +143,7 @@ namespace Badlands.Unity.Menus
                 // Taken after Show and before NextButton.Focus, so it is the focus from before the
                 // tour.
                 caretWas = Root.panel?.focusController?.focusedElement as VisualElement;
-                Sounds.Play(SoundCue.GuideShow);
+                Sounds.Play(SoundCue.DialogOpen);
             }
             look.Pulse();
             NextButton.Focus();
@@ -253,7 +253,7 @@ namespace Badlands.Unity.Menus
             targets.Clear();
             tree = null;
             Root.style.display = DisplayStyle.None;
-            if (seen) Sounds.Play(SoundCue.GuideClose);
+            if (seen) Sounds.Play(SoundCue.DialogClose);
             (caretWas as VisualElement)?.Focus();
             caretWas = null;
             // done runs last, after the overlay is hidden and focus is restored, so the screen can

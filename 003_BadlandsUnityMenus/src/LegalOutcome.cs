@@ -11,7 +11,7 @@ public sealed class PasswordResetAnswer
     /// <summary>
     /// Nothing is checked here; the username is kept just as it was given.
     /// </summary>
-    public PasswordResetAnswer(PasswordResetOutcome outcome, string username)
+    public PasswordResetAnswer(PasswordResetOutcome outcome, string username = null)
     {
         Outcome = outcome;
         Username = username;
@@ -34,7 +34,7 @@ public sealed class LegalAnswer
     /// <summary>
     /// The document is kept as given, even when the outcome reports that it could not be fetched.
     /// </summary>
-    public LegalAnswer(LegalOutcome outcome, LegalDocument document)
+    public LegalAnswer(LegalOutcome outcome, LegalDocument document = null)
     {
         Outcome = outcome;
         Document = document;
@@ -56,7 +56,7 @@ public sealed class RulebookAnswer
     /// <summary>
     /// The markdown is kept as given, whatever the outcome reports.
     /// </summary>
-    public RulebookAnswer(LegalOutcome outcome, string markdown)
+    public RulebookAnswer(LegalOutcome outcome, string markdown = null)
     {
         Outcome = outcome;
         Markdown = markdown;
@@ -78,7 +78,7 @@ public sealed class ProviderAnswer
     /// <summary>
     /// Begun is kept as given, whatever the outcome reports.
     /// </summary>
-    public ProviderAnswer(ProviderOutcome outcome, ProviderSignIn begun)
+    public ProviderAnswer(ProviderOutcome outcome, ProviderSignIn begun = null)
     {
         Outcome = outcome;
         Begun = begun;
@@ -132,3 +132,42 @@ public sealed class PendingProviderSignIn
     /// </summary>
     internal string SealedAttempt { get; }
 }
+
+/// <summary>How fetching a document hosted by the web server ended.</summary>
+public enum LegalOutcome { Published, NotPublished, Unreachable, Unreadable }
+
+/// <summary>How a sign-in with an outside provider, or a step of it, ended.</summary>
+public enum ProviderOutcome
+{
+    Begun, SignedIn, NotConfigured, NeedsUsername, Failed, Expired, Cancelled, UsernameTaken,
+    UsernameNotPermitted, Unreachable, Unreadable,
+}
+
+/// <summary>How signing in with a username and password ended.</summary>
+public enum SignInOutcome { SignedIn, InvalidCredentials, TooManyAttempts, EmailNotVerified, Unreachable, Unreadable }
+
+/// <summary>How registering an account ended.</summary>
+public enum RegisterOutcome
+{
+    Registered, UsernameNotPermitted, PasswordTooShort, PasswordTooLong, UsernameTaken, EmailNotPermitted,
+    EmailTaken, LegalNotPublished, AgreementOutOfDate, Unreachable, Unreadable,
+}
+
+/// <summary>How verifying an email address ended.</summary>
+public enum VerifyOutcome { Verified, Refused, TooManyAttempts, Unreachable, Unreadable }
+
+/// <summary>How asking for the verification code again ended.</summary>
+public enum ResendOutcome { Sent, TooManyAttempts, Unreachable, Unreadable }
+
+/// <summary>How asking for a password reset ended.</summary>
+public enum ResetRequestOutcome { Sent, EmailNotPermitted, TooManyAttempts, Unreachable, Unreadable }
+
+/// <summary>How resetting a password ended.</summary>
+public enum PasswordResetOutcome
+{
+    Reset, EmailNotPermitted, TooManyAttempts, PasswordTooShort, PasswordTooLong, CodeWrong, CodeExpired,
+    CodeUsed, CodeLocked, Unreachable, Unreadable,
+}
+
+/// <summary>How resuming a remembered sign-in ended.</summary>
+public enum ResumeOutcome { Resumed, NothingRemembered, NotThisDevice, Ended, Unreachable, Unreadable }

@@ -759,7 +759,7 @@ public sealed class LoginScreen
             Create.SetEnabled(true);
         }
 
-        if (answer.Outcome != LegalOutcome.Read)
+        if (answer.Outcome != LegalOutcome.Published)
         {
             Say(Sentence(answer.Outcome));
             return false;

@@ -241,11 +241,11 @@ namespace Badlands.Unity.Menus
             givenArt = null;
             Printed = null;
             Count = 0;
-            Finish = Finish.Standard;
+            Finish = Finish.NonFoil;
             Paint();
         }
 
-        /// <summary>The printing's finish, <see cref="Finish.Standard"/> until somewhere paints a row's own.</summary>
+        /// <summary>The printing's finish, <see cref="Finish.NonFoil"/> until somewhere paints a row's own.</summary>
         public Finish Finish { get; private set; }
 
         /// <summary>True when this face is showing <paramref name="printing"/> and in <paramref name="finish"/> already.</summary>

@@ -287,7 +287,7 @@ namespace Badlands.Unity.Menus
                     // the interval.
                     switch (attempt.State)
                     {
-                        case ProviderAttemptState.Succeeded:
+                        case ProviderAttemptState.SignedIn:
                         {
                             // A success without a session is treated like a lost attempt, so the
                             // menu offers a fresh start.

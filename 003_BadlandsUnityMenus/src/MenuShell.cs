@@ -814,7 +814,7 @@ namespace Badlands.Unity.Menus
             if (document != null)
             {
                 var verdict = TutorialCheck.Run(document);
-                unreadable = verdict.Outcome == TutorialOutcome.Supported
+                unreadable = verdict.Outcome == TutorialOutcome.Finished
                     ? null : verdict.ToString();
             }
             if (unreadable != null)
@@ -970,7 +970,7 @@ namespace Badlands.Unity.Menus
         {
             var answer = await Session.LegalAsync(document);
             ShowDialog(MenuDialog.TitleOf(document),
-                answer.Outcome == LegalOutcome.Found ? answer.Document.Body : Sentence(answer.Outcome));
+                answer.Outcome == LegalOutcome.Published ? answer.Document.Body : Sentence(answer.Outcome));
         }
 
         private string Sentence(LegalOutcome outcome)
@@ -1427,7 +1427,7 @@ namespace Badlands.Unity.Menus
                 Transitions.Begin(from.Value, screen, back);
                 Sounds.Play(screen == MenuScreen.Dashboard &&
                     (from.Value == MenuScreen.Login || from.Value == MenuScreen.Register)
-                    ? SoundCue.SignedIn : SoundCue.Navigate);
+                    ? SoundCue.LoginSuccess : SoundCue.ScreenTransition);
             }
         }
 

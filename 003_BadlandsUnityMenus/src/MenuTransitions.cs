@@ -451,7 +451,7 @@ namespace Badlands.Unity.Menus {
         /// <summary>The doorways: landing and account naming, the screens a
         /// player meets first.</summary>
         static bool Doorway(MenuScreen screen) {
-            return screen == MenuScreen.Landing || screen == MenuScreen.Register;
+            return screen == MenuScreen.Login || screen == MenuScreen.Register;
         }
 
         /// <summary>

@@ -4,10 +4,9 @@ using System.Text;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Badlands.Unity.Administration;
 using Badlands.Unity.Presentation;
 using Badlands.WebClient;
-using static Badlands.Unity.Administration.MenuWords;
+using static Badlands.Unity.Menus.MenuWords;
 
 namespace Badlands.Unity.Menus
 {
@@ -179,8 +178,8 @@ namespace Badlands.Unity.Menus
 
             Submit.clicked += () => SubmitAsync();
             Back.clicked += GoBack;
-            ReadTerms.clicked += () => ReadAsync(LegalDocumentName.TermsOfService);
-            ReadPrivacy.clicked += () => ReadAsync(LegalDocumentName.PrivacyPolicy);
+            ReadTerms.clicked += () => ReadAsync(LegalDocumentName.Terms);
+            ReadPrivacy.clicked += () => ReadAsync(LegalDocumentName.Privacy);
             Verify.clicked += () => VerifyAsync();
             Resend.clicked += () => ResendAsync();
             Choose.clicked += () => ChooseAsync();
@@ -305,7 +304,7 @@ namespace Badlands.Unity.Menus
         /// <summary>What the player just agreed to, by the version it was shown under.</summary>
         public void Agreed(LegalDocumentName document, string version)
         {
-            if (document == LegalDocumentName.PrivacyPolicy)
+            if (document == LegalDocumentName.Privacy)
             {
                 AcceptedPrivacy = version;
                 Agreement(Privacy, version);
@@ -345,7 +344,7 @@ namespace Badlands.Unity.Menus
                 offline(() => SubmitAsync());
                 return outcome;
             }
-            if (outcome != RegisterOutcome.Created)
+            if (outcome != RegisterOutcome.Registered)
             {
                 Say(Sentence(outcome));
                 return outcome;
@@ -506,16 +505,16 @@ namespace Badlands.Unity.Menus
             // is no longer shown. Only the message of the current Stage is then filled in.
             foreach (var other in new[] { FormMessage, VerifyMessage, NameMessage })
             {
-                Put(other, () => string.Empty);
+                MenuWords.Put(other, () => string.Empty);
                 other.style.display = DisplayStyle.None;
             }
             if (!any) return;
 
             var target = Message;
-            Put(target, () => sentence);
+            MenuWords.Put(target, () => sentence);
             target.style.display = DisplayStyle.Flex;
             // Refusals are the default, and only a caller that passes false stays silent.
-            if (refusal) Sounds.Play(SoundCue.Refused);
+            if (refusal) Sounds.Play(SoundCue.Error);
         }
 
         public string Sentence(RegisterOutcome outcome) => outcome switch
@@ -647,7 +646,7 @@ namespace Badlands.Unity.Menus
             Password.value = Confirm.value = Code.value = string.Empty;
             // A null email means the player came from a refused sign-in, and this screen never saw
             // their address.
-            Put(SentTo, () => email == null ? MenuWords.Say(SentToYourAddressSentence) : Format(SentToSentence, email));
+            MenuWords.Put(SentTo, () => email == null ? MenuWords.Say(SentToYourAddressSentence) : Format(SentToSentence, email));
             Show(RegisterStage.Verify);
             Say(null);
         }
@@ -692,7 +691,7 @@ namespace Badlands.Unity.Menus
             // The tick and the gold label both follow whether a version is held. Passing null
             // clears them.
             check.EnableInClassList("dropdown__check--on", yes);
-            Put(agreed, () => yes ? MenuWords.Say(AgreedLabel) : string.Empty);
+            MenuWords.Put(agreed, () => yes ? MenuWords.Say(AgreedLabel) : string.Empty);
             agreed.EnableInClassList("t-gold", yes);
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Badlands.Client.Presentation;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -194,7 +194,7 @@ namespace Badlands.Unity.Menus
             [MenuScreen.Collection] = new[]
             {
                 new GuideStep("binders", "BINDERS", "A binder for each set holds every card in each finish it has, side by side. Its cover says how many you have. Click one to open it.", "A binder for each set holds every card in each finish it has, side by side. Its cover says how many you have. Tap one to open it."),
-                new GuideStep(null, "TURNING PAGES", "Turn the pages with the arrows beside the binder or with the arrow keys. A faded card is one you do not have yet. Click any card to see it up close.", "Swipe to turn the pages, or tap the arrows beside the binder. A faded card is one you do not have yet. Tap any card to see it up close."),
+                new GuideStep((string)null, "TURNING PAGES", "Turn the pages with the arrows beside the binder or with the arrow keys. A faded card is one you do not have yet. Click any card to see it up close.", "Swipe to turn the pages, or tap the arrows beside the binder. A faded card is one you do not have yet. Tap any card to see it up close."),
             },
             [MenuScreen.Rulebook] = new[]
             {

@@ -456,7 +456,7 @@ namespace Badlands.Unity.Menus
             var was = Notch(Value);
             Set(value);
             Changed?.Invoke(Value);
-            if (Notch(Value) != was) Sounds.Play(SoundCue.MenuMoved);
+            if (Notch(Value) != was) Sounds.Play(SoundCue.UiSliderTick);
         }
 
         int Notch(double value)

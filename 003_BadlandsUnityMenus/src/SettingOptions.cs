@@ -96,7 +96,7 @@ namespace Badlands.Unity.Menus
             }
             Set(!On);
             Changed?.Invoke(On);
-            Sounds.Play(SoundCue.ButtonTap);
+            Sounds.Play(SoundCue.UiClick);
         }
 
         private void Show()
@@ -174,7 +174,7 @@ namespace Badlands.Unity.Menus
             }
             Set(value);
             Changed?.Invoke(value);
-            Sounds.Play(SoundCue.ButtonTap);
+            Sounds.Play(SoundCue.UiClick);
         }
 
         private readonly List<SettingOption> options = new List<SettingOption>();

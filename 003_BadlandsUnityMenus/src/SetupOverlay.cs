@@ -318,7 +318,7 @@ namespace Badlands.Unity.Menus
                 caretWas = Root.panel?.focusController?.focusedElement as VisualElement;
                 Showing = true;
                 Root.style.display = DisplayStyle.Flex;
-                Badlands.Unity.Presentation.Sounds.Play(Badlands.Unity.Presentation.SoundCue.NavigationForward);
+                Badlands.Unity.Presentation.Sounds.Play(Badlands.Unity.Presentation.SoundCue.DialogOpen);
             }
             NextButton.Focus();
         }
@@ -488,7 +488,7 @@ namespace Badlands.Unity.Menus
             CloseList();
             Showing = false;
             Root.style.display = DisplayStyle.None;
-            Badlands.Unity.Presentation.Sounds.Play(Badlands.Unity.Presentation.SoundCue.Escape);
+            Badlands.Unity.Presentation.Sounds.Play(Badlands.Unity.Presentation.SoundCue.UiClickBack);
             // The remembered element is cleared after use so a later open captures fresh focus.
             caretWas?.Focus();
             caretWas = null;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using Badlands.Client.Wire;
-using Badlands.Presentation;
 using Badlands.Unity.Presentation;
 using Badlands.WebClient;
 using UnityEngine;
@@ -569,7 +568,7 @@ namespace Badlands.Unity.Menus
                     track.Add(slot);
 
                     MenuCardFace face = new MenuCardFace(slot, CardFaceMode.Tile, catalogue.Keywords);
-                    face.Show(catalogue.Printings[at]);
+                    face.Show(catalogue.Printings[at], Finish.NonFoil);
                     reel.Add(face);
                     // A checkpoint follows the first face and every fourth after it; 68 faces give
                     // 1 + 17 = 18 yields.
