@@ -284,9 +284,10 @@ namespace Badlands.Unity.Menus
             if (me == null)
             {
                 PlayerName.text = string.Empty;
-                Rank.text = string.Empty;
-                Record.text = string.Empty;
+                MenuWords.Put(Rank, string.Empty);
+                MenuWords.Put(Record, string.Empty);
                 RankTiers.Dress(Badge, null);
+                Avatars.Wear(Badge, null);
                 return;
             }
             PlayerName.text = me.DisplayName;
