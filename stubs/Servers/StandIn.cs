@@ -94,7 +94,7 @@ public sealed class StandIn : IAsyncDisposable
         var app = builder.Build();
         var releases = new Releases(content, log);
         WebApi.Map(app, world);
-        Site.Map(app, content, releases);
+        Site.Map(app, content, releases, engine);
         await app.StartAsync();
         string bound = app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
             .Features.Get<IServerAddressesFeature>()!.Addresses.First();
