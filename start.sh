@@ -29,7 +29,9 @@ echo "stand-in servers: web $web, game $game (log in $servers_log)" >&2
 python3 - "$data/settings.json" "$web" "$game" <<'PY'
 import json, os, sys
 path, web, game = sys.argv[1:4]
-settings = {}
+# A fresh data folder is a fresh install: the game's own "setup begun, not finished" mark opens its first-start setup,
+# where a settings file without it would read as a save from before the setup.
+settings = {"setupDone": False}
 if os.path.exists(path):
     try:
         with open(path, encoding="utf-8") as f:

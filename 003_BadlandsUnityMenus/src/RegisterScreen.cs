@@ -350,7 +350,7 @@ namespace Badlands.Unity.Menus
                 return outcome;
             }
 
-            // Only Created moves on to the code. Every other outcome keeps the form and its typed
+            // Only Registered moves on to the code. Every other outcome keeps the form and its typed
             // values, so the player can correct them.
             Verifying(username, password, email);
             return outcome;

@@ -67,6 +67,8 @@ namespace Badlands.Unity.Presentation
             Ring.pickingMode = PickingMode.Ignore;
             Field.Add(Ring);
             Root.Add(Field);
+            Fill(Root);
+            Fill(Field);
 
             Callout = Element("callout", "panel", "panel--cut", "guide__callout");
             Callout.Add(Element(null, "plate", "plate--panel-12", "depth-panel"));
@@ -642,6 +644,16 @@ namespace Badlands.Unity.Presentation
                 element.AddToClassList(value);
             }
             return element;
+        }
+
+        // The root fills its layer and the veil fills the root, whatever sheet the panel carries.
+        private static void Fill(VisualElement element)
+        {
+            element.style.position = Position.Absolute;
+            element.style.left = 0f;
+            element.style.top = 0f;
+            element.style.right = 0f;
+            element.style.bottom = 0f;
         }
 
         private static Label Text(string name, params string[] classes)

@@ -18,7 +18,8 @@ namespace Badlands.Start
         const string Commands =
             "commands, one a line:\n" +
             "  look                 print the visible screen, one element a line: type #name .classes \"text\"\n" +
-            "  click NAME           click the visible element named NAME (or, failing that, wearing class NAME)\n" +
+            "  click NAME           click the visible element named NAME (or, failing that, wearing class NAME);\n" +
+            "                       OUTER/NAME names the one inside OUTER where two share a name (privacy/read)\n" +
             "  type NAME TEXT       type TEXT into the field named NAME\n" +
             "  key KEY [NAME]       press a key (Return, Escape, Tab, Space, A…) at NAME or the focused element\n" +
             "  wait SECONDS         let the game run that long before the next command\n" +
@@ -62,6 +63,7 @@ namespace Badlands.Start
             var clock = Stopwatch.StartNew();
             var played = 0d;
             var waitUntil = 0d;
+            var opened = 0;
             while (UnityHost.ExitCode == null)
             {
                 if (played >= waitUntil && lines.TryTake(out var line))
@@ -76,6 +78,8 @@ namespace Badlands.Start
                 }
                 UnityHost.Step(Frame);
                 played += Frame;
+                // What the game hands to the browser (a provider's sign-in page), shown as the desktop would open it.
+                while (UnityHost.OpenedUrls.Count > opened) screen.WriteLine("browser: " + UnityHost.OpenedUrls[opened++]);
                 var ahead = (int)(played * 1000 - clock.ElapsedMilliseconds);
                 if (ahead > 0) Thread.Sleep(ahead);
             }

@@ -468,6 +468,7 @@ namespace UnityEngine.UIElements
         internal static long Now => (long)(Time.unscaledTimeAsDouble * 1000);
         readonly Action<TimerState> run;
         long start, next, interval, end = long.MaxValue, last;
+        bool repeats;
         Func<bool> until;
         public VisualElement element { get; }
         public bool isActive { get; private set; }
@@ -482,7 +483,7 @@ namespace UnityEngine.UIElements
         public void Pause() { if (isActive) { isActive = false; live.Remove(this); } }
         public void ExecuteLater(long delay) { next = Now + delay; Resume(); }
         public IVisualElementScheduledItem StartingIn(long delay) { next = start + delay; return this; }
-        public IVisualElementScheduledItem Every(long ms) { interval = Math.Max(0, ms); return this; }
+        public IVisualElementScheduledItem Every(long ms) { interval = Math.Max(0, ms); repeats = true; return this; }
         public IVisualElementScheduledItem Until(Func<bool> stop) { until = stop; return this; }
         public IVisualElementScheduledItem ForDuration(long ms) { end = start + ms; return this; }
         static void Tick()
@@ -495,7 +496,7 @@ namespace UnityEngine.UIElements
                 var state = new TimerState { start = item.last, now = now };
                 item.last = now;
                 try { item.run(state); } catch (Exception ex) { Debug.LogException(ex); }
-                if (item.interval > 0 || item.until != null || item.end != long.MaxValue) item.next = now + item.interval;
+                if (item.repeats || item.until != null || item.end != long.MaxValue) item.next = now + item.interval;
                 else item.Pause();
             }
         }
