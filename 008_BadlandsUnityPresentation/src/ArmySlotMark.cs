@@ -97,7 +97,7 @@ namespace Badlands.Unity.Presentation
                 float reach = CardHighlight.GlowReach;
                 float across = width + 2f * reach, up = height + 2f * reach;
                 picture = CardHighlight.Kit.Picture(width, height, corner, board.OfferedColour, 0.35f, "slot");
-                Shape = Square(across, up);
+                Shape = CardHighlight.Kit.Square(across, up, "Slot mark");
                 Idle = CardHighlight.Kit.Glow(picture, across / up, IdleGain, "Slot mark");
                 Lit = CardHighlight.Kit.Glow(picture, across / up, LitGain, "Slot mark, lit");
             }
@@ -112,26 +112,6 @@ namespace Badlands.Unity.Presentation
                 DuelPresenter.Retire(Lit);
                 DuelPresenter.Retire(picture);
                 DuelPresenter.Retire(Shape);
-            }
-
-            private static Mesh Square(float across, float up)
-            {
-                float half = across / 2f, down = up / 2f;
-                Mesh mesh = new Mesh
-                {
-                    name = "Slot mark",
-                    hideFlags = HideFlags.DontSave,
-                    vertices = new[]
-                    {
-                        new Vector3(-half, -down, 0f), new Vector3(half, -down, 0f),
-                        new Vector3(half, down, 0f), new Vector3(-half, down, 0f),
-                    },
-                    uv = new[] { new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(0f, 1f) },
-                    normals = new[] { Vector3.back, Vector3.back, Vector3.back, Vector3.back },
-                };
-                mesh.triangles = new[] { 0, 2, 1, 0, 3, 2 };
-                mesh.RecalculateBounds();
-                return mesh;
             }
         }
     }

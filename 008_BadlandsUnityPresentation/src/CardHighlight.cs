@@ -589,7 +589,7 @@ namespace Badlands.Unity.Presentation
             /// A flat quad of the size given, centred on its origin, with coordinates that go from 0 to 1
             /// across it.
             /// </summary>
-            private static Mesh Square(float across, float up, string called)
+            internal static Mesh Square(float across, float up, string called)
             {
                 float half = across / 2f, down = up / 2f;
                 Mesh mesh = new Mesh
