@@ -676,6 +676,8 @@ namespace Badlands.Unity.Menus
 
 			var art = new VisualElement { name = "art" };
 			art.AddToClassList("card-slot__art");
+			// The art fills its tile, sized inline as the tile is.
+			MenuCardFace.Size(art, width);
 			element.Add(art);
 			return element;
 		}

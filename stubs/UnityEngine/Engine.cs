@@ -114,7 +114,10 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
+        // The machine's own kind of device; what it draws is blank (render textures read back as blank pixels).
+        public static Rendering.GraphicsDeviceType graphicsDeviceType =>
+            Application.platform == RuntimePlatform.WindowsPlayer ? Rendering.GraphicsDeviceType.Direct3D11 :
+            Application.platform == RuntimePlatform.OSXPlayer ? Rendering.GraphicsDeviceType.Metal : Rendering.GraphicsDeviceType.Vulkan;
         public static string deviceUniqueIdentifier => Environment.MachineName;
         public static string deviceModel => "Headless";
         public static string deviceName => Environment.MachineName;

@@ -203,7 +203,7 @@ public sealed class DeckJobsTests(ServersFixture servers)
     }
 
     [Fact]
-    public void The_deck_picture_goes_to_the_desktops_picture_folder_and_a_device_that_cannot_draw_says_so()
+    public void The_deck_picture_is_drawn_and_saved_as_a_png_the_player_can_open()
     {
         using var game = new Game(servers);
         game.SignIn(servers.Account());
@@ -211,19 +211,28 @@ public sealed class DeckJobsTests(ServersFixture servers)
         game.Until(() => UnityHost.Find("edit-cards") != null, "the Deck Manager");
         UnityHost.Click("edit-cards");
         game.Until(() => Game.Shell.Showing == MenuScreen.DeckBuilder && Settled(), "the Deck Builder");
-        var share = Game.Shell.DeckBuilder.Share;
-        var pictures = Assert.IsType<WindowsImageDestination>(share.Destination);
-        Assert.IsType<DeckPictureRenderer>(share.Renderer);
+        var builder = Game.Shell.DeckBuilder;
+        var pictures = Assert.IsType<WindowsImageDestination>(builder.Share.Destination);
+        Assert.IsType<DeckPictureRenderer>(builder.Share.Renderer);
         UnityHost.Click("share");
 
         UnityHost.Click("share-save-picture");
 
-        // The Unity stand-in has no graphics device (SystemInfo.graphicsDeviceType is Null), and the renderer
-        // refuses to hand a blank film to the destination.
         var message = Game.Shell.Screens[MenuScreen.DeckBuilder].Q<Label>("share-message");
         game.Until(() => message.text != DeckShareOverlay.DrawingSentence, "the deck picture");
-        Assert.Equal(DeckShareOverlay.PictureFailedSentence, message.text);
-        Assert.Null(pictures.Saved);
+        Assert.Equal(DeckShareOverlay.SavedSentence, message.text);
+        try
+        {
+            var png = File.ReadAllBytes(pictures.Saved);
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 }, png[..8]);
+            var lanes = builder.Guidance.Lanes(builder.Editing);
+            var layout = DeckPicture.Lay(lanes.Main.Count, lanes.Legends.Count, lanes.Wishes.Count);
+            Assert.Equal((layout.Width, layout.Height), (Big(png, 16), Big(png, 20)));
+        }
+        finally
+        {
+            if (pictures.Saved != null) File.Delete(pictures.Saved);
+        }
     }
 
     [Fact]
@@ -292,4 +301,6 @@ public sealed class DeckJobsTests(ServersFixture servers)
     private static string Count(string header) => UnityHost.Find(header).Q<Label>("count").text;
 
     private static string Text(string name) => (UnityHost.Find(name) as TextElement)?.text;
+
+    private static int Big(byte[] bytes, int at) => (bytes[at] << 24) | (bytes[at + 1] << 16) | (bytes[at + 2] << 8) | bytes[at + 3];
 }
