@@ -130,7 +130,7 @@ internal static class BaseSet
                 {
                     ["rarity"] = card.Rarity,
                     ["setCode"] = $"BS-{number:D2}",
-                    ["serial"] = $"{number:D3}/{Cards.Count:D3}",
+                    ["serial"] = $"{number:D3}-{Cards.Count:D3}",
                     ["artist"] = "Badlands Studio",
                     ["edition"] = "First",
                     ["regulation"] = "A",

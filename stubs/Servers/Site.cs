@@ -44,8 +44,8 @@ internal static class Site
             releases.Cdn("downloads/" + file) is { } package ? Results.Bytes(package, "application/zip") : Results.NotFound());
     }
 
-    /// <summary>One plain grey face for every printing at each tier, named by its serial ('/' written as '-', since a
-    /// face name is a file name) and the tier, as `001-040-low`.</summary>
+    /// <summary>One plain grey face for every printing at each tier, named by its serial and the tier, as
+    /// `001-040-low`.</summary>
     private static IReadOnlyDictionary<string, byte[]> Placeholders(EngineHost engine)
     {
         var faces = new SortedDictionary<string, byte[]>(StringComparer.Ordinal);
@@ -53,7 +53,7 @@ internal static class Site
         {
             byte[] face = Png(wide, wide * 4 / 3);
             foreach (var printing in engine.CatalogueNode["printings"]!.AsArray())
-                faces[printing!["metadata"]!["serial"]!.GetValue<string>().Replace('/', '-') + "-" + tier] = face;
+                faces[printing!["metadata"]!["serial"]!.GetValue<string>() + "-" + tier] = face;
         }
         return faces;
     }
