@@ -63,6 +63,16 @@ public static class BadlandsEngine
         lock (found) return found.Respond(request).ToJsonString();
     }
 
+    /// <summary>The game server's word on a tossed opening (no <c>badlands_*</c> export): the face its coin landed on;
+    /// false for no such duel.</summary>
+    public static bool Land(long duel, string face)
+    {
+        var found = Find(Duels, duel);
+        if (found is null) return false;
+        lock (found) found.Land(face);
+        return true;
+    }
+
     /// <summary>Closes a duel; false when there was none.</summary>
     public static bool Close(long duel)
     {

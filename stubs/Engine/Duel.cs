@@ -4,6 +4,9 @@
 // Rules: two players with 20 HP each; player One starts; each side's first Legend leaves its Nexus Deck for the
 // Legend zone; each draws five and the turn's player draws one at the start of each later turn (an empty deck deals
 // rising deck-out damage instead). An opening's `start` (an authored board, as tutorials send) replaces all this.
+// An opening's `toss` (the game server's, for a seated duel) flips the coin first: the duel waits on the caller while
+// its call is out at the server, which then says where the coin landed, and the chooser goes first or second before
+// anything is dealt.
 // In its turn a player may play one card (a creature to an army slot, a spell that resolves at once, equipment onto
 // one of its creatures, a trap set face down, an arena), attack the opposing player with each creature that did not
 // arrive this turn, and end the turn. An attacked player blocks with a creature or lets the attack through; the
@@ -57,10 +60,11 @@ internal sealed class Side
 }
 
 /// <summary>One thing a seat may do now, as the client's DuelAction reads it.</summary>
-internal sealed record Move(string Type, Card? Card = null)
+internal sealed record Move(string Type, Card? Card = null, bool GoFirst = false)
 {
     internal JsonObject ToJson() => Type switch
     {
+        "ChooseTurnOrder" => Json.Tagged(Type, ("goFirst", GoFirst)),
         "PlayCard" or "SetTrap" => Json.Tagged(Type, ("card", Card!.Id)),
         "Equip" => Json.Tagged(Type, ("equipment", Card!.Id)),
         "Attack" => Json.Tagged(Type, ("attacker", Card!.Id), ("target", null)),
@@ -103,6 +107,10 @@ internal sealed class Duel
     private Card? attacker;
     private bool over;
     private int? winner;
+    // A tossed opening's caller and chooser, until the chooser has chosen; the coin's event, and whether it has landed.
+    private int? caller, chooser;
+    private JsonObject? coin;
+    private bool landed;
 
     /// <summary>The opening the duel was made from, kept for its record.</summary>
     internal JsonObject Opening { get; }
@@ -143,21 +151,49 @@ internal sealed class Duel
                 foreach (var line in Json.MaybeList(deck, "nexusDeck")) side.Nexus.Add(NewCard(Id(line), seat));
                 random.Shuffle(side.Deck);
             }
-            Log(Json.Tagged("TurnAdvanced", ("activePlayer", Seat(active))));
-            Log(Json.Tagged("PhaseChanged", ("phase", phase)));
-            for (var seat = 0; seat < 2; seat++)
+            if (opening["toss"] is JsonObject toss)
             {
-                var side = sides[seat];
-                var legend = side.Nexus.FirstOrDefault(card => card.Definition.Kind == "LegendaryCreature");
-                if (legend is not null)
-                {
-                    side.Nexus.Remove(legend);
-                    side.Legend = legend;
-                    Log(Moved(legend, Zone("NexusDeck", seat), Zone("Legend", seat), null, false));
-                }
-                for (var drawn = 0; drawn < HandSize; drawn++) Draw(seat);
+                caller = SeatOf(Json.Text(toss, "caller", "the toss"));
+                chooser = SeatOf(Json.Text(toss, "chooser", "the toss"));
+                // A record's toss says where the coin landed; until the server says it, the flip shows heads.
+                landed = toss["landed"] is not null;
+                Log(coin = Json.Tagged("CoinFlipped", ("result", landed ? Json.Text(toss, "landed", "the toss") : "Heads")));
+            }
+            else
+            {
+                Deal();
             }
         }
+    }
+
+    /// <summary>The first turn begins: each side's Legend takes its zone and five cards are drawn, the first player's first.</summary>
+    private void Deal()
+    {
+        Log(Json.Tagged("TurnAdvanced", ("activePlayer", Seat(active))));
+        Log(Json.Tagged("PhaseChanged", ("phase", phase)));
+        for (var at = 0; at < 2; at++)
+        {
+            var seat = (active + at) % 2;
+            var side = sides[seat];
+            var legend = side.Nexus.FirstOrDefault(card => card.Definition.Kind == "LegendaryCreature");
+            if (legend is not null)
+            {
+                side.Nexus.Remove(legend);
+                side.Legend = legend;
+                Log(Moved(legend, Zone("NexusDeck", seat), Zone("Legend", seat), null, false));
+            }
+            for (var drawn = 0; drawn < HandSize; drawn++) Draw(seat);
+        }
+    }
+
+    /// <summary>The game server's word that a tossed opening's coin landed on <paramref name="face"/>, after the caller's
+    /// call: the flip says it, the record keeps it, and the chooser is offered the turn order.</summary>
+    internal void Land(string face)
+    {
+        if (chooser is null || landed) return;
+        landed = true;
+        coin!["result"] = face;
+        Opening["toss"]!["landed"] = face;
     }
 
     private static string Id(JsonNode? line)
@@ -395,6 +431,18 @@ internal sealed class Duel
     {
         var moves = new List<Move>();
         if (over) return moves;
+        if (chooser is not null)
+        {
+            // Until the turn order is chosen only the seat the duel waits on is offered anything.
+            if (seat != ToAct()) return moves;
+            if (landed)
+            {
+                moves.Add(new Move("ChooseTurnOrder", GoFirst: true));
+                moves.Add(new Move("ChooseTurnOrder", GoFirst: false));
+            }
+            moves.Add(new Move("Concede"));
+            return moves;
+        }
         var side = sides[seat];
         if (attacker is not null && seat != active)
         {
@@ -512,6 +560,11 @@ internal sealed class Duel
                 Log(Json.Tagged("TurnAdvanced", ("activePlayer", Seat(active))));
                 Log(Json.Tagged("PhaseChanged", ("phase", phase = "Action")));
                 Draw(active);
+                break;
+            case "ChooseTurnOrder":
+                active = move.GoFirst ? seat : 1 - seat;
+                chooser = null;
+                Deal();
                 break;
             case "Concede":
                 Log(Json.Tagged("Conceded", ("player", Seat(seat))));
@@ -672,7 +725,7 @@ internal sealed class Duel
 
     internal bool Over => over;
 
-    internal int? ToAct() => over ? null : attacker is not null ? 1 - active : active;
+    internal int? ToAct() => over ? null : chooser is int choosing ? (landed ? choosing : caller) : attacker is not null ? 1 - active : active;
 
     private string? ToActName() => ToAct() is int seat ? Seat(seat) : null;
 

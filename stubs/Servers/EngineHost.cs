@@ -77,6 +77,9 @@ internal sealed class EngineHost
 
     public string? Record(long duel) => BadlandsEngine.Record(duel);
 
+    /// <summary>Tells a tossed duel where its coin landed.</summary>
+    public void Land(long duel, CoinFace face) => BadlandsEngine.Land(duel, face.ToString());
+
     public void Close(long duel) => BadlandsEngine.Close(duel);
 
     public IReadOnlyList<JsonObject> BotDecks() =>

@@ -189,11 +189,7 @@ internal sealed class Match(GameServer server, long id, bool rated) : IDisposabl
             if (duel == null) return NotYet();
             if (seat != caller) return GameServer.Refused(ServerRule.NotYourTurn, "seat " + caller + " calls this toss");
             Settle();
-            if (call == null)
-            {
-                call = face;
-                calledAt = DateTimeOffset.UtcNow;
-            }
+            if (call == null) Called(face, DateTimeOffset.UtcNow);
             return Tossed();
         }
     }
@@ -204,14 +200,20 @@ internal sealed class Match(GameServer server, long id, bool rated) : IDisposabl
     private void Settle()
     {
         if (call == null && startedAt is { } opened && DateTimeOffset.UtcNow - opened >= CallWindow)
-        {
-            call = CoinFace.Heads;
-            calledAt = opened + CallWindow;
-        }
+            Called(CoinFace.Heads, opened + CallWindow);
     }
 
-    /// <summary>The chooser is the seat the duel gives the first move, so the coin lands for the chooser: on the
-    /// caller's face when the caller chooses, on the other face when not.</summary>
+    /// <summary>The call stands, and the duel hears where the coin landed: on the face that gives the chooser the
+    /// choice (008's CoinToss.Landed), so the chooser is offered the turn order.</summary>
+    private void Called(CoinFace face, DateTimeOffset at)
+    {
+        call = face;
+        calledAt = at;
+        server.Engine.Land(duel!.Value, caller == chooser ? face : face == CoinFace.Heads ? CoinFace.Tails : CoinFace.Heads);
+    }
+
+    /// <summary>The coin lands for the chooser: on the caller's face when the caller chooses, on the other face when
+    /// not.</summary>
     private ServerResponse.Tossed Tossed()
     {
         Settle();
@@ -244,9 +246,12 @@ internal sealed class Match(GameServer server, long id, bool rated) : IDisposabl
         return new ServerResponse.Played { Response = JsonNode.Parse(server.Engine.Respond(handle, request.ToJsonString()))! };
     }
 
-    /// <summary>Opens the engine duel once both chairs are taken; the toss opens with it.</summary>
+    /// <summary>Opens the engine duel once both chairs are taken; the toss opens with it. Seat One calls the coin, and
+    /// the coin (at random) makes either seat the chooser, which the duel waits on for the turn order.</summary>
     private FinishedDuel? Open()
     {
+        caller = PlayerId.One;
+        chooser = (PlayerId)RandomNumberGenerator.GetInt32(2);
         var opening = new JsonObject
         {
             ["cards"] = new JsonArray(),
@@ -255,6 +260,7 @@ internal sealed class Match(GameServer server, long id, bool rated) : IDisposabl
             ["playerTwo"] = Decklist(chairs[1].Deck!),
             ["seed"] = RandomNumberGenerator.GetInt32(int.MaxValue),
             ["untimed"] = true,
+            ["toss"] = new JsonObject { ["caller"] = caller.ToString(), ["chooser"] = chooser.ToString() },
         };
         try
         {
@@ -266,8 +272,6 @@ internal sealed class Match(GameServer server, long id, bool rated) : IDisposabl
             return Finish(DuelEnding.NeverStarted);
         }
         startedAt = DateTimeOffset.UtcNow;
-        caller = (PlayerId)RandomNumberGenerator.GetInt32(2);
-        chooser = Acting()["toAct"] is JsonValue first ? Enum.Parse<PlayerId>(first.GetValue<string>()) : PlayerId.One;
         foreach (var chair in chairs)
         {
             if (chair.Holder == null && chair.Bot == null) chair.AwaySince = startedAt;
@@ -328,10 +332,7 @@ internal sealed class Match(GameServer server, long id, bool rated) : IDisposabl
                 }
                 Settle();
                 if (call == null && chairs[(int)caller].Bot != null && now - startedAt!.Value >= TimeSpan.FromSeconds(1))
-                {
-                    call = RandomNumberGenerator.GetInt32(2) == 0 ? CoinFace.Heads : CoinFace.Tails;
-                    calledAt = now;
-                }
+                    Called(RandomNumberGenerator.GetInt32(2) == 0 ? CoinFace.Heads : CoinFace.Tails, now);
                 if (call != null && acting["toAct"] is JsonValue toAct && chairs[(int)Enum.Parse<PlayerId>(toAct.GetValue<string>())].Bot is { } bot)
                     BotMoves(bot, toAct.GetValue<string>(), acting["revision"]!.GetValue<int>());
                 return false;

@@ -42,17 +42,32 @@ public sealed class OnlineTests(ServersFixture fixture)
         var board = Game.InTheDuel();
         var seat = UnityEngine.Object.FindFirstObjectByType<BadlandsDuelBehaviour>();
         var frames = 0;
+        bool called = false, ordered = false;
         Game.Until(() =>
         {
             if (++frames % 10 != 0) return false;
-            if (Game.Visible("toss-heads")) UnityHost.Click("toss-heads");
-            else if (Game.Visible("toss-first")) UnityHost.Click("toss-first");
+            if (Game.Visible("toss-tails"))
+            {
+                UnityHost.Click("toss-tails");
+                called = true;
+            }
+            else if (Game.Visible("toss-first"))
+            {
+                UnityHost.Click("toss-first");
+                ordered = true;
+            }
             else Game.EndThePhase();
             return board.HasView && board.TurnNumber >= 3;
         }, 60, () => "turn " + (board.HasView ? board.TurnNumber : -1) + " health " + seat.Health + " stopped " + seat.Stopped);
-        // The seat came from the web ticket, and the toss was called before the first turn was played.
+        // The seat came from the web ticket; its player called the coin on the overlay and that call landed, and the
+        // chooser chose the turn order before anything was dealt: the player, when chooser, chose to draw first.
         Assert.Equal(ticket.Seat == DuelSeat.One ? PlayerId.Two : PlayerId.One, seat.Seat);
-        Assert.NotNull(board.Toss?.Call);
+        Assert.True(called);
+        Assert.Equal(CoinFace.Tails, board.Toss?.Call);
+        Assert.True(CoinToss.Opening(board.History, out var first));
+        Assert.Equal(board.Toss.Chooser == seat.Seat, ordered);
+        Assert.NotNull(first);
+        if (ordered) Assert.Equal(seat.Seat, first);
 
         // The links are dropped, as a resume after a long pause drops them, and the seats are retaken with fresh
         // tickets from the web side.
