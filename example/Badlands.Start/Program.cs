@@ -5,8 +5,11 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Text;
 using System.Threading;
 using Badlands.Stubs;
+using Badlands.Unity.Presentation;
 using UnityEngine;
 
 namespace Badlands.Start
@@ -17,11 +20,14 @@ namespace Badlands.Start
 
         const string Commands =
             "commands, one a line:\n" +
-            "  look                 print the visible screen, one element a line: type #name .classes \"text\"\n" +
+            "  look                 print the visible screen, one element a line: type #name .classes \"text\";\n" +
+            "                       then the table's zones and cards in view, each at X Y (screen pixels, from bottom-left)\n" +
             "  click NAME           click the visible element named NAME (or, failing that, wearing class NAME);\n" +
             "                       OUTER/NAME names the one inside OUTER where two share a name (privacy/read)\n" +
             "  type NAME TEXT       type TEXT into the field named NAME\n" +
             "  key KEY [NAME]       press a key (Return, Escape, Tab, Space, A…) at NAME or the focused element\n" +
+            "  tap X Y              press and let go the pointer at X Y on the table (a card opens, or answers a question)\n" +
+            "  drag X1 Y1 X2 Y2     hold the pointer at X1 Y1, move it to X2 Y2 and let go (a card onto a zone)\n" +
             "  wait SECONDS         let the game run that long before the next command\n" +
             "  help                 this list\n" +
             "  quit";
@@ -98,6 +104,7 @@ namespace Badlands.Start
                 {
                     case "look":
                         screen.Write(UnityHost.Look());
+                        screen.Write(Table());
                         screen.WriteLine("--");
                         break;
                     case "click" when words.Length >= 2:
@@ -108,6 +115,12 @@ namespace Badlands.Start
                         break;
                     case "key" when words.Length >= 2:
                         UnityHost.Key(KeyOf(words[1]), words.Length == 3 ? words[2] : null);
+                        break;
+                    case "tap":
+                        UnityHost.Pointer(At(line, 0), true);
+                        break;
+                    case "drag":
+                        Drag(At(line, 0), At(line, 1));
                         break;
                     case "wait" when words.Length == 2:
                         return double.Parse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture);
@@ -127,6 +140,55 @@ namespace Badlands.Start
                 screen.WriteLine("! " + refused.Message);
             }
             return 0;
+        }
+
+        // The command's X Y numbered pair (from 0), in screen pixels: tap X Y, drag X1 Y1 X2 Y2.
+        static Vector2 At(string line, int pair)
+        {
+            var numbers = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).ToArray();
+            if (numbers.Length < 2 * pair + 2) throw new FormatException("give the pointer's place as X Y in screen pixels");
+            return new Vector2(float.Parse(numbers[2 * pair], CultureInfo.InvariantCulture), float.Parse(numbers[2 * pair + 1], CultureInfo.InvariantCulture));
+        }
+
+        // A drag as a hand makes it: held down, moved across over a few frames, let go.
+        static void Drag(Vector2 from, Vector2 to)
+        {
+            const int Moves = 10;
+            UnityHost.Hold(from, true);
+            for (var move = 1; move <= Moves; move++)
+            {
+                UnityHost.Step(Frame);
+                UnityHost.Hold(Vector2.Lerp(from, to, (float)move / Moves), true);
+            }
+            UnityHost.Step(Frame);
+            UnityHost.Hold(to, false);
+        }
+
+        // The table as the main camera shows it: its zones and cards in view, each where the pointer finds it (a stack
+        // of alike cards, such as a deck's, on one line with its count).
+        static string Table()
+        {
+            var eye = Camera.main;
+            if (eye == null) return string.Empty;
+            var seen = UnityEngine.Object.FindObjectsByType<CardZoneGroup>(FindObjectsSortMode.None).Select(group => Place(eye, group.transform, "zone " + group.name))
+                .Concat(UnityEngine.Object.FindObjectsByType<CardEntity>(FindObjectsSortMode.None).Select(card =>
+                {
+                    var zone = card.GetComponentInParent<CardZone>();
+                    return Place(eye, card.transform, card.name + (card.DisplayName != null ? " \"" + card.DisplayName + "\"" : string.Empty)
+                        + (zone != null ? " in " + zone.Address.Owner + " " + zone.Address.Kind + " " + zone.Address.Slot : string.Empty));
+                }))
+                .Where(line => line != null).GroupBy(line => line).ToArray();
+            if (seen.Length == 0) return string.Empty;
+            var text = new StringBuilder("table:\n");
+            foreach (var alike in seen) text.AppendLine(alike.Count() == 1 ? alike.Key : alike.Key + " (" + alike.Count() + " cards)");
+            return text.ToString();
+        }
+
+        static string Place(Camera eye, Transform thing, string said)
+        {
+            var at = eye.WorldToScreenPoint(thing.position);
+            if (at.z <= 0 || at.x < 0 || at.y < 0 || at.x > Screen.width || at.y > Screen.height) return null;
+            return string.Format(CultureInfo.InvariantCulture, "  {0} at {1:0} {2:0}", said, at.x, at.y);
         }
 
         static string Rest(string[] words, int from) => string.Join(" ", words, from, words.Length - from);

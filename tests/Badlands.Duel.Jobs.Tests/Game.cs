@@ -144,14 +144,10 @@ public sealed class Game : IDisposable
         return true;
     }
 
-    /// <summary>
-    /// Waits for the duel scene's screen, out from under the crossing's cover, with the camera standing where the
-    /// table is seen whole (the table lies in the XY plane, cards stacked towards -Z), as the scene's camera would.
-    /// </summary>
+    /// <summary>Waits for the duel scene's screen, out from under the crossing's cover.</summary>
     public static DuelPresenter InTheDuel()
     {
         Until(() => Scene == "Staged" && Duel?.Screen != null && !Visible("crossing-cover"));
-        Camera.main.transform.position = new Vector3(0, 0, -40);
         return UnityEngine.Object.FindFirstObjectByType<DuelPresenter>();
     }
 
