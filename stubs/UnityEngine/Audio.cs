@@ -11,11 +11,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
-        public bool GetData(float[] data, int offset) => true;
-        public bool SetData(float[] data, int offset) => true;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, length = frequency > 0 ? (float)lengthSamples / frequency : 0 };
     }
@@ -34,23 +29,16 @@ namespace UnityEngine
         public float spatialBlend { get; set; }
         public float panStereo { get; set; }
         public int priority { get; set; } = 128;
-        public float minDistance { get; set; } = 1;
         public float maxDistance { get; set; } = 500;
-        public float dopplerLevel { get; set; } = 1;
         public bool ignoreListenerPause { get; set; }
-        public bool bypassEffects { get; set; }
         public float time { get => isPlaying ? Time.time - startedAt : 0; set { } }
         public bool isPlaying => startedAt >= 0 && clip != null && (loop || Time.time - startedAt < clip.length);
         public void Play() => startedAt = Time.time;
         public void Play(ulong delay) => Play();
-        public void PlayDelayed(float d) => startedAt = Time.time + d;
-        public void PlayScheduled(double t) => Play();
         public void PlayOneShot(AudioClip c) => PlayOneShot(c, 1);
         public void PlayOneShot(AudioClip c, float volumeScale) { Played.Add(c); }
         public void Stop() => startedAt = -1;
         public void Pause() => startedAt = -1;
-        public void UnPause() => Play();
-        public static void PlayClipAtPoint(AudioClip c, Vector3 p, float v = 1) => Played.Add(c);
         // What was asked to sound; nothing is heard.
         internal static readonly List<AudioClip> Played = new List<AudioClip>();
     }
@@ -71,8 +59,6 @@ namespace UnityEngine.Audio
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool SetFloat(string name, float value) { exposed[name] = value; return true; }
         public bool GetFloat(string name, out float value) => exposed.TryGetValue(name, out value);
-        public bool ClearFloat(string name) => exposed.Remove(name);
-        public AudioMixerGroup[] FindMatchingGroups(string path) => new[] { new AudioMixerGroup { name = path, audioMixer = this } };
     }
     public class AudioMixerGroup : Object { public AudioMixer audioMixer { get; internal set; } }
 }

@@ -15,7 +15,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static bool isDebugBuild => true;
         static void Write(LogType type, object message, Object context)
         {
             var line = $"[{type}] {message}";
@@ -24,19 +23,14 @@ namespace UnityEngine
         }
         public static void Log(object m) => Write(LogType.Log, m, null);
         public static void Log(object m, Object context) => Write(LogType.Log, m, context);
-        public static void LogFormat(string f, params object[] a) => Write(LogType.Log, string.Format(f, a), null);
         public static void LogWarning(object m) => Write(LogType.Warning, m, null);
         public static void LogWarning(object m, Object context) => Write(LogType.Warning, m, context);
-        public static void LogWarningFormat(string f, params object[] a) => Write(LogType.Warning, string.Format(f, a), null);
         public static void LogError(object m) => Write(LogType.Error, m, null);
         public static void LogError(object m, Object context) => Write(LogType.Error, m, context);
-        public static void LogErrorFormat(string f, params object[] a) => Write(LogType.Error, string.Format(f, a), null);
         public static void LogException(Exception e) => Write(LogType.Exception, e, null);
         public static void LogException(Exception e, Object context) => Write(LogType.Exception, e, context);
         public static void Assert(bool c) { if (!c) Write(LogType.Assert, "Assertion failed", null); }
         public static void Assert(bool c, object m) { if (!c) Write(LogType.Assert, m, null); }
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0) { }
-        public static void DrawRay(Vector3 a, Vector3 b, Color c, float d = 0) { }
     }
 
     public static class Application
@@ -46,28 +40,23 @@ namespace UnityEngine
             RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
         public static bool isEditor => false;
         public static bool isPlaying => true;
-        public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer;
         public static bool isFocused { get; internal set; } = true;
-        public static bool runInBackground { get; set; } = true;
         public static int targetFrameRate { get; set; } = -1;
         // Both folders exist once asked for, as the engine makes them.
         public static string persistentDataPath => Directory.CreateDirectory(Badlands.Stubs.UnityHost.DataFolder).FullName;
         public static string temporaryCachePath => Directory.CreateDirectory(Path.Combine(Badlands.Stubs.UnityHost.DataFolder, "Temp")).FullName;
         public static string dataPath => AppContext.BaseDirectory;
-        public static string streamingAssetsPath => Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
         public static string version { get; set; } = "1.0.0";
         public static string unityVersion => "6000.0.0f1";
         public static string productName { get; set; } = "Badlands";
         public static string companyName { get; set; } = "Badlands";
         public static string identifier { get; set; } = "com.badlands.client";
-        public static string absoluteURL => "";
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
         public static event Action<string> deepLinkActivated;
         public static event Action<bool> focusChanged;
         public static event Action quitting;
         public static event Func<bool> wantsToQuit;
         public static event Action lowMemory;
-        public static event Action<string, string, LogType> logMessageReceived;
         public static void OpenURL(string url) => Badlands.Stubs.UnityHost.OpenedUrls.Add(url);
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)
@@ -78,7 +67,6 @@ namespace UnityEngine
             PlayerLoop.Broadcast("OnApplicationQuit");
             quitting?.Invoke();
         }
-        internal static void DeepLink(string url) => deepLinkActivated?.Invoke(url);
         internal static void Focus(bool on)
         {
             isFocused = on; focusChanged?.Invoke(on);
@@ -103,9 +91,7 @@ namespace UnityEngine
         public static float dpi { get; internal set; } = 96f;
         public static Rect safeArea => new Rect(0, 0, width, height);
         public static Rect[] cutouts => new Rect[0];
-        public static bool fullScreen { get; set; }
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static int sleepTimeout { get; set; }
         public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
         public static Resolution[] resolutions => new[] { currentResolution };
         public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; }
@@ -119,29 +105,18 @@ namespace UnityEngine
             Application.platform == RuntimePlatform.WindowsPlayer ? Rendering.GraphicsDeviceType.Direct3D11 :
             Application.platform == RuntimePlatform.OSXPlayer ? Rendering.GraphicsDeviceType.Metal : Rendering.GraphicsDeviceType.Vulkan;
         public static string deviceUniqueIdentifier => Environment.MachineName;
-        public static string deviceModel => "Headless";
-        public static string deviceName => Environment.MachineName;
-        public static string operatingSystem => RuntimeInformation.OSDescription;
         public static int systemMemorySize => 8192;
-        public static int graphicsMemorySize => 1024;
-        public static int processorCount => Environment.ProcessorCount;
-        public static bool supportsComputeShaders => false;
-        public static int maxTextureSize => 16384;
         public static bool SupportsTextureFormat(TextureFormat f) => true;
-        public static bool SupportsRenderTextureFormat(RenderTextureFormat f) => true;
     }
 
     public static class QualitySettings
     {
         public static int vSyncCount { get; set; } = 1;
         public static int antiAliasing { get; set; }
-        public static int globalTextureMipmapLimit { get; set; }
         public static int GetQualityLevel() => 0;
-        public static void SetQualityLevel(int i, bool apply = true) { }
         public static string[] names => new[] { "Default" };
         static readonly Dictionary<string, TextureMipmapLimitSettings> limits = new Dictionary<string, TextureMipmapLimitSettings>();
         public static void SetTextureMipmapLimitSettings(string group, TextureMipmapLimitSettings s) => limits[group] = s;
-        public static TextureMipmapLimitSettings GetTextureMipmapLimitSettings(string group) => limits.TryGetValue(group, out var s) ? s : default;
     }
     public enum TextureMipmapLimitBiasMode { OffsetGlobalLimit, OverrideGlobalLimit }
     public struct TextureMipmapLimitSettings { public TextureMipmapLimitBiasMode limitBiasMode; public int limitBias; }
@@ -149,7 +124,6 @@ namespace UnityEngine
     {
         internal static readonly HashSet<string> groups = new HashSet<string>();
         public static bool HasGroup(string name) => groups.Contains(name);
-        public static string[] CreateGroupList() => groups.ToArray();
     }
 
     public static class PlayerPrefs
@@ -167,15 +141,12 @@ namespace UnityEngine
                 return values;
             }
         }
-        public static bool HasKey(string k) => Values.ContainsKey(k);
         public static void DeleteKey(string k) => Values.Remove(k);
-        public static void DeleteAll() => Values.Clear();
         public static int GetInt(string k, int d = 0) => Values.TryGetValue(k, out var v) && int.TryParse(v, out var i) ? i : d;
         public static float GetFloat(string k, float d = 0) => Values.TryGetValue(k, out var v) && float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var f) ? f : d;
         public static string GetString(string k, string d = "") => Values.TryGetValue(k, out var v) ? v : d;
         public static void SetInt(string k, int v) => Values[k] = v.ToString(System.Globalization.CultureInfo.InvariantCulture);
         public static void SetFloat(string k, float v) => Values[k] = v.ToString(System.Globalization.CultureInfo.InvariantCulture);
-        public static void SetString(string k, string v) => Values[k] = v ?? "";
         public static void Save()
         {
             Directory.CreateDirectory(Badlands.Stubs.UnityHost.DataFolder);
@@ -191,7 +162,6 @@ namespace UnityEngine
         internal TextAsset(byte[] bytes) { data = bytes; }
         public string text => Encoding.UTF8.GetString(data).TrimStart('\uFEFF');
         public byte[] bytes => data;
-        public long dataSize => data.Length;
         public override string ToString() => text;
     }
 
@@ -324,7 +294,6 @@ namespace UnityEngine
         public FontStyle fontStyle { get; set; }
         public int fontSize { get; set; }
         public Font font { get; set; }
-        public bool wordWrap { get; set; }
         public GUIStyleState normal { get; set; } = new GUIStyleState();
     }
     public class GUISkin : Object { public GUIStyle label { get; } = new GUIStyle(); public GUIStyle box { get; } = new GUIStyle(); public GUIStyle button { get; } = new GUIStyle(); }

@@ -13,7 +13,6 @@ namespace UnityEngine.InputSystem.Controls
         // A press or release the host makes between frames shows in the frame that follows.
         public bool isPressed => held || downFrame == Time.frameCount;
         public bool wasPressedThisFrame => downFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => upFrame == Time.frameCount;
         internal void Tap() { Set(true); held = false; upFrame = Time.frameCount + 2; }
         internal void Set(bool down)
         {
@@ -42,12 +41,8 @@ namespace UnityEngine.InputSystem
     }
     public class Mouse : Pointer
     {
-        public ButtonControl leftButton => press;
-        public ButtonControl rightButton { get; } = new ButtonControl();
-        public ButtonControl middleButton { get; } = new ButtonControl();
         public Vector2Control scroll { get; } = new Vector2Control();
         public static new Mouse current { get; internal set; } = new Mouse();
-        public void WarpCursorPosition(Vector2 p) => position.value = p;
         static Mouse() { Pointer.current = current; }
     }
     public class Pen : Pointer { public ButtonControl inRange { get; } = new ButtonControl(); public ButtonControl tip => press; public static new Pen current { get; internal set; } }
@@ -58,33 +53,16 @@ namespace UnityEngine.InputSystem
         readonly Dictionary<Key, KeyControl> keys = new Dictionary<Key, KeyControl>();
         public static Keyboard current { get; internal set; } = new Keyboard();
         public KeyControl this[Key k] { get { if (!keys.TryGetValue(k, out var c)) keys[k] = c = new KeyControl { keyCode = k, name = k.ToString(), device = this }; return c; } }
-        public ButtonControl anyKey => this[Key.None];
         public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl enterKey => this[Key.Enter];
-        public KeyControl numpadEnterKey => this[Key.NumpadEnter];
-        public KeyControl spaceKey => this[Key.Space];
-        public KeyControl tabKey => this[Key.Tab];
-        public KeyControl backspaceKey => this[Key.Backspace];
-        public KeyControl deleteKey => this[Key.Delete];
-        public KeyControl leftArrowKey => this[Key.LeftArrow];
-        public KeyControl rightArrowKey => this[Key.RightArrow];
-        public KeyControl upArrowKey => this[Key.UpArrow];
-        public KeyControl downArrowKey => this[Key.DownArrow];
         public KeyControl leftShiftKey => this[Key.LeftShift];
         public KeyControl rightShiftKey => this[Key.RightShift];
         public KeyControl leftCtrlKey => this[Key.LeftCtrl];
         public KeyControl rightCtrlKey => this[Key.RightCtrl];
         public KeyControl leftAltKey => this[Key.LeftAlt];
         public KeyControl rightAltKey => this[Key.RightAlt];
-        public KeyControl leftMetaKey => this[Key.LeftMeta];
-        public KeyControl rightMetaKey => this[Key.RightMeta];
         public ButtonControl shiftKey => this[Key.LeftShift];
         public ButtonControl ctrlKey => this[Key.LeftCtrl];
         public ButtonControl altKey => this[Key.LeftAlt];
-        public KeyControl f1Key => this[Key.F1];
-        public KeyControl f11Key => this[Key.F11];
-        public KeyControl f12Key => this[Key.F12];
-        public event Action<char> onTextInput;
 
         // A tap: down in the coming frame, up in the one after.
         internal static void Press(KeyCode code)

@@ -40,7 +40,6 @@ namespace UnityEngine
             if (!orders.TryGetValue(t, out var o)) orders[t] = o = t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
             return o;
         }
-        internal static void SendToAll(GameObject g, string name) { foreach (var c in g.components.ToArray()) if (c is MonoBehaviour) Message(c, name); }
 
         internal static void Activate(Behaviour b)
         {
@@ -162,12 +161,8 @@ namespace UnityEngine
         public static double unscaledTimeAsDouble { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float smoothDeltaTime => deltaTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float timeSinceLevelLoad => time - levelLoadedAt;
-        internal static float levelLoadedAt;
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
         internal static void Advance(float dt)

@@ -255,8 +255,6 @@ namespace UnityEngine
         public static Matrix4x4 zero => default;
         public Vector4 GetColumn(int c) => new Vector4(this[0, c], this[1, c], this[2, c], this[3, c]);
         public Vector4 GetRow(int r) => new Vector4(this[r, 0], this[r, 1], this[r, 2], this[r, 3]);
-        public void SetColumn(int c, Vector4 v) { this[0, c] = v.x; this[1, c] = v.y; this[2, c] = v.z; this[3, c] = v.w; }
-        public void SetRow(int r, Vector4 v) { this[r, 0] = v.x; this[r, 1] = v.y; this[r, 2] = v.z; this[r, 3] = v.w; }
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
             var r = new Matrix4x4();
@@ -274,7 +272,6 @@ namespace UnityEngine
         }
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
         public Vector3 MultiplyVector(Vector3 p) => new Vector3(m00 * p.x + m01 * p.y + m02 * p.z, m10 * p.x + m11 * p.y + m12 * p.z, m20 * p.x + m21 * p.y + m22 * p.z);
-        public Matrix4x4 transpose { get { var r = new Matrix4x4(); for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i]; return r; } }
         public Matrix4x4 inverse => Inverse(this);
         public static Matrix4x4 Inverse(Matrix4x4 m)
         {
@@ -348,12 +345,8 @@ namespace UnityEngine
         public static Color red => new Color(1, 0, 0, 1);
         public static Color green => new Color(0, 1, 0, 1);
         public static Color blue => new Color(0, 0, 1, 1);
-        public static Color yellow => new Color(1, 0.92f, 0.016f, 1);
         public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1);
         public static Color grey => gray;
-        public static Color cyan => new Color(0, 1, 1, 1);
-        public static Color magenta => new Color(1, 0, 1, 1);
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
         public float maxColorComponent => Math.Max(r, Math.Max(g, b));
         public Color linear => new Color(ToLinear(r), ToLinear(g), ToLinear(b), a);
         public Color gamma => new Color(ToGamma(r), ToGamma(g), ToGamma(b), a);
@@ -414,8 +407,6 @@ namespace UnityEngine
             if (h.Length == 6) v = (v << 8) | 0xff;
             c = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v); return true;
         }
-        public static string ToHtmlStringRGB(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}"; }
-        public static string ToHtmlStringRGBA(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}{k.a:X2}"; }
     }
 
     public struct Rect : IEquatable<Rect>
@@ -461,7 +452,6 @@ namespace UnityEngine
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
         public void Expand(float a) => extents += new Vector3(a, a, a) * 0.5f;
         public bool Contains(Vector3 p) { var a = min; var b = max; return p.x >= a.x && p.y >= a.y && p.z >= a.z && p.x <= b.x && p.y <= b.y && p.z <= b.z; }
-        public bool Intersects(Bounds o) { var a = min; var b = max; var c = o.min; var d = o.max; return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z; }
         public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
         public bool IntersectRay(Ray ray, out float distance)
         {
@@ -500,8 +490,6 @@ namespace UnityEngine
         public Plane(Vector3 inNormal, Vector3 inPoint) { normal = inNormal.normalized; distance = -Vector3.Dot(normal, inPoint); }
         public Plane(Vector3 inNormal, float d) { normal = inNormal.normalized; distance = d; }
         public float GetDistanceToPoint(Vector3 p) => Vector3.Dot(normal, p) + distance;
-        public bool GetSide(Vector3 p) => GetDistanceToPoint(p) > 0;
-        public Vector3 ClosestPointOnPlane(Vector3 p) => p - normal * GetDistanceToPoint(p);
         public bool Raycast(Ray ray, out float enter)
         {
             var vd = Vector3.Dot(ray.direction, normal); var np = -Vector3.Dot(ray.origin, normal) - distance;
@@ -526,7 +514,6 @@ namespace UnityEngine
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
         public const float Epsilon = float.Epsilon;
-        public const float Infinity = float.PositiveInfinity;
         public const float NegativeInfinity = float.NegativeInfinity;
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
@@ -563,16 +550,11 @@ namespace UnityEngine
         public static float Clamp01(float v) => v < 0 ? 0 : v > 1 ? 1 : v;
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-        public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0;
-        public static float LerpAngle(float a, float b, float t) { var d = Repeat(b - a, 360); if (d > 180) d -= 360; return a + d * Clamp01(t); }
-        public static float DeltaAngle(float a, float b) { var d = Repeat(b - a, 360); if (d > 180) d -= 360; return d; }
         public static float MoveTowards(float c, float t, float d) => Math.Abs(t - c) <= d ? t : c + Sign(t - c) * d;
         public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2 * t * t * t + 3 * t * t; return to * t + from * (1 - t); }
         public static float Repeat(float t, float l) => Clamp(t - Floor(t / l) * l, 0, l);
         public static float PingPong(float t, float l) { t = Repeat(t, l * 2); return l - Abs(t - l); }
         public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), 1.1754944e-38f * 8);
-        public static bool IsPowerOfTwo(int v) => v > 0 && (v & (v - 1)) == 0;
-        public static int NextPowerOfTwo(int v) { var p = 1; while (p < v) p <<= 1; return p; }
         public static float SmoothDamp(float c, float target, ref float vel, float smooth, float maxSpeed = float.PositiveInfinity, float dt = -1)
         {
             if (dt < 0) dt = Time.deltaTime;
@@ -583,9 +565,6 @@ namespace UnityEngine
             if ((target - c > 0) == (o > target)) { o = target; vel = (o - target) / Math.Max(dt, 1e-6f); }
             return o;
         }
-        public static float PerlinNoise(float x, float y) => 0.5f + 0.5f * Sin(x * 12.9898f + y * 78.233f);
-        public static float GammaToLinearSpace(float c) => new Color(c, c, c).linear.r;
-        public static float LinearToGammaSpace(float c) => new Color(c, c, c).gamma.r;
     }
 
     public static class Random
@@ -594,8 +573,5 @@ namespace UnityEngine
         public static float value => (float)rng.NextDouble();
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
-        public static void InitState(int seed) => rng = new System.Random(seed);
-        public static Vector2 insideUnitCircle { get { var a = Range(0, Mathf.PI * 2); var r = Mathf.Sqrt(value); return new Vector2(Mathf.Cos(a) * r, Mathf.Sin(a) * r); } }
-        public static Vector3 onUnitSphere => new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)).normalized;
     }
 }

@@ -33,7 +33,6 @@ namespace UnityEngine
         string objectName;
         public virtual string name { get => objectName ?? ""; set => objectName = value; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => id;
         public EntityId GetEntityId() => new EntityId(id);
         public override string ToString() => $"{name} ({GetType().Name})";
         public override bool Equals(object o) => o is Object other ? this == other : o == null && destroyed;
@@ -118,7 +117,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, new Type[0]) { }
         public GameObject(string name, params Type[] components)
@@ -191,7 +189,6 @@ namespace UnityEngine
         }
         public bool CompareTag(string t) => tag == t;
         public static GameObject Find(string name) => All.FirstOrDefault(g => !g.destroyed && g.activeInHierarchy && g.name == name);
-        public void SendMessage(string method) => PlayerLoop.SendToAll(this, method);
 
         internal override void DestroyNow()
         {
@@ -258,11 +255,9 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout { get; set; } = true;
         public Coroutine StartCoroutine(IEnumerator routine) => PlayerLoop.Start(this, routine);
         public void StopCoroutine(Coroutine c) => PlayerLoop.Stop(this, c);
         public void StopCoroutine(IEnumerator routine) => PlayerLoop.Stop(this, routine);
-        public void StopAllCoroutines() => PlayerLoop.Stop(this, (Coroutine)null);
         public static void print(object message) => Debug.Log(message);
     }
 
@@ -299,12 +294,8 @@ namespace UnityEngine
         public Transform parent { get => parentOf; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.parentOf != null) t = t.parentOf; return t; } }
         public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
-        public int GetSiblingIndex() => parentOf != null ? parentOf.children.IndexOf(this) : 0;
         public void SetSiblingIndex(int i) { if (parentOf == null) return; var l = parentOf.children; l.Remove(this); l.Insert(Mathf.Clamp(i, 0, l.Count), this); }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentOf) if (t == p) return true; return false; }
         public Transform Find(string path)
         {
@@ -335,7 +326,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => lp; set { lp = value; hasChanged = true; } }
         public Quaternion localRotation { get => lr; set { lr = value.normalized; hasChanged = true; } }
         public Vector3 localScale { get => ls; set { ls = value; hasChanged = true; } }
-        public Vector3 localEulerAngles { get => lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Matrix4x4 localToWorldMatrix => parentOf != null ? parentOf.localToWorldMatrix * Matrix4x4.TRS(lp, lr, ls) : Matrix4x4.TRS(lp, lr, ls);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
         public Vector3 position
@@ -354,16 +344,11 @@ namespace UnityEngine
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
-        public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
-        public void GetLocalPositionAndRotation(out Vector3 p, out Quaternion r) { p = lp; r = lr; }
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
         public void Translate(Vector3 d) => localPosition += lr * d;
         public void Rotate(Vector3 euler) => localRotation = lr * Quaternion.Euler(euler);
         public void Rotate(Vector3 axis, float angle) => localRotation = lr * Quaternion.AngleAxis(angle, axis);

@@ -22,8 +22,6 @@ namespace Unity.Jobs
     {
         public bool IsCompleted => true;
         public void Complete() { }
-        public static void ScheduleBatchedJobs() { }
-        public static JobHandle CombineDependencies(JobHandle a, JobHandle b) => default;
     }
 }
 
@@ -78,7 +76,6 @@ namespace UnityEngine
         public T GetStatic<T>(string field) => throw Absent();
         public void SetStatic<T>(string field, T value) => throw Absent();
         public IntPtr GetRawObject() => IntPtr.Zero;
-        public IntPtr GetRawClass() => IntPtr.Zero;
         public void Dispose() { }
     }
     public sealed class AndroidJavaException : Exception { public AndroidJavaException(string message, string javaStackTrace) : base(message) { } }
@@ -101,19 +98,16 @@ namespace UnityEngine
         static Exception Absent() => new PlatformNotSupportedException("JNI is only available on Android.");
         public static IntPtr FindClass(string name) => throw Absent();
         public static IntPtr GetMethodID(IntPtr cls, string name, string sig) => throw Absent();
-        public static IntPtr GetStaticMethodID(IntPtr cls, string name, string sig) => throw Absent();
         public static IntPtr CallObjectMethod(IntPtr obj, IntPtr method, jvalue[] args) => throw Absent();
         public static void CallVoidMethod(IntPtr obj, IntPtr method, jvalue[] args) => throw Absent();
         public static int GetArrayLength(IntPtr array) => throw Absent();
         public static IntPtr GetObjectArrayElement(IntPtr array, int i) => throw Absent();
         public static void DeleteLocalRef(IntPtr obj) { }
         public static bool IsSameObject(IntPtr a, IntPtr b) => a == b;
-        public static int AttachCurrentThread() => throw Absent();
     }
     public static class AndroidJNIHelper
     {
         public static IntPtr CreateJavaProxy(AndroidJavaProxy proxy) => throw new PlatformNotSupportedException("JNI is only available on Android.");
         public static void Unbox<T>(IntPtr obj, out T value) => throw new PlatformNotSupportedException("JNI is only available on Android.");
-        public static jvalue[] CreateJNIArgArray(object[] args) => new jvalue[args.Length];
     }
 }

@@ -21,15 +21,11 @@ namespace UnityEngine
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
         static readonly Dictionary<int, object> globals = new Dictionary<int, object>();
         static readonly Dictionary<string, Shader> known = new Dictionary<string, Shader>();
-        public static int globalMaximumLOD { get; set; } = int.MaxValue;
         public bool isSupported => true;
-        public int maximumLOD { get; set; }
         public int passCount => 1;
         // Any name is found: there is nothing to compile.
         public static Shader Find(string name) { lock (known) { if (!known.TryGetValue(name, out var s)) known[name] = s = new Shader { name = name }; return s; } }
         public static int PropertyToID(string name) { lock (ids) { if (!ids.TryGetValue(name, out var id)) ids[name] = id = ids.Count + 1; return id; } }
-        public int FindPassTagValue(int pass, ShaderTagId tag) => 0;
-        public int FindPropertyIndex(string name) => -1;
         public static void SetGlobalFloat(string n, float v) => globals[PropertyToID(n)] = v;
         public static void SetGlobalFloat(int n, float v) => globals[n] = v;
         public static void SetGlobalInt(int n, int v) => globals[n] = (float)v;
@@ -46,11 +42,9 @@ namespace UnityEngine
         public static float GetGlobalFloat(int n) => globals.TryGetValue(n, out var v) && v is float f ? f : 0;
         public static Vector4 GetGlobalVector(int n) => globals.TryGetValue(n, out var v) && v is Vector4 f ? f : default;
         public static Vector4 GetGlobalVector(string n) => GetGlobalVector(PropertyToID(n));
-        public static Color GetGlobalColor(int n) => globals.TryGetValue(n, out var v) && v is Color f ? f : default;
         public static void EnableKeyword(string k) { }
         public static void DisableKeyword(string k) { }
         public static bool IsKeywordEnabled(string k) => false;
-        public static void WarmupAllShaders() { }
     }
 
     /// <summary>Keeps the values set on it; names and ids share one store.</summary>
@@ -114,21 +108,10 @@ namespace UnityEngine
         public int passCount => 1;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureOffset { get; set; }
-        public Vector2 mainTextureScale { get; set; } = Vector2.one;
-        public bool enableInstancing { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
-        public string[] shaderKeywords { get => keywords.ToArray(); set { keywords.Clear(); foreach (var k in value ?? new string[0]) keywords.Add(k); } }
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => keywords.Contains(k);
-        public void SetKeyword(LocalKeyword k, bool on) { if (on) keywords.Add(k.name); else keywords.Remove(k.name); }
         public int FindPass(string pass) => pass == null ? -1 : 0;
-        public bool SetPass(int pass) => true;
-        public string GetTag(string tag, bool searchFallbacks, string fallback = "") => fallback;
-        public void SetOverrideTag(string tag, string value) { }
-        public void SetShaderPassEnabled(string pass, bool on) { }
-        public void CopyPropertiesFromMaterial(Material m) { foreach (var p in m.store.values) store.values[p.Key] = p.Value; }
         public void SetFloat(string n, float v) => store.SetFloat(n, v);
         public void SetFloat(int n, float v) => store.SetFloat(n, v);
         public void SetInt(string n, int v) => store.SetInt(n, v);
@@ -147,8 +130,6 @@ namespace UnityEngine
         public void SetFloatArray(string n, float[] v) => store.SetFloatArray(n, v);
         public void SetVectorArray(int n, Vector4[] v) => store.SetVectorArray(n, v);
         public void SetVectorArray(string n, Vector4[] v) => store.SetVectorArray(n, v);
-        public void SetTextureOffset(string n, Vector2 v) { }
-        public void SetTextureScale(string n, Vector2 v) { }
         public float GetFloat(string n) => store.GetFloat(n);
         public float GetFloat(int n) => store.GetFloat(n);
         public int GetInt(string n) => store.GetInt(n);
@@ -178,18 +159,10 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public TextureWrapMode wrapModeU { get; set; }
-        public TextureWrapMode wrapModeV { get; set; }
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public int mipmapCount { get; protected set; } = 1;
-        public Vector2 texelSize => new Vector2(width > 0 ? 1f / width : 0, height > 0 ? 1f / height : 0);
         public TextureDimension dimension { get; set; } = TextureDimension.Tex2D;
         public bool isReadable { get; protected set; } = true;
-        public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
-        public void IncrementUpdateCount() { updateCount++; }
         public uint updateCount { get; private set; }
-        public static ulong currentTextureMemory => 0;
     }
 
     public class Texture2D : Texture
@@ -207,17 +180,12 @@ namespace UnityEngine
         static Texture2D Solid(Color32 c) { var t = new Texture2D(4, 4); t.SetPixels32(Enumerable.Repeat(c, 16).ToArray()); return t; }
         public static Texture2D whiteTexture { get; } = Solid(new Color32(255, 255, 255, 255));
         public static Texture2D blackTexture { get; } = Solid(new Color32(0, 0, 0, 255));
-        public static Texture2D grayTexture { get; } = Solid(new Color32(128, 128, 128, 255));
-        public static Texture2D normalTexture { get; } = Solid(new Color32(128, 128, 255, 255));
         public bool Reinitialize(int w, int h) { width = w; height = h; pixels = new Color32[w * h]; return true; }
         public bool Reinitialize(int w, int h, TextureFormat f, bool mip) { format = f; return Reinitialize(w, h); }
-        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
         public Color GetPixel(int x, int y) => width == 0 || height == 0 ? Color.clear : (Color)pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * width), (int)(v * height));
         public void SetPixels(Color[] c) => pixels = c.Select(x => (Color32)x).ToArray();
         public void SetPixels32(Color32[] c) { if (c.Length == pixels.Length) pixels = (Color32[])c.Clone(); }
         public void SetPixels32(Color32[] c, int mip) { if (mip == 0) SetPixels32(c); }
-        public Color[] GetPixels() => pixels.Select(p => (Color)p).ToArray();
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void SetPixelData<T>(T[] data, int mip, int offset = 0) where T : struct { }
         public void LoadRawTextureData(byte[] data) { }
@@ -227,7 +195,6 @@ namespace UnityEngine
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
-        public void Compress(bool highQuality) { }
         public void ReadPixels(Rect source, int x, int y) { }
         public void ReadPixels(Rect source, int x, int y, bool recalculateMipMaps) { }
         // Reads the size from a PNG or JPEG header; the picture itself stays blank.
@@ -254,7 +221,6 @@ namespace UnityEngine
         }
         static int Big(byte[] d, int o) => (d[o] << 24) | (d[o + 1] << 16) | (d[o + 2] << 8) | d[o + 3];
         public byte[] EncodeToPNG() => Png.Encode(width, height, pixels);
-        public byte[] EncodeToJPG(int quality = 75) => EncodeToPNG();
     }
 
     static class Png
@@ -304,7 +270,6 @@ namespace UnityEngine
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
         public int antiAliasing { get; set; } = 1;
-        public bool enableRandomWrite { get; set; }
         public bool sRGB { get; set; }
         public int volumeDepth { get; set; } = 1;
         public RenderTextureDescriptor descriptor { get; set; }
@@ -312,7 +277,6 @@ namespace UnityEngine
         bool created;
         public bool Create() => created = true;
         public void Release() => created = false;
-        public void DiscardContents() { }
         public void GenerateMips() { }
         public static RenderTexture GetTemporary(int w, int h, int depth = 0, RenderTextureFormat f = RenderTextureFormat.Default, RenderTextureReadWrite rw = RenderTextureReadWrite.Default, int aa = 1) => new RenderTexture(w, h, depth, f);
         public static RenderTexture GetTemporary(RenderTextureDescriptor d) => new RenderTexture(d);
@@ -338,7 +302,6 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100;
         public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
@@ -363,14 +326,12 @@ namespace UnityEngine
         public int subMeshCount { get; set; } = 1;
         public IndexFormat indexFormat { get; set; }
         public bool isReadable => true;
-        public void MarkDynamic() { }
         public void Clear() { Clear(true); }
         public void Clear(bool keepVertexLayout) { verts = new Vector3[0]; tris = new int[0]; normals = new Vector3[0]; uv = new Vector2[0]; colors = new Color[0]; bounds = default; }
         public void SetVertices(Vector3[] v) => vertices = v;
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetNormals(List<Vector3> v) => normals = v.ToArray();
         public void SetNormals(Vector3[] v) => normals = v;
-        public void SetTangents(List<Vector4> v) => tangents = v.ToArray();
         public void SetColors(List<Color> v) => colors = v.ToArray();
         public void SetColors(List<Color32> v) => colors32 = v.ToArray();
         public void SetColors(Color[] v) => colors = v;
@@ -384,17 +345,11 @@ namespace UnityEngine
         public void SetTriangles(List<int> t, int sub, bool calcBounds) => tris = t.ToArray();
         public void SetIndices(int[] i, MeshTopology top, int sub) => tris = i;
         public void SetIndices(List<int> i, MeshTopology top, int sub) => tris = i.ToArray();
-        public int[] GetTriangles(int sub) => triangles;
-        public int[] GetIndices(int sub) => triangles;
-        public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(verts); }
         public void RecalculateBounds()
         {
             if (verts.Length == 0) { bounds = default; return; }
             var b = new Bounds(verts[0], Vector3.zero); foreach (var v in verts) b.Encapsulate(v); bounds = b;
         }
-        public void RecalculateNormals() => normals = Enumerable.Repeat(Vector3.back, verts.Length).ToArray();
-        public void RecalculateTangents() => tangents = Enumerable.Repeat(new Vector4(1, 0, 0, 1), verts.Length).ToArray();
-        public void UploadMeshData(bool markNoLongerReadable) { }
     }
 
     public class Renderer : Component
@@ -403,7 +358,6 @@ namespace UnityEngine
         bool on = true;
         public bool enabled { get => on; set => on = value; }
         public bool forceRenderingOff { get; set; }
-        public bool isVisible => on && gameObject.activeInHierarchy;
         public Material material
         {
             get { if (mats.Length == 0) return null; if (!instanced) { mats = mats.Select(m => m != null ? new Material(m) : null).ToArray(); instanced = true; } return mats[0]; }
@@ -414,21 +368,15 @@ namespace UnityEngine
         public Material[] materials { get => mats; set => mats = value ?? new Material[0]; }
         public Material[] sharedMaterials { get => mats; set => mats = value ?? new Material[0]; }
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
         public ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; }
-        public uint renderingLayerMask { get; set; } = 1;
-        public int rendererPriority { get; set; }
         public LightProbeUsage lightProbeUsage { get; set; }
         public ReflectionProbeUsage reflectionProbeUsage { get; set; }
-        public bool allowOcclusionWhenDynamic { get; set; }
         readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
         public void SetPropertyBlock(MaterialPropertyBlock b) { block.CopyFrom(b ?? new MaterialPropertyBlock()); }
         public void SetPropertyBlock(MaterialPropertyBlock b, int i) => SetPropertyBlock(b);
         public void GetPropertyBlock(MaterialPropertyBlock b) => b.CopyFrom(block);
         public void GetPropertyBlock(MaterialPropertyBlock b, int i) => b.CopyFrom(block);
-        public bool HasPropertyBlock() => !block.isEmpty;
         public Bounds bounds
         {
             get
@@ -455,7 +403,6 @@ namespace UnityEngine
         public Camera() { all.Add(this); }
         public static Camera main => all.FirstOrDefault(c => c && c.isActiveAndEnabled && c.CompareTag("MainCamera")) ?? all.FirstOrDefault(c => c && c.isActiveAndEnabled);
         public static Camera current => main;
-        public static int allCamerasCount => all.Count(c => c && c.isActiveAndEnabled);
         public float fieldOfView { get; set; } = 60;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000;
@@ -467,8 +414,6 @@ namespace UnityEngine
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0);
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
-        public bool useOcclusionCulling { get; set; } = true;
-        public DepthTextureMode depthTextureMode { get; set; }
         public RenderTexture targetTexture { get; set; }
         public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
         public Rect pixelRect => new Rect(rect.x * pixelWidthFull, rect.y * pixelHeightFull, rect.width * pixelWidthFull, rect.height * pixelHeightFull);
@@ -479,15 +424,12 @@ namespace UnityEngine
         public float aspect { get => customAspect ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1); set => customAspect = value; }
         float? customAspect;
         public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1, 1, -1)) * transform.worldToLocalMatrix;
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
         Matrix4x4? customProjection;
         public Matrix4x4 projectionMatrix
         {
             get => customProjection ?? (orthographic ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane) : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane));
             set => customProjection = value;
         }
-        public void ResetProjectionMatrix() => customProjection = null;
-        public void ResetAspect() => customAspect = null;
         public Vector3 WorldToViewportPoint(Vector3 p)
         {
             var e = worldToCameraMatrix.MultiplyPoint(p);
@@ -503,9 +445,7 @@ namespace UnityEngine
             var dir = (far - near).normalized; var origin = transform.position;
             var along = Vector3.Dot(dir, transform.forward); return orthographic ? near + transform.forward * (v.z - nearClipPlane) : origin + dir * (along != 0 ? v.z / along : v.z);
         }
-        public Vector3 ScreenToWorldPoint(Vector3 p) { var r = pixelRect; return ViewportToWorldPoint(new Vector3((p.x - r.x) / r.width, (p.y - r.y) / r.height, p.z)); }
         public Vector3 ScreenToViewportPoint(Vector3 p) { var r = pixelRect; return new Vector3((p.x - r.x) / r.width, (p.y - r.y) / r.height, p.z); }
-        public Vector3 ViewportToScreenPoint(Vector3 v) { var r = pixelRect; return new Vector3(r.x + v.x * r.width, r.y + v.y * r.height, v.z); }
         public Ray ViewportPointToRay(Vector3 v)
         {
             var inv = (projectionMatrix * worldToCameraMatrix).inverse;
@@ -516,8 +456,6 @@ namespace UnityEngine
         public Ray ScreenPointToRay(Vector2 p) => ScreenPointToRay((Vector3)p);
         public void Render() { }
         public void CopyFrom(Camera o) { fieldOfView = o.fieldOfView; nearClipPlane = o.nearClipPlane; farClipPlane = o.farClipPlane; orthographic = o.orthographic; orthographicSize = o.orthographicSize; clearFlags = o.clearFlags; backgroundColor = o.backgroundColor; }
-        public void AddCommandBuffer(CameraEvent e, CommandBuffer b) { }
-        public void RemoveCommandBuffer(CameraEvent e, CommandBuffer b) { }
     }
     [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
 
@@ -527,26 +465,16 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1;
         public float range { get; set; } = 10;
-        public float spotAngle { get; set; } = 30;
-        public float colorTemperature { get; set; } = 6570;
-        public bool useColorTemperature { get; set; }
-        public float shadowStrength { get; set; } = 1;
-        public float bounceIntensity { get; set; } = 1;
         public int cullingMask { get; set; } = -1;
     }
 
     public static class RenderSettings
     {
         public static AmbientMode ambientMode { get; set; }
-        public static Color ambientLight { get; set; }
         public static Color ambientSkyColor { get; set; }
         public static Color ambientEquatorColor { get; set; }
         public static Color ambientGroundColor { get; set; }
-        public static float ambientIntensity { get; set; } = 1;
         public static bool fog { get; set; }
-        public static Color fogColor { get; set; }
-        public static Material skybox { get; set; }
-        public static float reflectionIntensity { get; set; } = 1;
     }
 
     public static class Graphics
@@ -557,8 +485,6 @@ namespace UnityEngine
         public static void Blit(Texture src, Material m) { }
         public static void ExecuteCommandBuffer(CommandBuffer b) { }
         public static void DrawMesh(Mesh m, Matrix4x4 t, Material mat, int layer) { }
-        public static void DrawMeshNow(Mesh m, Matrix4x4 t) { }
-        public static void CopyTexture(Texture src, Texture dst) { }
         public static void SetRenderTarget(RenderTexture rt) { RenderTexture.active = rt; }
     }
 
@@ -598,7 +524,6 @@ namespace UnityEngine
             hit = new RaycastHit { collider = this, distance = d, point = ray.GetPoint(d) }; return true;
         }
         internal virtual Bounds LocalBounds => default;
-        public Vector3 ClosestPoint(Vector3 p) { var b = bounds; return Vector3.Min(Vector3.Max(p, b.min), b.max); }
     }
     public class BoxCollider : Collider
     {
@@ -630,17 +555,13 @@ namespace UnityEngine
         public int value;
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-        public static int GetMask(params string[] names) => names.Aggregate(0, (m, n) => m | (1 << NameToLayer(n)));
         public static int NameToLayer(string n) => n == "Default" ? 0 : n == "UI" ? 5 : n == "Ignore Raycast" ? 2 : Math.Abs(n.GetHashCode() % 24) + 8;
-        public static string LayerToName(int l) => l == 0 ? "Default" : l == 5 ? "UI" : "";
     }
 
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~4;
-        public const int AllLayers = -1;
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
         public static void SyncTransforms() { }
         internal static Bounds ToWorld(Transform t, Bounds local)
         {
@@ -725,7 +646,6 @@ namespace UnityEngine.Rendering
     public class CommandBuffer : IDisposable
     {
         public string name { get; set; } = "";
-        public int sizeInBytes => 0;
         public void Clear() { }
         public void Release() { }
         public void Dispose() { }
@@ -739,7 +659,6 @@ namespace UnityEngine.Rendering
         public void DrawMesh(Mesh m, Matrix4x4 t, Material mat, int sub) { }
         public void DrawMesh(Mesh m, Matrix4x4 t, Material mat, int sub, int pass) { }
         public void DrawMesh(Mesh m, Matrix4x4 t, Material mat, int sub, int pass, MaterialPropertyBlock p) { }
-        public void DrawRenderer(Renderer r, Material m, int sub = 0, int pass = -1) { }
         public void DrawProcedural(Matrix4x4 t, Material m, int pass, MeshTopology top, int count) { }
         public void DrawProcedural(Matrix4x4 t, Material m, int pass, MeshTopology top, int count, int instances) { }
         public void DrawProcedural(Matrix4x4 t, Material m, int pass, MeshTopology top, int count, int instances, MaterialPropertyBlock p) { }
@@ -751,8 +670,6 @@ namespace UnityEngine.Rendering
         public void Blit(Texture s, RenderTargetIdentifier d, Material m, int pass) { }
         public void GenerateMips(RenderTexture rt) { }
         public void GenerateMips(RenderTargetIdentifier rt) { }
-        public void SetViewProjectionMatrices(Matrix4x4 v, Matrix4x4 p) { }
-        public void SetViewport(Rect r) { }
         public void SetGlobalFloat(int n, float v) => Shader.SetGlobalFloat(n, v);
         public void SetGlobalFloat(string n, float v) => Shader.SetGlobalFloat(n, v);
         public void SetGlobalVector(int n, Vector4 v) => Shader.SetGlobalVector(n, v);
@@ -761,9 +678,6 @@ namespace UnityEngine.Rendering
         public void SetGlobalMatrix(int n, Matrix4x4 v) => Shader.SetGlobalMatrix(n, v);
         public void GetTemporaryRT(int id, int w, int h, int depth = 0, FilterMode f = FilterMode.Point, RenderTextureFormat fmt = RenderTextureFormat.Default) { }
         public void GetTemporaryRT(int id, RenderTextureDescriptor d) { }
-        public void ReleaseTemporaryRT(int id) { }
-        public void BeginSample(string n) { }
-        public void EndSample(string n) { }
     }
 
     public struct ScriptableRenderContext
@@ -774,22 +688,13 @@ namespace UnityEngine.Rendering
     public static class RenderPipelineManager
     {
         public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
-        public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
-        public static event Action<ScriptableRenderContext, Camera[]> beginFrameRendering;
-        public static event Action<ScriptableRenderContext, Camera[]> endFrameRendering;
-        public static event Action<ScriptableRenderContext, List<Camera>> beginContextRendering;
-        public static event Action<ScriptableRenderContext, List<Camera>> endContextRendering;
     }
     public static class OnDemandRendering
     {
         public static int renderFrameInterval { get; set; } = 1;
-        public static bool willCurrentFrameRender => true;
-        public static int effectiveRenderFrameRate => 60;
     }
     public static class GraphicsSettings
     {
-        public static RenderPipelineAsset currentRenderPipeline { get; set; }
-        public static RenderPipelineAsset defaultRenderPipeline { get; set; }
     }
     public class RenderPipelineAsset : ScriptableObject { }
 
@@ -813,14 +718,12 @@ namespace UnityEngine.Rendering
         public bool isGlobal = true;
         public float priority;
         public float weight = 1;
-        public float blendDistance;
         public VolumeProfile sharedProfile;
         public VolumeProfile profile
         {
             get => own ?? (own = sharedProfile != null ? CloneOf(sharedProfile) : ScriptableObject.CreateInstance<VolumeProfile>());
             set => own = value;
         }
-        public bool HasInstantiatedProfile() => own != null;
         static VolumeProfile CloneOf(VolumeProfile p) { var c = ScriptableObject.CreateInstance<VolumeProfile>(); c.components = p.components.Select(x => (VolumeComponent)Instantiate(x)).ToList(); return c; }
     }
     public abstract class VolumeParameter { public bool overrideState; public virtual void Override(object v) { overrideState = true; } }
@@ -847,20 +750,12 @@ namespace UnityEngine.Rendering
         readonly List<(ShaderVariant variant, List<GraphicsState> states)> entries = new List<(ShaderVariant, List<GraphicsState>)>();
         public GraphicsDeviceType graphicsDeviceType { get; set; } = GraphicsDeviceType.Null;
         public RuntimePlatform runtimePlatform { get; set; } = Application.platform;
-        public string qualityLevelName { get; set; } = "Default";
         public int variantCount => entries.Count;
         public int totalGraphicsStateCount => entries.Sum(e => e.states.Count);
         public bool isTracing { get; private set; }
-        public bool isWarmingUp => false;
         public bool isWarmedUp => true;
         public int completedWarmupCount => totalGraphicsStateCount;
-        public Unity.Jobs.JobHandle WarmUp(Unity.Jobs.JobHandle dependency = default) => default;
         public Unity.Jobs.JobHandle WarmUpProgressively(int count, Unity.Jobs.JobHandle dependency = default) => default;
-        public bool BeginTrace() => isTracing = true;
-        public void EndTrace() => isTracing = false;
-        public bool LoadFromFile(string path) => System.IO.File.Exists(path);
-        public bool SaveToFile(string path) => true;
-        public bool SendToEditor(string name) => false;
         static bool Same(ShaderVariant v, Shader s, PassIdentifier p, LocalKeyword[] k) =>
             v.shader == s && v.passId.SubshaderIndex == p.SubshaderIndex && v.passId.PassIndex == p.PassIndex &&
             (v.keywords ?? new LocalKeyword[0]).Select(x => x.name).SequenceEqual((k ?? new LocalKeyword[0]).Select(x => x.name));
@@ -874,11 +769,9 @@ namespace UnityEngine.Rendering
         }
         public void GetVariants(List<ShaderVariant> into) { into.Clear(); into.AddRange(entries.Select(e => e.variant)); }
         public bool AddVariant(Shader s, PassIdentifier p, LocalKeyword[] k) { var had = Entry(s, p, k, false) != null; Entry(s, p, k, true); return !had; }
-        public bool RemoveVariant(Shader s, PassIdentifier p, LocalKeyword[] k) => entries.RemoveAll(e => Same(e.variant, s, p, k)) > 0;
         public bool AddGraphicsStateForVariant(Shader s, PassIdentifier p, LocalKeyword[] k, GraphicsState state) { Entry(s, p, k, true).Add(state); return true; }
         public void GetGraphicsStatesForVariant(ShaderVariant v, List<GraphicsState> into) => GetGraphicsStatesForVariant(v.shader, v.passId, v.keywords, into);
         public void GetGraphicsStatesForVariant(Shader s, PassIdentifier p, LocalKeyword[] k, List<GraphicsState> into) { into.Clear(); var l = Entry(s, p, k, false); if (l != null) into.AddRange(l); }
-        public void ClearVariants() => entries.Clear();
     }
     public struct PassIdentifier { public uint SubshaderIndex { get; } public uint PassIndex { get; } public PassIdentifier(uint s, uint p) { SubshaderIndex = s; PassIndex = p; } }
 }
@@ -893,8 +786,6 @@ namespace UnityEngine.Rendering.Universal
     {
         public FloatParameter postExposure = new FloatParameter(0);
         public ClampedFloatParameter contrast = new ClampedFloatParameter(0, -100, 100);
-        public ColorParameter colorFilter = new ColorParameter(Color.white);
-        public ClampedFloatParameter hueShift = new ClampedFloatParameter(0, -180, 180);
         public ClampedFloatParameter saturation = new ClampedFloatParameter(0, -100, 100);
     }
     public sealed class Tonemapping : VolumeComponent { public TonemappingModeParameter mode = new TonemappingModeParameter(TonemappingMode.None); }
@@ -918,14 +809,6 @@ namespace UnityEngine.Rendering.Universal
     public class UniversalAdditionalCameraData : MonoBehaviour
     {
         public bool renderPostProcessing { get; set; }
-        public bool renderShadows { get; set; } = true;
-        public bool stopNaN { get; set; }
-        public bool dithering { get; set; }
-        public bool requiresDepthTexture { get; set; }
-        public bool requiresColorTexture { get; set; }
-        public List<Camera> cameraStack { get; } = new List<Camera>();
-        public LayerMask volumeLayerMask { get; set; } = 1;
-        public Transform volumeTrigger { get; set; }
     }
     public static class CameraExtensions
     {

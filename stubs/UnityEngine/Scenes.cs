@@ -30,10 +30,8 @@ namespace UnityEngine.SceneManagement
         public SceneHandle handle => new SceneHandle(id);
         public string name => SceneManager.Names.TryGetValue(id, out var n) ? n : "";
         public string path => name;
-        public int buildIndex => SceneManager.BuildIndex(name);
         public bool isLoaded => SceneManager.Ready.Contains(id) || id == SceneManager.DontDestroyScene.id;
         public bool IsValid() => id != 0;
-        public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects() { var me = this; return GameObject.All.Where(g => !g.destroyed && g.transform.parent == null && g.sceneOf == me).ToArray(); }
         public void GetRootGameObjects(List<GameObject> into) { into.Clear(); into.AddRange(GetRootGameObjects()); }
         public bool Equals(Scene o) => id == o.id;
@@ -72,7 +70,6 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
         public static int sceneCount => Loaded.Count;
-        public static int sceneCountInBuildSettings => BuildOrder.Count;
         public static Scene GetActiveScene() => Receiving;
         public static bool SetActiveScene(Scene s)
         {
@@ -81,8 +78,6 @@ namespace UnityEngine.SceneManagement
         }
         public static Scene GetSceneAt(int i) => Loaded[i];
         public static Scene GetSceneByName(string name) => Loaded.FirstOrDefault(s => s.name == name);
-        public static Scene CreateScene(string name) { var s = Make(name); Loaded.Add(s); Ready.Add(s.id); return s; }
-        public static void MoveGameObjectToScene(GameObject g, Scene s) => g.transform.root.gameObject.MoveToScene(s);
 
         public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);
         public static void LoadScene(int index) => LoadScene(BuildOrder[index], LoadSceneMode.Single);
@@ -152,7 +147,6 @@ namespace UnityEngine.SceneManagement
             finally { PlayerLoop.deferred = outer; building = outerBuilding; }
             if (mode == LoadSceneMode.Single || !active.IsValid() || !Loaded.Contains(active)) SetActiveSceneQuiet(scene);
             PlayerLoop.RunDeferred(deferred);
-            Time.levelLoadedAt = Time.time;
             sceneLoaded?.Invoke(scene, mode);
             return scene;
         }

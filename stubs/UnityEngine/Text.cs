@@ -13,11 +13,7 @@ namespace UnityEngine
         public int fontSize { get; set; } = 16;
         public int lineHeight => (int)(fontSize * 1.2f);
         public bool dynamic => true;
-        public string[] fontNames { get => new[] { name }; set { } }
         public bool HasCharacter(char c) => true;
-        public static Font CreateDynamicFontFromOSFont(string name, int size) => new Font(name) { fontSize = size };
-        public static string[] GetOSInstalledFontNames() => new string[0];
-        public static string[] GetPathsToOSFonts() => new string[0];
     }
 }
 
@@ -37,7 +33,6 @@ namespace UnityEngine.TextCore
         public float descentLine { get; set; }
         public float underlineOffset { get; set; }
         public float underlineThickness { get; set; }
-        public float strikethroughOffset { get; set; }
         public float tabWidth { get; set; }
     }
     public struct GlyphMetrics
@@ -74,10 +69,7 @@ namespace UnityEngine.TextCore.LowLevel
     public enum GlyphRenderMode { SMOOTH_HINTED = 4121, SMOOTH = 4117, RASTER_HINTED = 4122, RASTER = 4118, SDF = 4134, SDF8 = 8230, SDF16 = 16422, SDF32 = 32806, SDFAA_HINTED = 4169, SDFAA = 4165 }
     public struct GlyphValueRecord
     {
-        public float xPlacement { get; set; }
-        public float yPlacement { get; set; }
         public float xAdvance { get; set; }
-        public float yAdvance { get; set; }
     }
     public struct GlyphAdjustmentRecord
     {
@@ -122,13 +114,11 @@ namespace UnityEngine.TextCore.Text
         public List<Character> characterTable { get; } = new List<Character>();
         public FontFeatureTable fontFeatureTable { get; } = new FontFeatureTable();
         public Texture2D[] atlasTextures { get; set; } = new Texture2D[0];
-        public Texture2D atlasTexture => atlasTextures.Length > 0 ? atlasTextures[0] : null;
         public int atlasWidth { get; private set; }
         public int atlasHeight { get; private set; }
         public int atlasPadding { get; private set; }
         public GlyphRenderMode atlasRenderMode { get; private set; }
         public Material material { get; set; }
-        public List<FontAsset> fallbackFontAssetTable { get; set; } = new List<FontAsset>();
         public bool isMultiAtlasTexturesEnabled { get; set; }
         public static FontAsset CreateFontAsset(Font font) => CreateFontAsset(font, 90, 9, GlyphRenderMode.SDFAA, 1024, 1024, AtlasPopulationMode.Dynamic, true);
         public static FontAsset CreateFontAsset(Font font, int samplingPointSize, int atlasPadding, GlyphRenderMode renderMode, int atlasWidth, int atlasHeight, AtlasPopulationMode mode = AtlasPopulationMode.Dynamic, bool enableMultiAtlasSupport = true)
@@ -177,7 +167,5 @@ namespace UnityEngine.TextCore.Text
         }
         public bool HasCharacter(uint unicode, bool searchFallbacks = false, bool tryAddCharacter = false) => characterLookupTable.ContainsKey(unicode) || (tryAddCharacter && TryAddCharacters(new[] { unicode }));
         public bool HasCharacter(char c, bool searchFallbacks = false, bool tryAddCharacter = false) => HasCharacter((uint)c, searchFallbacks, tryAddCharacter);
-        public void ClearFontAssetData(bool setAtlasSizeToZero = false) { characterLookupTable.Clear(); glyphLookupTable.Clear(); glyphTable.Clear(); characterTable.Clear(); }
-        public void ReadFontAssetDefinition() { }
     }
 }

@@ -33,10 +33,6 @@ namespace UnityEngine.UIElements
         string INotifyValueChanged<string>.value { get => text; set => text = value; }
         public void SetValueWithoutNotify(string v) => content = v ?? "";
         public bool enableRichText { get; set; } = true;
-        public bool emojiFallbackSupport { get; set; } = true;
-        public bool parseEscapeSequences { get; set; }
-        public bool displayTooltipWhenElided { get; set; } = true;
-        public bool isElided { get; internal set; }
         public ITextSelection selection => new TextSelection();
         // Fixed glyph metrics: every character 0.55 em wide, lines 1.2 em high.
         public Vector2 MeasureTextSize(string textToMeasure, float width, MeasureMode widthMode, float height, MeasureMode heightMode)
@@ -86,7 +82,6 @@ namespace UnityEngine.UIElements
             set { if (click != null) click.target = null; click = value; if (click != null) click.target = this; }
         }
         public event Action clicked { add => click.clicked += value; remove => click.clicked -= value; }
-        public Texture2D iconImage { get; set; }
     }
 
     public class Image : VisualElement
@@ -97,8 +92,6 @@ namespace UnityEngine.UIElements
         public Sprite sprite { get; set; }
         public VectorImage vectorImage { get; set; }
         public ScaleMode scaleMode { get; set; } = ScaleMode.ScaleToFit;
-        public Color tintColor { get; set; } = Color.white;
-        public Rect sourceRect { get; set; }
         public Rect uv { get; set; } = new Rect(0, 0, 1, 1);
     }
 
@@ -112,8 +105,6 @@ namespace UnityEngine.UIElements
         public float value { get => v; set { var c = Mathf.Clamp(value, Math.Min(lowValue, highValue), Math.Max(lowValue, highValue)); if (c == v) return; v = c; valueChanged?.Invoke(v); } }
         public SliderDirection direction { get; set; }
         public event Action<float> valueChanged;
-        public void ScrollPageUp() => value -= 100;
-        public void ScrollPageDown() => value += 100;
         public Slider slider { get; } = new Slider();
     }
 
@@ -141,13 +132,6 @@ namespace UnityEngine.UIElements
         public ScrollViewMode mode { get; set; }
         public ScrollerVisibility verticalScrollerVisibility { get; set; }
         public ScrollerVisibility horizontalScrollerVisibility { get; set; }
-        public TouchScrollBehavior touchScrollBehavior { get; set; }
-        public float elasticity { get; set; } = 0.1f;
-        public float scrollDecelerationRate { get; set; } = 0.135f;
-        public float mouseWheelScrollSize { get; set; } = 18;
-        public float horizontalPageSize { get; set; } = -1;
-        public float verticalPageSize { get; set; } = -1;
-        public bool nestedInteractionKind { get; set; }
         public Vector2 scrollOffset
         {
             get => offset;
@@ -187,7 +171,6 @@ namespace UnityEngine.UIElements
         }
         public string label { get => labelEl.text; set { labelEl.SetValueWithoutNotify(value); labelEl.style.display = string.IsNullOrEmpty(value) ? DisplayStyle.None : DisplayStyle.Flex; } }
         public Label labelElement => labelEl;
-        public bool showMixedValue { get; set; }
         public string bindingPath { get; set; }
         public virtual TValueType value
         {
@@ -212,10 +195,6 @@ namespace UnityEngine.UIElements
         public int maxLength { get; set; } = -1;
         public bool isDelayed { get; set; }
         public bool hidePlaceholderOnFocus { get; set; }
-        public bool selectAllOnFocus { get; set; } = true;
-        public bool selectAllOnMouseUp { get; set; } = true;
-        public bool doubleClickSelectsWord { get; set; } = true;
-        public bool tripleClickSelectsLine { get; set; } = true;
         public bool autoCorrection { get; set; }
         public bool hideMobileInput { get; set; }
         public TouchScreenKeyboardType keyboardType { get; set; }
@@ -223,7 +202,6 @@ namespace UnityEngine.UIElements
         public int selectIndex { get; set; }
         public string text => value?.ToString() ?? "";
         public ITextEdition textEdition => edition ?? (edition = new TextEdition());
-        public ITextSelection textSelection => new TextSelection();
         TextEdition edition;
         public void SelectAll() { }
         public void SelectNone() { }
@@ -273,7 +251,6 @@ namespace UnityEngine.UIElements
         public Toggle() : this(null) { }
         public Toggle(string label) : base(label) { AddToClassList(ussClassName); RegisterCallback<ClickEvent>(e => { if (enabledInHierarchy) value = !value; }); RegisterCallback<NavigationSubmitEvent>(e => { if (e.target == this) value = !value; }); }
         public string text { get; set; }
-        public bool toggleOnLabelClick { get; set; } = true;
         public override void SetValueWithoutNotify(bool v) { base.SetValueWithoutNotify(v); EnableInClassList("unity-toggle--checked", v); }
         internal override string Describe() => $"[{(value ? "x" : " ")}] {label}{text}".TrimEnd();
     }
@@ -284,7 +261,6 @@ namespace UnityEngine.UIElements
         public TValueType lowValue { get; set; }
         public TValueType highValue { get; set; }
         public float pageSize { get; set; }
-        public bool showInputField { get; set; }
         public bool inverted { get; set; }
         public SliderDirection direction { get; set; }
         public bool fill { get; set; }
@@ -344,17 +320,11 @@ namespace UnityEngine.UIElements
     {
         public float sortingOrder { get; set; }
         public PanelScaleMode scaleMode { get; set; }
-        public PanelScreenMatchMode screenMatchMode { get; set; }
-        public Vector2Int referenceResolution { get; set; } = new Vector2Int(1200, 800);
         public float match { get; set; }
         public float scale { get; set; } = 1;
-        public float referenceDpi { get; set; } = 96;
-        public float fallbackDpi { get; set; } = 96;
-        public int targetDisplay { get; set; }
         public RenderTexture targetTexture { get; set; }
         public bool clearColor { get; set; }
         public Color colorClearValue { get; set; }
-        public bool clearDepthStencil { get; set; } = true;
         public PanelRenderMode renderMode { get; set; }
         public void SetScreenToPanelSpaceFunction(Func<Vector2, Vector2> f) { }
     }
@@ -370,9 +340,7 @@ namespace UnityEngine.UIElements
         public VisualTreeAsset visualTreeAsset { get => tree; set { tree = value; if (isActiveAndEnabled && root != null) Rebuild(); } }
         public PanelSettings panelSettings { get => settings; set { settings = value; if (root != null) { Teardown(); if (isActiveAndEnabled) Build(); } } }
         public float sortingOrder { get => order; set => order = value; }
-        public UIDocument parentUI { get; set; }
         public VisualElement rootVisualElement => root;
-        public PanelRenderMode worldSpaceSizeMode { get; set; }
         void OnEnable() => Build();
         void OnDisable() => Teardown();
         void Build()
@@ -403,19 +371,15 @@ namespace UnityEngine.UIElements
         public Vector2 end { get; set; }
         public AddressMode addressMode { get; set; }
         public static FillGradient MakeLinearGradient(Gradient g, Vector2 start, Vector2 end, AddressMode mode = AddressMode.Clamp) => new FillGradient { gradient = g, start = start, end = end, addressMode = mode };
-        public static FillGradient MakeRadialGradient(Gradient g, Vector2 center, float radius, Vector2 focus, AddressMode mode = AddressMode.Clamp) => new FillGradient { gradient = g, start = center, end = center + new Vector2(radius, 0), addressMode = mode };
     }
     public class Painter2D : IDisposable
     {
         public float lineWidth { get; set; } = 1;
         public Color strokeColor { get; set; } = Color.black;
-        public Gradient strokeGradient { get; set; }
         public Color fillColor { get; set; } = Color.white;
         public FillGradient fillGradient { get; set; }
         public LineJoin lineJoin { get; set; }
         public LineCap lineCap { get; set; }
-        public float miterLimit { get; set; } = 10;
-        public float dashOffset { get; set; }
         public void SetDashPattern(params float[] pattern) { }
         public void BeginPath() { }
         public void ClosePath() { }
@@ -423,12 +387,9 @@ namespace UnityEngine.UIElements
         public void LineTo(Vector2 p) { }
         public void ArcTo(Vector2 p1, Vector2 p2, float radius) { }
         public void Arc(Vector2 center, float radius, Angle start, Angle end, ArcDirection d = ArcDirection.Clockwise) { }
-        public void BezierCurveTo(Vector2 c1, Vector2 c2, Vector2 p) { }
-        public void QuadraticCurveTo(Vector2 c, Vector2 p) { }
         public void Stroke() { }
         public void Fill(FillRule rule = FillRule.NonZero) { }
         public void Clear() { }
-        public bool SaveToVectorImage(VectorImage v) => true;
         public void Dispose() { }
     }
     public struct Vertex
@@ -438,7 +399,6 @@ namespace UnityEngine.UIElements
         public Color32 tint;
         public Vector2 uv;
         public Vector4 xformClipPages, ids, flags, opacityColorPages, settingIndex, circle;
-        public float textureId;
     }
     public class MeshWriteData
     {
@@ -460,7 +420,6 @@ namespace UnityEngine.UIElements
         public VisualElement visualElement { get; }
         public Painter2D painter2D { get; } = new Painter2D();
         public MeshWriteData Allocate(int vertexCount, int indexCount, Texture texture = null) => new MeshWriteData(vertexCount, indexCount);
-        public void DrawText(string text, Vector2 pos, float fontSize, Color color, UnityEngine.TextCore.Text.FontAsset font = null) { }
     }
 }
 
@@ -471,7 +430,6 @@ namespace UnityEngine
         public static bool visible => false;
         public static Rect area => default;
         public static bool isSupported => false;
-        public static bool hideInput { get; set; }
     }
     public enum TouchScreenKeyboardType { Default, ASCIICapable, NumbersAndPunctuation, URL, NumberPad, PhonePad, NamePhonePad, EmailAddress, Social = 9, Search = 10 }
     public enum GradientMode { Blend, Fixed, PerceptualBlend }
@@ -482,7 +440,6 @@ namespace UnityEngine
         public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0), new GradientColorKey(Color.white, 1) };
         public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1, 0), new GradientAlphaKey(1, 1) };
         public GradientMode mode { get; set; }
-        public void SetKeys(GradientColorKey[] c, GradientAlphaKey[] a) { colorKeys = c; alphaKeys = a; }
         public Color Evaluate(float t)
         {
             Color c = Pick(colorKeys.Select(k => (k.time, (Vector4)k.color)).ToArray(), t);
@@ -519,10 +476,8 @@ namespace UnityEngine.UIElements.Experimental
         public Func<float, float> easingCurve { get; set; } = Easing.OutQuad;
         public bool isRunning => item != null && item.isActive;
         public Action onAnimationCompleted { get; set; }
-        public bool autoRecycle { get; set; }
         public ValueAnimation<T> Ease(Func<float, float> e) { easingCurve = e; return this; }
         public ValueAnimation<T> OnCompleted(Action a) { onAnimationCompleted = a; return this; }
-        public ValueAnimation<T> KeepAlive() => this;
         public void Start()
         {
             begun = (long)(Time.unscaledTimeAsDouble * 1000);
@@ -547,14 +502,6 @@ namespace UnityEngine.UIElements.Experimental
     public static class Easing
     {
         public static float Linear(float t) => t;
-        public static float InQuad(float t) => t * t;
         public static float OutQuad(float t) => t * (2 - t);
-        public static float InOutQuad(float t) => t < 0.5f ? 2 * t * t : -1 + (4 - 2 * t) * t;
-        public static float InCubic(float t) => t * t * t;
-        public static float OutCubic(float t) { t -= 1; return t * t * t + 1; }
-        public static float InOutCubic(float t) => t < 0.5f ? 4 * t * t * t : (t - 1) * (2 * t - 2) * (2 * t - 2) + 1;
-        public static float InSine(float t) => 1 - Mathf.Cos(t * Mathf.PI / 2);
-        public static float OutSine(float t) => Mathf.Sin(t * Mathf.PI / 2);
-        public static float InOutSine(float t) => -(Mathf.Cos(Mathf.PI * t) - 1) / 2;
     }
 }

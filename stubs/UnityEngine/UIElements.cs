@@ -115,13 +115,9 @@ namespace UnityEngine.UIElements
         public enum MeasureMode { Undefined, Exactly, AtMost }
         public string name { get; set; } = "";
         public string tooltip { get; set; } = "";
-        public string viewDataKey { get; set; }
         public object userData { get; set; }
         public PickingMode pickingMode { get; set; } = PickingMode.Position;
         public UsageHints usageHints { get; set; }
-        public LanguageDirection languageDirection { get; set; }
-        public string dataSourcePath { get; set; }
-        public object dataSource { get; set; }
         public IStyle style => inline ?? (inline = new InlineStyle());
         public IResolvedStyle resolvedStyle => resolved ?? (resolved = new ResolvedStyle(this));
         public ICustomStyle customStyle { get; } = new CustomStyleSet();
@@ -167,12 +163,10 @@ namespace UnityEngine.UIElements
         public void Clear() { if (contentContainer == this) hierarchy.Clear(); else contentContainer.Clear(); }
         public void RemoveFromHierarchy() => parentOf?.hierarchy.Remove(this);
         public void BringToFront() { if (parentOf == null) return; var l = parentOf.kids; l.Remove(this); l.Add(this); }
-        public void SendToBack() { if (parentOf == null) return; var l = parentOf.kids; l.Remove(this); l.Insert(0, this); }
         public void PlaceBehind(VisualElement sibling) { if (parentOf == null || sibling.parentOf != parentOf) return; var l = parentOf.kids; l.Remove(this); l.Insert(l.IndexOf(sibling), this); }
         public void PlaceInFront(VisualElement sibling) { if (parentOf == null || sibling.parentOf != parentOf) return; var l = parentOf.kids; l.Remove(this); l.Insert(l.IndexOf(sibling) + 1, this); }
         public void Sort(Comparison<VisualElement> c) { if (contentContainer == this) kids.Sort(c); else contentContainer.Sort(c); }
         public bool Contains(VisualElement child) { for (var e = child; e != null; e = e.parentOf) if (e == this) return true; return false; }
-        public VisualElement FindCommonAncestor(VisualElement other) { for (var a = this; a != null; a = a.parentOf) if (a.Contains(other)) return a; return null; }
         public T GetFirstAncestorOfType<T>() where T : class { for (var e = parentOf; e != null; e = e.parentOf) if (e is T t) return t; return null; }
         public T GetFirstOfType<T>() where T : class { for (var e = this; e != null; e = e.parentOf) if (e is T t) return t; return null; }
 
@@ -226,7 +220,6 @@ namespace UnityEngine.UIElements
         public void ToggleInClassList(string c) { if (!classes.Remove(c)) classes.Add(c); }
         public void EnableInClassList(string c, bool on) { if (on) AddToClassList(c); else RemoveFromClassList(c); }
         public bool ClassListContains(string c) => classes.Contains(c);
-        public void ClearClassList() => classes.Clear();
         public IEnumerable<string> GetClasses() => classes.ToArray();
 
         // ---- queries (the element itself and all below it, in tree order) ----
@@ -264,7 +257,6 @@ namespace UnityEngine.UIElements
         public Rect worldBound { get { var o = WorldOrigin(); return new Rect(o.x, o.y, layoutRect.width, layoutRect.height); } }
         Vector2 WorldOrigin() => (parentOf != null ? parentOf.WorldOrigin() - parentOf.ScrollShift : Vector2.zero) + layoutRect.position + Offset;
         internal virtual Vector2 ScrollShift => Vector2.zero;
-        public Rect localBound => new Rect(layoutRect.position + Offset, layoutRect.size);
         public Rect contentRect
         {
             get
@@ -275,15 +267,12 @@ namespace UnityEngine.UIElements
                     Math.Max(0, layoutRect.height - r.paddingTop - r.paddingBottom - r.borderTopWidth - r.borderBottomWidth));
             }
         }
-        public Rect paddingRect => new Rect(resolvedStyle.borderLeftWidth, resolvedStyle.borderTopWidth, layoutRect.width - resolvedStyle.borderLeftWidth - resolvedStyle.borderRightWidth, layoutRect.height - resolvedStyle.borderTopWidth - resolvedStyle.borderBottomWidth);
-        public Matrix4x4 worldTransform => Matrix4x4.Translate(WorldOrigin());
         public Vector2 LocalToWorld(Vector2 p) => p + WorldOrigin();
         public Rect LocalToWorld(Rect r) => new Rect(LocalToWorld(r.position), r.size);
         public Vector2 WorldToLocal(Vector2 p) => p - WorldOrigin();
         public Rect WorldToLocal(Rect r) => new Rect(WorldToLocal(r.position), r.size);
         public Vector2 ChangeCoordinatesTo(VisualElement dest, Vector2 p) => dest.WorldToLocal(LocalToWorld(p));
         public Rect ChangeCoordinatesTo(VisualElement dest, Rect r) => new Rect(ChangeCoordinatesTo(dest, r.position), r.size);
-        public virtual bool ContainsPoint(Vector2 localPoint) => new Rect(0, 0, layoutRect.width, layoutRect.height).Contains(localPoint);
         public virtual bool Overlaps(Rect r) => new Rect(0, 0, layoutRect.width, layoutRect.height).Overlaps(r);
         public void MarkDirtyRepaint() { }
         public float scaledPixelsPerPoint => panel?.scaledPixelsPerPoint ?? 1f;
@@ -303,9 +292,6 @@ namespace UnityEngine.UIElements
         internal virtual string Describe() => null;
 
         // ---- capture ----
-        public void CaptureMouse() => PointerCaptureHelper.CapturePointer(this, PointerId.mousePointerId);
-        public void ReleaseMouse() => PointerCaptureHelper.ReleasePointer(this, PointerId.mousePointerId);
-        public bool HasMouseCapture() => PointerCaptureHelper.HasPointerCapture(this, PointerId.mousePointerId);
 
         public override string ToString() => $"{GetType().Name} {name} ({string.Join(" ", classes)})";
     }
@@ -313,11 +299,6 @@ namespace UnityEngine.UIElements
     public static class PointerId
     {
         public const int mousePointerId = 0;
-        public const int touchPointerIdBase = 1;
-        public const int touchPointerCount = 20;
-        public const int penPointerIdBase = 21;
-        public const int penPointerCount = 2;
-        public const int maxPointers = 32;
         public const int invalidPointerId = -1;
     }
 
@@ -377,7 +358,6 @@ namespace UnityEngine.UIElements
         }
         public T First() => Run().FirstOrDefault();
         public T Last() => Run().LastOrDefault();
-        public T AtIndex(int i) => Run().ElementAtOrDefault(i);
         public List<T> ToList() => Run().ToList();
         public void ToList(List<T> into) { into.Clear(); into.AddRange(Run()); }
         public void ForEach(Action<T> a) { foreach (var e in Run().ToList()) a(e); }
@@ -571,6 +551,5 @@ namespace UnityEngine.UIElements
     public static class RuntimePanelUtils
     {
         public static Vector2 ScreenToPanel(IPanel panel, Vector2 screen) => new Vector2(screen.x, Screen.height - screen.y) / (panel?.scaledPixelsPerPoint ?? 1f);
-        public static Vector2 CameraTransformWorldToPanel(IPanel panel, Vector3 world, Camera camera) { var s = camera.WorldToScreenPoint(world); return ScreenToPanel(panel, s); }
     }
 }

@@ -104,19 +104,15 @@ namespace UnityEngine.UIElements
         public IEventHandler currentTarget { get; internal set; }
         public PropagationPhase propagationPhase { get; internal set; }
         public long timestamp { get; } = (long)(Time.unscaledTimeAsDouble * 1000);
-        public ulong eventId { get; } = (ulong)System.Threading.Interlocked.Increment(ref lastId);
         public bool bubbles { get; protected set; } = true;
         public bool tricklesDown { get; protected set; } = true;
         public bool isPropagationStopped { get; private set; }
         public bool isImmediatePropagationStopped { get; private set; }
         public bool isDefaultPrevented { get; private set; }
         public bool dispatch => propagationPhase != PropagationPhase.None;
-        public Event imguiEvent => null;
-        public Vector2 originalMousePosition { get; set; }
         public virtual long eventTypeId => GetType().GetHashCode();
         public void StopPropagation() => isPropagationStopped = true;
         public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
-        public void PreventDefault() => isDefaultPrevented = true;
         internal bool focusIgnored;
         public void Dispose() { }
     }
@@ -130,8 +126,8 @@ namespace UnityEngine.UIElements
     public interface IPointerEvent
     {
         int pointerId { get; } string pointerType { get; } bool isPrimary { get; } int button { get; } int pressedButtons { get; }
-        Vector3 position { get; } Vector3 localPosition { get; } Vector3 deltaPosition { get; } float deltaTime { get; } int clickCount { get; }
-        float pressure { get; } EventModifiers modifiers { get; } bool shiftKey { get; } bool ctrlKey { get; } bool altKey { get; } bool commandKey { get; } bool actionKey { get; }
+        Vector3 position { get; } Vector3 localPosition { get; } Vector3 deltaPosition { get; } int clickCount { get; }
+        EventModifiers modifiers { get; } bool shiftKey { get; } bool ctrlKey { get; } bool altKey { get; } bool commandKey { get; } bool actionKey { get; }
     }
     public interface IMouseEvent { Vector2 mousePosition { get; } Vector2 localMousePosition { get; } int button { get; } EventModifiers modifiers { get; } }
     public interface IKeyboardEvent { KeyCode keyCode { get; } char character { get; } EventModifiers modifiers { get; } }
@@ -152,15 +148,7 @@ namespace UnityEngine.UIElements
         public Vector3 position { get; set; }
         public Vector3 localPosition => target is VisualElement v ? (Vector3)v.WorldToLocal(position) : position;
         public Vector3 deltaPosition { get; set; }
-        public float deltaTime { get; set; }
         public int clickCount { get; set; }
-        public float pressure { get; set; }
-        public float tangentialPressure { get; set; }
-        public float altitudeAngle { get; set; }
-        public float azimuthAngle { get; set; }
-        public float twist { get; set; }
-        public Vector2 tilt { get; set; }
-        public Vector2 radius { get; set; }
         public EventModifiers modifiers { get; set; }
         public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
         public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
@@ -170,7 +158,7 @@ namespace UnityEngine.UIElements
         public static T GetPooled(IPointerEvent from)
         {
             var e = new T();
-            if (from != null) { e.pointerId = from.pointerId; e.pointerType = from.pointerType; e.isPrimary = from.isPrimary; e.button = from.button; e.pressedButtons = from.pressedButtons; e.position = from.position; e.deltaPosition = from.deltaPosition; e.clickCount = from.clickCount; e.pressure = from.pressure; e.modifiers = from.modifiers; }
+            if (from != null) { e.pointerId = from.pointerId; e.pointerType = from.pointerType; e.isPrimary = from.isPrimary; e.button = from.button; e.pressedButtons = from.pressedButtons; e.position = from.position; e.deltaPosition = from.deltaPosition; e.clickCount = from.clickCount; e.modifiers = from.modifiers; }
             return e;
         }
         public static T GetPooled(Event systemEvent) => new T { position = systemEvent.mousePosition, button = systemEvent.button, clickCount = systemEvent.clickCount };
@@ -190,7 +178,6 @@ namespace UnityEngine.UIElements
     {
         public Vector2 mousePosition { get; set; }
         public Vector2 localMousePosition => target is VisualElement v ? v.WorldToLocal(mousePosition) : mousePosition;
-        public Vector2 mouseDelta { get; set; }
         public int button { get; set; }
         public int clickCount { get; set; }
         public int pressedButtons { get; set; }
@@ -222,7 +209,6 @@ namespace UnityEngine.UIElements
     public abstract class NavigationEventBase<T> : EventBase<T>, INavigationEvent where T : NavigationEventBase<T>, new()
     {
         public EventModifiers modifiers { get; set; }
-        public NavigationDeviceType deviceType { get; set; } = NavigationDeviceType.Keyboard;
         public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
         public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
         public bool altKey => (modifiers & EventModifiers.Alt) != 0;

@@ -51,7 +51,6 @@ namespace UnityEngine.UIElements
         public Angle(float v, AngleUnit u) { this.v = u == AngleUnit.Radian ? v * Mathf.Rad2Deg : u == AngleUnit.Turn ? v * 360 : v; }
         public float value { get => v; set => v = value; }
         public float ToDegrees() => v;
-        public float ToRadians() => v * Mathf.Deg2Rad;
         public static Angle Degrees(float d) => new Angle(d);
         public static Angle Radians(float r) => new Angle(r, AngleUnit.Radian);
         public static implicit operator Angle(float d) => new Angle(d);
@@ -139,7 +138,6 @@ namespace UnityEngine.UIElements
         public static Background FromRenderTexture(RenderTexture r) => new Background { renderTexture = r };
         public static Background FromVectorImage(VectorImage v) => new Background { vectorImage = v };
         public Object GetSelectedImage() => texture != null ? texture : sprite != null ? sprite : renderTexture != null ? renderTexture : (Object)vectorImage;
-        public bool IsEmpty() => GetSelectedImage() == null;
         public static bool operator ==(Background a, Background b) => a.Equals(b);
         public static bool operator !=(Background a, Background b) => !a.Equals(b);
         public bool Equals(Background o) => texture == o.texture && sprite == o.sprite && renderTexture == o.renderTexture && vectorImage == o.vectorImage;

@@ -38,9 +38,6 @@ namespace UnityEngine.UIElements
             }
             return asset;
         }
-        public IEnumerable<VisualTreeAsset> templateDependencies => templates.Values;
-        public IEnumerable<StyleSheet> stylesheets => new StyleSheet[0];
-        public int contentHash { get; set; }
 
         public TemplateContainer Instantiate() => Instantiate(null);
         public TemplateContainer Instantiate(string bindingPath)
