@@ -16,7 +16,8 @@ namespace Badlands.Unity.Menus
     /// does not hold, and every sentence in English, is said as written.
     ///
     /// Text put on an element through <see cref="Put(TextElement, string)"/> is remembered, so
-    /// <see cref="Resay"/> says it again once the language changes.
+    /// <see cref="Resay"/> says it again once the language changes, unless other text was set on the
+    /// element since.
     /// </summary>
     public static class MenuWords
     {
@@ -26,8 +27,8 @@ namespace Badlands.Unity.Menus
         private static readonly Dictionary<GameLanguage, Dictionary<string, string>> Tables =
             new Dictionary<GameLanguage, Dictionary<string, string>>();
 
-        private static readonly ConditionalWeakTable<TextElement, Func<string>> Said =
-            new ConditionalWeakTable<TextElement, Func<string>>();
+        private static readonly ConditionalWeakTable<TextElement, Sentence> Said =
+            new ConditionalWeakTable<TextElement, Sentence>();
 
         private static readonly ConditionalWeakTable<TextField, string> Prompts =
             new ConditionalWeakTable<TextField, string>();
@@ -76,8 +77,9 @@ namespace Badlands.Unity.Menus
         public static void Put(this TextElement element, Func<string> said)
         {
             if (element == null || said == null) return;
-            Said.AddOrUpdate(element, said);
-            element.text = said() ?? string.Empty;
+            var sentence = new Sentence { Words = said, Shown = said() ?? string.Empty };
+            Said.AddOrUpdate(element, sentence);
+            element.text = sentence.Shown;
         }
 
         /// <summary>The field's prompt, shown while it is empty, in the current language.</summary>
@@ -106,8 +108,21 @@ namespace Badlands.Unity.Menus
         /// <summary>Says again everything put through MenuWords, in the language now in force.</summary>
         public static void Resay()
         {
-            foreach (var pair in Said) pair.Key.text = pair.Value() ?? string.Empty;
+            foreach (var pair in Said)
+            {
+                // Text set on the element since its sentence was put is not the sentence's to replace.
+                if (pair.Key.text != pair.Value.Shown) continue;
+                pair.Value.Shown = pair.Value.Words() ?? string.Empty;
+                pair.Key.text = pair.Value.Shown;
+            }
             foreach (var pair in Prompts) pair.Key.textEdition.placeholder = Say(pair.Value);
+        }
+
+        /// <summary>What was put on an element: the words, asked again on a language change, and the text they gave.</summary>
+        private sealed class Sentence
+        {
+            public Func<string> Words;
+            public string Shown;
         }
 
         /// <summary>The language's menu table, read once from Resources; English and a missing table are empty.</summary>

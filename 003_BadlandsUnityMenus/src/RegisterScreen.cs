@@ -457,7 +457,7 @@ namespace Badlands.Unity.Menus
 
             // A name that was taken, or a refused one, keeps the attempt, so another name can be
             // tried without signing in again.
-            if (outcome == ProviderOutcome.SignedIn) { heldAttempt = null; signedIn(); return outcome; }
+            if (outcome == ProviderOutcome.SignedIn) { heldAttempt = null; Show(RegisterStage.Form); signedIn(); return outcome; }
             // An expired attempt is dropped, so any further ChooseAsync returns null until
             // ChoosingName supplies a new one.
             if (outcome == ProviderOutcome.Expired) heldAttempt = null;
@@ -669,7 +669,8 @@ namespace Badlands.Unity.Menus
             // This runs for every answered outcome, failure included, so a refused sign-in leaves
             // no password held.
             heldPassword = null; // dropped as soon as it is used
-            if (outcome == SignInOutcome.SignedIn) { signedIn(); return; }
+            // Signed in, the next visit starts at the form again.
+            if (outcome == SignInOutcome.SignedIn) { Show(RegisterStage.Form); signedIn(); return; }
             Say(Sentence(outcome));
         }
 

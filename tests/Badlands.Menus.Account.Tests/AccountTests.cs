@@ -16,7 +16,7 @@ public sealed class AccountTests : Game
     public AccountTests(ServersFixture fixture) : base(fixture) { }
 
     [Fact]
-    public void Creating_an_account_reads_and_agrees_the_documents_refuses_a_taken_name_and_a_short_password_and_verifies()
+    public void Creating_an_account_reads_and_agrees_the_documents_refuses_a_taken_name_and_a_short_password_and_verifies_and_a_second_follows()
     {
         var taken = Registered();
         var name = NewName();
@@ -61,6 +61,22 @@ public sealed class AccountTests : Game
         Click("verify");
 
         Until(() => Shell.Showing == MenuScreen.Dashboard && Text("player") == name);
+
+        // Signed in from the code step, the next CREATE ACCOUNT starts at the form again.
+        var second = NewName();
+        Click("sign-out");
+        Until(() => Shell.Showing == MenuScreen.Login && Shown("submit"));
+        Click("create");
+        Until(() => Shown("state-form") && !Shown("state-creds"));
+        Type("username", second);
+        Type("password", Password);
+        Type("confirm", Password);
+        Type("email", second + "@mail.test");
+        Click("submit");
+        Until(() => Shown("state-verify") && Fixture.CodeFor(second, "verification") != null);
+        Type("code", Fixture.CodeFor(second, "verification"));
+        Click("verify");
+        Until(() => Shell.Showing == MenuScreen.Dashboard && Text("player") == second);
     }
 
     [Fact]
@@ -156,6 +172,11 @@ public sealed class AccountTests : Game
 
         Click("sign-out");
         Until(() => Shell.Showing == MenuScreen.Login && Shown("submit"));
+        // Signed in through the username step, the next CREATE ACCOUNT starts at the form.
+        Click("create");
+        Until(() => Shell.Showing == MenuScreen.Register && Shown("state-form"));
+        Click("back");
+        Until(() => Shell.Showing == MenuScreen.Login && Shown("submit"));
         Click(provider);
         Confirm(who);
         Until(() => Shell.Showing == MenuScreen.Dashboard);
@@ -163,7 +184,7 @@ public sealed class AccountTests : Game
     }
 
     [Fact]
-    public void The_dashboard_shows_the_player_the_news_and_who_is_online_changes_the_avatar_signs_out_and_quits()
+    public void The_dashboard_shows_the_player_the_news_and_who_is_online_changes_the_avatar_to_its_picture_signs_out_and_quits()
     {
         var name = Registered();
         // The website's news, when the site answers: here the servers' stand-in, which serves the same route.
@@ -184,8 +205,10 @@ public sealed class AccountTests : Game
 
             Click("ring");
             Until(() => Shell.Dashboard.Picking && Shown("p2-avatar"));
+            Assert.NotNull(Picture(Shell.Dashboard.AvatarTiles["p2-avatar"].Children().First()));
             Click("p2-avatar");
             Until(() => Shell.Session.Player.Avatar == "p2-avatar" && !Shell.Dashboard.Picking);
+            Assert.Equal("p2-avatar", Picture(Shell.Dashboard.Badge.Q(Avatars.FaceName))?.name);
 
             Click("sign-out");
             Until(() => Shell.Showing == MenuScreen.Login && Shown("submit"));
@@ -202,6 +225,9 @@ public sealed class AccountTests : Game
             website.SetValue(null, null);
         }
     }
+
+    /// <summary>The picture an element shows, set inline as the menus set it.</summary>
+    private static Texture2D Picture(VisualElement element) => element.style.backgroundImage.value.texture;
 
     /// <summary>The player's browser, at the page the game opened: the provider's account confirmed.</summary>
     private static void Confirm(string account)

@@ -52,7 +52,7 @@ public sealed class SettingsTests : Game
     }
 
     [Fact]
-    public void The_rulebook_is_fetched_in_the_chosen_language_and_shown()
+    public void The_rulebook_is_fetched_in_the_chosen_language_and_shown_and_the_dashboard_keeps_the_name()
     {
         var name = Registered();
         Start();
@@ -70,6 +70,7 @@ public sealed class SettingsTests : Game
         Until(() => SavedSettings()["interfaceLanguage"]?.ToString() == "fr");
         Click("back");
         Until(() => Shell.Showing == MenuScreen.Dashboard && Shown("rulebook"));
+        Assert.Equal(name, Text("player"));
         Click("rulebook");
 
         Until(() => Shell.Showing == MenuScreen.Rulebook && Shown("document") && Says("Chaque joueur commence le duel"));
