@@ -934,12 +934,16 @@ namespace Badlands.Unity.Menus
 
             await decks.BeginAsync(me.Username, account);
 
-            // Without remember, no record is written, and one already saved from before is not
-            // removed either.
+            // Without remember, no record is written, and one already saved from before is
+            // removed so a later launch never resumes it.
             if (remember)
             {
                 settings.Profile.Set("sessionToken", vault.Seal(issued));
                 settings.Save();
+            }
+            else
+            {
+                Forget();
             }
         }
 
