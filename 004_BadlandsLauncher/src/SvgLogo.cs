@@ -25,6 +25,7 @@ namespace Badlands.Launcher
         public const string Resource = "logo.svg";
 
         private readonly List<Shape> shapes = new List<Shape>();
+        private string inheritedFill = "#000";                  /* SVG's own default, until a group names one */
 
         private SvgLogo(RectangleF viewBox) => ViewBox = viewBox;
 
@@ -128,7 +129,14 @@ namespace Badlands.Launcher
                     case "defs": break;                                 /* read where it is referenced */
                     case "clipPath": break;
                     case "metadata": break;                             /* what it says about itself */
-                    case "g": Walk(child, childClip, clips); break;
+                    case "g":
+                    {
+                        var outerFill = inheritedFill;
+                        if (style.TryGetValue("fill", out var groupFill)) inheritedFill = groupFill;
+                        Walk(child, childClip, clips);
+                        inheritedFill = outerFill;
+                        break;
+                    }
                     case "path": Add(PathOf(child.GetAttribute("d")), style, childClip); break;
                     case "polygon": Add(PolygonOf(child.GetAttribute("points")), style, childClip); break;
                     default: throw new FormatException("The logo draws a <" + child.LocalName + ">, which the launcher does not read.");
@@ -138,7 +146,7 @@ namespace Badlands.Launcher
 
         private void Add(GraphicsPath path, Dictionary<string, string> style, RectangleF[] clip)
         {
-            var fill = style.TryGetValue("fill", out var f) ? f : "#000";      /* SVG's own default */
+            var fill = style.TryGetValue("fill", out var f) ? f : inheritedFill;      /* the group's, else SVG's own default */
             // A shape with no fill draws nothing, so its path is disposed here, since no Shape
             // will own it.
             if (fill == "none") { path.Dispose(); return; }
@@ -252,6 +260,8 @@ namespace Badlands.Launcher
                     }
                     case 'Z':
                         path.CloseFigure();
+                        if (at < tokens.Count && !char.IsLetter(tokens[at].Value[0]))
+                            throw new FormatException("The logo's path data has a number after a close: " + d);
                         // After Z the pen returns to where the figure opened, so a following
                         // relative command measures from there.
                         current = start;

@@ -20,6 +20,7 @@ namespace Badlands.Launcher.Tests
         [InlineData("<path d=\"M0 0 L10\"/>", "viewBox=\"0 0 10 10\"")]
         [InlineData("<path d=\"M0 0 H10 V10 Z\" clip-path=\"url(#missing)\"/>", "viewBox=\"0 0 10 10\"")]
         [InlineData("<path d=\"M0 0 H10 V10 Z\" fill=\"red\"/>", "viewBox=\"0 0 10 10\"")]
+        [InlineData("<path d=\"M0 0 H10 V10 Z 5 5\"/>", "viewBox=\"0 0 10 10\"")]
         public void RefusesWhatItDoesNotRead(string body, string viewBox)
             => Assert.Throws<FormatException>(() => Read(body, viewBox));
 
@@ -37,6 +38,18 @@ namespace Badlands.Launcher.Tests
                     logo.Draw(g, new RectangleF(0, 0, 20, 20));
                 Assert.Equal(Color.FromArgb(255, 255, 0, 0).ToArgb(), image.GetPixel(4, 10).ToArgb());
                 Assert.Equal(0, image.GetPixel(15, 10).A);
+            }
+        }
+
+        [Fact]
+        public void AShapeThatNamesNoFillTakesItsGroups()
+        {
+            var logo = Read("<g fill=\"#00f\"><path d=\"M0 0 h10 v10 h-10 z\"/></g>");
+            using (var image = new Bitmap(10, 10))
+            {
+                using (var g = Graphics.FromImage(image))
+                    logo.Draw(g, new RectangleF(0, 0, 10, 10));
+                Assert.Equal(Color.FromArgb(255, 0, 0, 255).ToArgb(), image.GetPixel(5, 5).ToArgb());
             }
         }
     }
