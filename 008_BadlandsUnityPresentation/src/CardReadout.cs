@@ -630,6 +630,7 @@ namespace Badlands.Unity.Presentation
         private Stat MakeStat(string called, Kit kit)
         {
             var root = new GameObject(called) { hideFlags = HideFlags.DontSave };
+            root.SetActive(false);
             root.transform.SetParent(layout, false);
             BoardCards.Under(root, layout);
 
