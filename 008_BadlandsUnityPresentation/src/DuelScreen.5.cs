@@ -249,7 +249,9 @@ public sealed partial class DuelScreen : IDisposable
             Sounds.Play(SoundCue.ConnectionLost);
         }
         halted = words;
-        Halted();
+        if (halted != null) { Halted(); }
+        else if (presenter != null && presenter.HasView) { Proposal(); }
+        else { NoProposal(); }
     }
 
     public string? Halting => halted;
