@@ -535,9 +535,9 @@ namespace Badlands.Unity.Presentation.LiveCard
 
             face.Areas[ (CardElement.Effect, effect) ] = Rect.MinMaxRect(
                ArtX( TextBoxLeft ) ,
-               ArtY( TextBoxTop ) ,
+               top ,
                ArtX( TextBoxLeft ) + X( boxWidth + 2f ) ,
-               EffectFloor ) ;
+               Mathf.Min( top + box , EffectFloor ) ) ;
 
             // Effects stack downward without limit. Nothing here stops them at EffectFloor, which
             // only bounds the hit area.
