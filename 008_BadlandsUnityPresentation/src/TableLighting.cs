@@ -156,7 +156,8 @@ public sealed class TableLighting : MonoBehaviour
         foreach (Volume volume in SceneVolumes())
         {
             // Only enabled global volumes with a profile affect the whole scene's colour.
-            if (!volume.isGlobal || !volume.enabled || volume.sharedProfile == null)
+            if (volume == gradeVolume || volume == bloomVolume || !volume.isGlobal
+                || !volume.enabled || volume.sharedProfile == null)
             {
                 continue;
             }
