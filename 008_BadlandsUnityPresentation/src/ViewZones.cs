@@ -124,9 +124,11 @@ namespace Badlands.Unity.Presentation
         {
             ZoneContents cards = Zone(filled, owner, ZoneKind.Revealed);
 
-            // Unlike the full view, these cards are put without checking placed, so a card already
-            // seated on the board appears a second time here.
-            foreach (CardView card in side.Revealed) Put(cards, placed, card);
+            // As in the full view, a card already seated on the board is not placed again here.
+            foreach (CardView card in side.Revealed)
+            {
+                if (!placed.Contains(card.Id.Value)) Put(cards, placed, card);
+            }
         }
 
         // Which player stands across from a seat.
