@@ -850,7 +850,7 @@ namespace Badlands.Unity.Player
                     "component is given the ticket rather than the name");
             }
 
-            // An empty address becomes an empty string, so a missing server ends in the readable
+            // A null address becomes an empty string, so a missing server ends in the readable
             // error below.
             ServerAddress endpoint = ServerAddress.Parse(server ?? string.Empty);
             if (endpoint == null)

@@ -63,7 +63,7 @@ namespace Badlands.Unity.Player
 			Tutorial tutorial = playing.Tutorial;
 			PlayerId seat = tutorial.Person;
 			// The opponent always takes whichever of seats 0 and 1 the tutorial's person does not.
-			PlayerId foe = seat == (PlayerId)0 ? (PlayerId)1 : (PlayerId)0;
+			PlayerId foe = seat == PlayerId.One ? PlayerId.Two : PlayerId.One;
 			if (names != null)
 			{
 				if (playing.Name != null) names.Write(seat, playing.Name);
@@ -73,7 +73,7 @@ namespace Badlands.Unity.Player
 			SeatBadge theirs = Badge(tutorial.Opponent.Avatar);
 			// Badges are passed in seat order, so the player's badge goes first only when the
 			// player holds seat 0.
-			board.SetBadges(seat == (PlayerId)0 ? mine : theirs, seat == (PlayerId)0 ? theirs : mine);
+			board.SetBadges(seat == PlayerId.One ? mine : theirs, seat == PlayerId.One ? theirs : mine);
 			DuelStakes.Clear();
 			board.Narrow(null, null, null);
 			if (surface != null)

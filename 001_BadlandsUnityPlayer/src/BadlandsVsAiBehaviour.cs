@@ -28,8 +28,8 @@ namespace Badlands.Unity.Player
 			held = playing;
 			choices = null;
 			Stopped = null;
-			PlayerId person = (PlayerId)0;
-			PlayerId bot = person == (PlayerId)0 ? (PlayerId)1 : (PlayerId)0;
+			PlayerId person = PlayerId.One;
+			PlayerId bot = person == PlayerId.One ? PlayerId.Two : PlayerId.One;
 			if (names != null)
 			{
 				if (playing.Name != null) names.Write(person, playing.Name);
@@ -37,7 +37,7 @@ namespace Badlands.Unity.Player
 			}
 			SeatBadge badge = playing.Avatar == null ? null : new SeatBadge(null, 0, playing.Avatar);
 			// Only the player gets a badge; the bot's slot is always null.
-			board.SetBadges(person == (PlayerId)0 ? badge : null, person == (PlayerId)0 ? null : badge);
+			board.SetBadges(person == PlayerId.One ? badge : null, person == PlayerId.One ? null : badge);
 			DuelStakes.Clear();
 			if (ui != null) ui.MatchmakingTab = DuelDestination.VsAi;
 			string opening = playing.Opening(StagedBaseSet.CardSet(BaseSetOpening.Document()));

@@ -748,7 +748,7 @@ namespace Badlands.Unity.Player
         /// The array is shared and never changed. Every abandoned asking returns this same
         /// one-entry list holding -1.
         /// </summary>
-        private static readonly System.Collections.Generic.IReadOnlyList<int> Abandoned = new int[] { -1 };
+        private static readonly System.Collections.Generic.IReadOnlyList<int> Abandoned = new int[] { Badlands.Unity.Duel.DuelRunner.Abandon };
         /// <summary>
         /// At returns this to mean not found. Answered rejects it, so it can never become a real
         /// ordinal.
@@ -853,7 +853,7 @@ namespace Badlands.Unity.Player
         {
             lock (asking)
             {
-                return pending != null && Answered(-1);
+                return pending != null && Answered(Badlands.Unity.Duel.DuelRunner.Abandon);
             }
         }
 
@@ -870,7 +870,7 @@ namespace Badlands.Unity.Player
             {
                 if (pending != null)
                 {
-                    answered = Answered(-1);
+                    answered = Answered(Badlands.Unity.Duel.DuelRunner.Abandon);
                 }
                 else
                 {

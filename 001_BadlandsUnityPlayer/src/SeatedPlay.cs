@@ -695,9 +695,9 @@ namespace Badlands.Unity.Player
             PlayerId me = Seated();
             int shownUpTo = NothingShownYet;
             bool ended = false;
-            bool webpageControlled = false;
+            bool publishedIdling = false;
             DateTime clockedWhen = DateTime.MinValue;
-            bool programsOwnChoices = choices is HandedChoices;
+            bool personChooses = choices is HandedChoices;
             while (true)
             {
                 // Null means the seat is being left, so play stops.
@@ -731,7 +731,7 @@ namespace Badlands.Unity.Player
                     // republishes the board even at the same revision, since the Idle offer
                     // changes.
                     bool idling = acting.Result is GameResult.Ongoing && acting.ToAct != me;
-                    bool changed = acting.Revision != shownUpTo || ended || idling != webpageControlled;
+                    bool changed = acting.Revision != shownUpTo || ended || idling != publishedIdling;
                     if (changed)
                     {
                         ended = false;
@@ -741,7 +741,7 @@ namespace Badlands.Unity.Player
                         // 0. Later boards carry just the events since the last one.
                         IReadOnlyList<EventView> earlier = shownUpTo == NothingShownYet ? Recounted(session, me, 0) : null;
                         ActionOffer idle = idling ? Idle(session.Actions(me)) : null;
-                        webpageControlled = idling;
+                        publishedIdling = idling;
                         // Taken before shownUpTo moves, so the board names the revision it
                         // follows. The first board gets null.
                         int? since = shownUpTo != NothingShownYet ? shownUpTo : (int?)null;
@@ -763,12 +763,12 @@ namespace Badlands.Unity.Player
                         break;
                     }
                     // Until the coin toss is over, each pass asks the server about it. When a
-                    // person's chooser plays this seat and this seat is the caller, heads is
-                    // called on its behalf and the toss is asked again.
+                    // program rather than a person's handed choices plays this seat and this seat
+                    // is the caller, heads is called on its behalf and the toss is asked again.
                     if (!hosted && !toss.Over)
                     {
                         toss.Ask(kept.Link);
-                        if (!programsOwnChoices)
+                        if (!personChooses)
                         {
                             PlayerId? caller = toss.Caller;
                             if (caller == me)
@@ -780,7 +780,7 @@ namespace Badlands.Unity.Player
                     }
 
                     // While the coin toss holds this seat's turn, wait rather than choosing for it.
-                    if (!hosted && programsOwnChoices && acting.ToAct == me && toss.Holding)
+                    if (!hosted && personChooses && acting.ToAct == me && toss.Holding)
                     {
                         if (!Waited())
                         {

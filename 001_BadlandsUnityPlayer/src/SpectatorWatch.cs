@@ -11,7 +11,7 @@ namespace Badlands.Unity.Player {
     // Watching a duel off the server.
     //
     // The whole watch is one thread: it owns the link, the channel, and the `RemoteDuelSession` over the two, so
-    // the `SpectatorWindow` on the Unity thread never touches any of it; it reads what the thread published --
+    // the `BadlandsSpectatorBehaviour` on the Unity thread never touches any of it; it reads what the thread published --
     // the dealt view, the heard events, the seating, the caller of the toss, the link's named state -- and it
     // hands the thread nothing but a wish: leave, or put the link back once more.
     internal sealed class SpectatorWatch : IDisposable {

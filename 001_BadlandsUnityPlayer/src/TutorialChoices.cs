@@ -13,7 +13,7 @@ namespace Badlands.Unity.Player
     /// The guided duel. Every question it is asked is answered from a line of the script, or stops the
     /// game at that line, so what is shown next is always what the script says.
     /// 
-    /// With a person, <see cref="Person"/> is their seat: the callouts of each step wait until they have
+    /// With a person, <see cref="Person"/> holds their choices: the callouts of each step wait until they have
     /// been acknowledged, and the person's own questions are asked of them until they give the script's
     /// answer. Without one (<see cref="Unattended"/>), every step is taken straight from the script.
     /// </summary>
@@ -276,7 +276,7 @@ namespace Badlands.Unity.Player
                     }
 
                     // The question was withdrawn: the script goes back to where it was asked.
-                    if (given.Count == 1 && given[0] == -1)
+                    if (given.Count == 1 && given[0] == DuelRunner.Abandon)
                     {
                         // Both ChooseAction and Answered set cursor before a withdrawal. Only
                         // ChooseAction moves walk, so this returns to the step where the last
@@ -376,7 +376,7 @@ namespace Badlands.Unity.Player
         }
 
         /// <summary>What is given back instead of an answer, when the question is gone.</summary>
-        static readonly IReadOnlyList<int> Abandoned = new[] { -1 };
+        static readonly IReadOnlyList<int> Abandoned = new[] { DuelRunner.Abandon };
     }
 
     /// <summary>What the tutorial is showing at that moment, and whose move it means.</summary>

@@ -108,14 +108,14 @@ public sealed class LinkPulse : IDisposable
             {
                 // The stopped check and the write of failure happen under the gate, so a Dispose
                 // that has already returned never sees a failure or a callback arrive after it.
-                bool began;
+                bool report;
                 lock (gate)
                 {
-                    began = !stopped;
-                    if (began) failure = exception;
+                    report = !stopped;
+                    if (report) failure = exception;
                 }
                 // Only news while the caller still wants to know.
-                if (began) lost?.Invoke(exception);
+                if (report) lost?.Invoke(exception);
                 // Any failure other than a refusal ends the thread, because ServerLink fails the
                 // connection for good and every later question would report the same thing.
                 return;

@@ -141,8 +141,7 @@ public sealed class ServerLink : IDisposable
                 output.Write(line);
                 output.Write('\n');
                 output.Flush();
-                string? read = input.ReadLine();
-                received = read ?? throw Fail("the server closed the connection without answering", null);
+                received = input.ReadLine() ?? throw Fail("the server closed the connection without answering", null);
             }
             catch (Exception exception) when (closed && exception is not ServerUnreachableException)
             {
