@@ -798,7 +798,7 @@ namespace Badlands.Unity.Menus
                 if (!(box.width > 0f) || !(box.height > 0f)) return;
                 var painter = context.painter2D;
                 // The holes sit 9 points in from the outer edge. This matches Rings.HoleInset.
-                var centre = Left ? box.xMin + 9f : box.xMax - 9f;
+                var centre = Left ? box.xMin + Rings.HoleInset : box.xMax - Rings.HoleInset;
                 const int holes = 3;
                 for (var hole = 0; hole < holes; hole++)
                 {

@@ -306,7 +306,7 @@ namespace Badlands.Unity.Menus
             float byWidth = ((width - gutter) / sides - RingsClear - Binding - PagePadding) / 3 - PocketGap;
             // The height budget is converted to a pocket width by the 5:7 card aspect, so three
             // rows of cards fit. For 800 tall: ((800 - 32 - 16) / 3 - 8) * 5/7 is about 173.4.
-            float byHeight = ((height - RingsClear - PagePadding) / 3 - PocketGap) * 0.71428573f;
+            float byHeight = ((height - RingsClear - PagePadding) / 3 - PocketGap) * MenuCardFace.Aspect;
             float largest = Mathf.Min(MostPocket, Mathf.Min(byWidth, byHeight));
             // Snapped down to a five-pixel step and never below five, so tiny or negative budgets
             // still yield a usable width; 165.3 becomes 165.
@@ -658,8 +658,8 @@ namespace Badlands.Unity.Menus
                 // While settled, the strip faces are offered as card donors; mid-turn they are in
                 // use and lend nothing.
                 IReadOnlyList<FaceView> under = Turning ? Array.Empty<FaceView>() : Sheet();
-                left.Show(Open, Open.Left(Position), columns: 7, from: under, anyPocket: true);
-                right.Show(Open, Open.Right(Position), columns: 7, from: under, anyPocket: true);
+                left.Show(Open, Open.Left(Position), columns: FaceView.AllColumns, from: under, anyPocket: true);
+                right.Show(Open, Open.Right(Position), columns: FaceView.AllColumns, from: under, anyPocket: true);
                 left.Root.style.display = DisplayStyle.Flex;
                 // Spine and rings show only between the covers; at either end the book lies
                 // closed.
@@ -753,11 +753,11 @@ namespace Badlands.Unity.Menus
             BinderFace? landing = forward ? Open.Left(turnTo) : Open.Left(turnFrom);
             FaceView lifted = forward ? right : left;
             // A turn involving a cover turns as one rigid board.
-            bool hindSight = IsCover(playing) || IsCover(landing);
+            bool board = IsCover(playing) || IsCover(landing);
             // The lead peaks mid-turn and is zero at both ends, so leaves fan apart only while
             // moving and start and finish flat together.
-            float lead = hindSight ? 0 : TurnLead * Mathf.Sin(t * Mathf.PI);
-            IReadOnlyList<float> seams = hindSight
+            float lead = board ? 0 : TurnLead * Mathf.Sin(t * Mathf.PI);
+            IReadOnlyList<float> seams = board
                 ? (IReadOnlyList<float>)new float[] { 0, wide }
                 : Seams(pocketWidth);
             float y = 0;
@@ -784,7 +784,7 @@ namespace Badlands.Unity.Menus
                     // The first hinge rides round the spine: it sits on the spine's centre line
                     // offset by half the spine width times the cosine.
                     y = wide + SpineWidth / 2 + SpineWidth / 2 * cos;
-                    if (hindSight) threads.Hide();
+                    if (board) threads.Hide();
                     else threads.Through(y, y + 9 * cos, wide + SpineWidth / 2, 26);
                 }
                 float panel = seams[column + 1] - seams[column];
@@ -807,7 +807,7 @@ namespace Badlands.Unity.Menus
                 // Past upright the leaf shows the face it is landing on rather than the one it
                 // left.
                 strips[column].Pose(Open, cos >= 0 ? playing : landing, lifted, y, cos, sin,
-                    seams[column], panel, wide, hindSight);
+                    seams[column], panel, wide, board);
                 tidemarkLeast = Mathf.Min(tidemarkLeast, Mathf.Min(y, y + panel * cos));
                 tidemarkMost = Mathf.Max(tidemarkMost, Mathf.Max(y, y + panel * cos));
                 if (column > 0) joins.Add(y);
@@ -817,11 +817,11 @@ namespace Badlands.Unity.Menus
             }
             int uncovered = Uncovered(forward, wide, tidemarkLeast, tidemarkMost);
             left.Show(Open, forward ? Open.Left(turnFrom) : Open.Left(turnTo),
-                columns: forward ? 7 : uncovered, from: Sheet(), anyPocket: false);
+                columns: forward ? FaceView.AllColumns : uncovered, from: Sheet(), anyPocket: false);
             right.Show(Open, forward ? Open.Right(turnTo) : Open.Right(turnFrom),
-                columns: forward ? uncovered : 7, from: Sheet(), anyPocket: false);
+                columns: forward ? uncovered : FaceView.AllColumns, from: Sheet(), anyPocket: false);
             // The cast is the lifted panel's fall, and an edge-on leaf casts nothing.
-            float depth = Mathf.Min(70 * dominantSin, dominantCos >= 0
+            float depth = Mathf.Min(BinderArt.CastShadow.Longest * dominantSin, dominantCos >= 0
                 ? 2 * wide + SpineWidth - y : y);
             cast.style.height = PageHeight(pocketWidth);
             cast.Cast(y, Mathf.Max(0, depth), dominantCos >= 0, dominantSin);
@@ -1202,7 +1202,7 @@ namespace Badlands.Unity.Menus
             // The card is as wide as the view's height less 80, at the 5:7 aspect, in five-pixel
             // steps between the least and most large sizes; with no height yet it takes the least.
             float width = float.IsNaN(tall) || tall <= 0 ? LeastLarge
-                : Mathf.Clamp(Mathf.Floor((tall - 80) * 0.71428573f / 5) * 5, LeastLarge, MostLarge);
+                : Mathf.Clamp(Mathf.Floor((tall - 80) * MenuCardFace.Aspect / 5) * 5, LeastLarge, MostLarge);
             MenuCardFace.Size(largeCard, width);
         }
 

@@ -211,12 +211,12 @@ namespace Badlands.Unity.Menus
             double callCost = 0;
             // Time each frame from the previous call; the longest frame since the last ask is
             // what says how dear the next one is.
-            double seconds0 = clock();
+            double now = clock();
             // Frame time is only measured while an ask is out; between asks nothing is running for
             // it to hold up.
             if (running)
-                longestFrame = Math.Max(longestFrame, (seconds0 - steppedAt) * 1000.0);
-            steppedAt = seconds0;
+                longestFrame = Math.Max(longestFrame, (now - steppedAt) * 1000.0);
+            steppedAt = now;
 
             // An unfinished ask is left running; only this frame is noted.
             if (running && !job.IsCompleted)

@@ -1124,26 +1124,26 @@ namespace Badlands.Unity.Menus
             {
                 // Three copies of a main deck card are counted across all finishes together: two
                 // non-foil and one foil already fill the limit.
-                if (copies >= 3)
+                if (copies >= DeckGuidance.MostCopies)
                 {
-                    return MenuWords.Format(MainCopiesReason, name, Number(copies), Number(3));
+                    return MenuWords.Format(MainCopiesReason, name, Number(copies), Number(DeckGuidance.MostCopies));
                 }
                 // A main deck holds at most 50 cards; the 51st is refused here.
-                return Editing.MainDeck.Count < 50
+                return Editing.MainDeck.Count < DeckGuidance.MostMainDeck
                     ? string.Empty
-                    : MenuWords.Format(MainFullReason, Number(50));
+                    : MenuWords.Format(MainFullReason, Number(DeckGuidance.MostMainDeck));
             }
             // Legends and wishes take one copy of each, whatever the finish.
-            if (copies >= 1)
+            if (copies >= DeckGuidance.MostNexusCopies)
             {
-                return MenuWords.Format(NexusCopiesReason, name, Number(1));
+                return MenuWords.Format(NexusCopiesReason, name, Number(DeckGuidance.MostNexusCopies));
             }
             // Legends have no cap here; only the wishes stop at three.
-            if (lane.Value != DeckLane.Wishes || wishes.Held < 3)
+            if (lane.Value != DeckLane.Wishes || wishes.Held < DeckGuidance.RequiredWishes)
             {
                 return string.Empty;
             }
-            return MenuWords.Format(WishesFullReason, Number(3));
+            return MenuWords.Format(WishesFullReason, Number(DeckGuidance.RequiredWishes));
         }
         private void SelectFirst()
         {
@@ -2619,9 +2619,9 @@ namespace Badlands.Unity.Menus
                         case "main":
                             // The main deck is met from 30 to 50 cards; wishes only at exactly
                             // three.
-                            return Held >= 30 && Held <= 50;
+                            return Held >= DeckGuidance.FewestMainDeck && Held <= DeckGuidance.MostMainDeck;
                         case "wish":
-                            return Held == 3;
+                            return Held == DeckGuidance.RequiredWishes;
                         default:
                             return false;
                     }

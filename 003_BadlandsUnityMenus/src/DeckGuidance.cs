@@ -102,11 +102,11 @@ namespace Badlands.Unity.Menus
                 // catalogue lists its printings.
                 if (cards == 0) break;
                 if (!MainDeckKind(printing.Kind)) continue;
-                for (int i = 0; i < 3; i++) deck.MainDeck.Add(printing.Id.Value, Kept(printing.Id.Value));
+                for (int i = 0; i < MostCopies; i++) deck.MainDeck.Add(printing.Id.Value, Kept(printing.Id.Value));
                 cards--;
             }
 
-            int wishes = 3;
+            int wishes = RequiredWishes;
             foreach (var printing in declared)
             {
                 // Returning here ends the method; the Wish loop is the last step. Fewer than three

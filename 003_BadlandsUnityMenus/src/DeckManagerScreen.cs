@@ -105,7 +105,7 @@ namespace Badlands.Unity.Menus
         /// <summary>
         /// About 0.886. Resting cards are drawn smaller than the raised card.
         /// </summary>
-        private const float FanRest = 195f / 220f;
+        private const float FanRest = 195f / FanWidth;
         public const string DotClass = "slot-pill";
         // The pill: six wide at rest, eighteen wide under the slot in hand, six high.
         private const float DotHeight = 6f;
@@ -236,7 +236,7 @@ namespace Badlands.Unity.Menus
             DeckVisuals.Dress(matSleeve);
             // Five reel slots with offsets −2 to +2. Offset 0 is the chosen sleeve, and a click on
             // any slot steps the reel by that slot's offset.
-            for (var at = 0; at < 5; at++)
+            for (var at = 0; at < DeckDressing.ReelSlots; at++)
             {
                 var offset = at - 2;
                 var reel = ReelSlot(at, offset == 0);
@@ -1329,7 +1329,7 @@ namespace Badlands.Unity.Menus
             pill = new VisualElement { name = "pill" };
             pill.AddToClassList(DotClass);
             pill.style.width = 6;
-            pill.style.height = 6;
+            pill.style.height = DotHeight;
             // The pill ignores picking, so the whole 26 × 26 element takes the press.
             pill.pickingMode = PickingMode.Ignore;
             pill.style.borderTopLeftRadius = 3;
@@ -1386,7 +1386,7 @@ namespace Badlands.Unity.Menus
 
             // The field takes at most 256 characters, so that is the longest name a prompt can
             // submit.
-            field = new TextField { name = "prompt-name", maxLength = 256 };
+            field = new TextField { name = "prompt-name", maxLength = DeckStore.MostNameLength };
             field.AddToClassList("field");
             field.AddToClassList("t-body");
             field.style.marginTop = 16;

@@ -111,7 +111,7 @@ namespace Badlands.Unity.Menus
 				host.SetActive(false);
 				var document = host.AddComponent<UIDocument>();
 				document.panelSettings = panel;
-				var film_ = host.AddComponent<DeckPictureFilm>();
+				var filming = host.AddComponent<DeckPictureFilm>();
 				host.SetActive(true);
 
 				var stage = document.rootVisualElement;
@@ -121,8 +121,8 @@ namespace Badlands.Unity.Menus
 
 				// The renderer counts as busy before Begin. The completion callback clears that
 				// before calling done, so done may start another picture.
-				drawing = film_;
-				film_.Begin(document, tree, panel, film, Time.realtimeSinceStartup + Bound,
+				drawing = filming;
+				filming.Begin(document, tree, panel, film, Time.realtimeSinceStartup + Bound,
 					result =>
 					{
 						drawing = null;

@@ -146,12 +146,12 @@ namespace Badlands.Unity.Menus
             // scrim can dim it and take its clicks.
             Panel.sortingOrder = shared.sortingOrder + 1f;
             var touch = store.Profile.Touch;
-            // Laid out once on the bare panel before the document exists, then again at 146 with
+            // Laid out once on the bare panel before the document exists, then again below, with
             // the root, which only exists after the document is built.
             if (touch) TouchLayout.Lay(Panel, null, dpi, widePixels, tallPixels, true);
             var holder = new GameObject("Duel settings document") { hideFlags = HideFlags.DontSave };
             // The holder stays inactive while the UIDocument is added and given its panel, and is
-            // activated only at 144, so the document comes up on this panel rather than on none.
+            // activated only once its panel is set, so the document comes up on this panel rather than on none.
             holder.SetActive(false);
             holder.transform.SetParent(transform, false);
             document = holder.AddComponent<UIDocument>();

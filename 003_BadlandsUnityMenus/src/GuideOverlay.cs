@@ -254,7 +254,7 @@ namespace Badlands.Unity.Menus
             tree = null;
             Root.style.display = DisplayStyle.None;
             if (seen) Sounds.Play(SoundCue.DialogClose);
-            (caretWas as VisualElement)?.Focus();
+            caretWas?.Focus();
             caretWas = null;
             // done runs last, after the overlay is hidden and focus is restored, so the screen can
             // open another tour from it.

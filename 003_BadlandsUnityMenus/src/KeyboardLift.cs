@@ -122,7 +122,7 @@ namespace Badlands.Unity.Menus
             // The part of the root above the keyboard: a height of 2000 with share 0.4 leaves 1200
             // clear.
             var clear = rootHeight * (1f - share);
-            var box = ((VisualElement)field).worldBound;
+            var box = field.worldBound;
             // worldBound already includes the current lift, so it is added back to measure from
             // where the box would sit unlifted.
             var top = box.yMin + lifted;

@@ -213,8 +213,7 @@ namespace Badlands.Unity.Menus
 
             try
             {
-                var outcome = await PollProviderAsync(pending, cancellation);
-                return outcome;
+                return await PollProviderAsync(pending, cancellation);
             }
             finally
             {

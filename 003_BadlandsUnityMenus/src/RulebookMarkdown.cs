@@ -185,19 +185,19 @@ namespace Badlands.Unity.Menus
 
                 // anything else is a paragraph: its lines, run on, until a line that interrupts;
                 // a paragraph that is only an image is an image block
-                var text2 = new StringBuilder(line.Trim());
+                var joined = new StringBuilder(line.Trim());
                 at++;
                 // a later line joins the paragraph only while it is not blank and begins nothing
                 // of its own; a numbered item other than one does not interrupt, so "2." inside a
                 // paragraph runs on as its words.
                 while (at < lines.Length && !Blank(lines[at]) && !Interrupts(lines, at))
                 {
-                    text2.Append(' ').Append(lines[at].Trim());
+                    joined.Append(' ').Append(lines[at].Trim());
                     at++;
                 }
                 // the test runs on the joined words, so an image written across lines still
                 // counts, joined by single spaces.
-                var image = ImageOnly.Match(text2.ToString());
+                var image = ImageOnly.Match(joined.ToString());
                 if (image.Success)
                 {
                     blocks.Add(new Block(Kind.Image) {
@@ -206,7 +206,7 @@ namespace Badlands.Unity.Menus
                     });
                     continue;
                 }
-                var paragraph = new Block(Kind.Paragraph) { Text = text2.ToString() };
+                var paragraph = new Block(Kind.Paragraph) { Text = joined.ToString() };
                 // only a bold run of at least two dotted numbers counts as a rule: "**3.1a
                 // Movement.**" gives rule "3.1a", anchor "rule-3-1a" and title "Movement"; "**3**"
                 // gives none.

@@ -17,7 +17,7 @@ namespace Badlands.Unity.Menus
     /// </summary>
     public sealed class SettingsScreen
     {
-        /// <summary>The spec's "reverting after 15 seconds if unconfirmed".</summary>
+        /// <summary>How long a newly applied resolution stays before it reverts, unless confirmed.</summary>
         public const long RevertDelayMilliseconds = 15000L;
 
         /// <summary>The dropdown that lists decks says this instead of showing nothing, until the player has one.</summary>

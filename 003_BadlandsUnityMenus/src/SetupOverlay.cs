@@ -448,7 +448,7 @@ namespace Badlands.Unity.Menus
             {
                 Previous();
                 // BACK is hidden on the first step, so focus moves to NEXT there.
-                (Array.IndexOf(taken, Step) > 0 ? BackButton : (VisualElement)NextButton).Focus(); return;
+                (Array.IndexOf(taken, Step) > 0 ? BackButton : NextButton).Focus(); return;
             }
             if (current == SkipButton) { Skip(); return; }
             // Only the row whose control, or dropdown button, is the focused element is acted on;

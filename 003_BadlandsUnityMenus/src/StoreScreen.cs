@@ -738,7 +738,7 @@ namespace Badlands.Unity.Menus
             };
             // Corner radii are percentages of the element's size, so a card's 5% and a mat's 2%
             // scale with the cosmetic.
-            Round(cosmetic, card ? 5f : 2f);
+            Round(cosmetic, card ? MenuCardFace.CornerPercent : 2f);
 
             VisualElement art = new VisualElement { name = "art" };
             art.style.width = Length.Percent(100);
@@ -817,7 +817,7 @@ namespace Badlands.Unity.Menus
                     tag.style.paddingTop = 3f;
                     tag.style.paddingBottom = 3f;
                     tag.style.marginRight = 12f;
-                    Round(tag, 3f);
+                    Round(tag, BadgeCorner);
                     row.Add(tag);
                 }
 
@@ -932,14 +932,14 @@ namespace Badlands.Unity.Menus
                 // 174 px is a 160 px touch tile plus its 14 px gutter, and the extra gutter counts
                 // the row's last tile, which has none: at 700 px, (700 + 14) / 174 = 4.1 gives 4
                 // columns, never more than the rail's count and never fewer than one.
-                columns = Mathf.Clamp(Mathf.FloorToInt((width + Gutter) / 174f), 1, columns);
+                columns = Mathf.Clamp(Mathf.FloorToInt((width + Gutter) / (TouchTileWidth + Gutter)), 1, columns);
             }
 
             // Four columns at 700 px give floor((700 − 3 × 14) / 4) = 164 px a tile; the floor
             // keeps the row at 698 px, never over the width.
             float wide = Mathf.Floor((width - (columns - 1) * Gutter) / columns);
             // The tile's padding of 13px a side.
-            float artWide = wide - 26f;
+            float artWide = wide - 2f * TilePadding;
             float fit = touch ? TallestArt() : float.PositiveInfinity;
 
             IReadOnlyList<StoreOffer> offers = StoreCatalogue.Of(Showing);
