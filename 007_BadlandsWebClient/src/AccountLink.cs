@@ -78,7 +78,7 @@ public sealed class AccountLink
     ) => Nothing(HttpMethod.Delete, "/v1/matchmaking/ranked", null, cancellationToken);
 
     /// <summary>
-    /// Say yes to the offer in <see cref="MatchmakingState.OfferPending"/>.
+    /// Say yes to the offer in <see cref="MatchmakingState.Offered"/>.
     /// </summary>
     [WebRoute("POST", "/v1/matchmaking/ranked/accept")]
     public Task AcceptMatchOfferAsync(

@@ -35,7 +35,7 @@ public sealed record LiveSeatView
     public required int Hp { get; init; }
     public string? DisplayName { get; init; }
     /// <summary>
-    /// Not required, so a missing rank takes the enum's default value.
+    /// Not required, so a missing rank is left null.
     /// </summary>
     public Rank Rank { get; init; }
     public string? Avatar { get; init; }

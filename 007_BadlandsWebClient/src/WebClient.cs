@@ -111,7 +111,7 @@ public sealed class WebSession
     /// <summary>The token — an opaque word sent on requests.</summary>
     public string Token { get; }
 
-    /// <summary>When the session expires — the `expires_at` the sign-in answer carried (the boundary's own clock).</summary>
+    /// <summary>When the session expires — the `expiresAt` the sign-in answer carried (the boundary's own clock).</summary>
     public DateTimeOffset ExpiresAt { get; }
 
     /// <summary>
@@ -122,7 +122,7 @@ public sealed class WebSession
         + ExpiresAt.ToString("O", CultureInfo.InvariantCulture);
 }
 
-/// <summary>A registration the server took (<c>POST /v1/account/register</c>): the account's username and display
+/// <summary>A registration the server took (<c>POST /v1/register</c>): the account's username and display
 /// name and whether the world's operator has verification switched on — the client then says the account waits for
 /// that before anything else.</summary>
 public sealed record RegisteredAccount
@@ -134,7 +134,7 @@ public sealed record RegisteredAccount
     public required bool VerificationRequired { get; init; }
 }
 
-/// <summary>A current legal document (`GET /v1/legal`): which document, its version, and the full text.</summary>
+/// <summary>A current legal document (`GET /v1/legal/{document}`): which document, its version, and the full text.</summary>
 public sealed record LegalDocument
 {
     public required LegalDocumentName Document { get; init; }
@@ -144,7 +144,7 @@ public sealed record LegalDocument
     public required string Body { get; init; }
 }
 
-/// <summary>Provider sign-in begins (`POST /v1/session/{provider}/signin`): the attempt to poll with, the URL for
+/// <summary>Provider sign-in begins (`POST /v1/auth/{provider}/begin`): the attempt to poll with, the URL for
 /// the reader to open, when to poll next and when the attempt expires.</summary>
 public sealed record ProviderSignIn
 {
@@ -157,12 +157,12 @@ public sealed record ProviderSignIn
     public required DateTimeOffset ExpiresAt { get; init; }
 }
 
-/// <summary>One poll of provider sign-in (`GET /v1/session/{provider}/signin/{attempt}`): pending (keep asking after
-/// <see cref="PollAfter"/>) or ready — carrying the web session.</summary>
+/// <summary>One poll of provider sign-in (`GET /v1/auth/attempts/{attempt}`): pending (keep asking after
+/// <see cref="PollAfter"/>) or SignedIn — carrying the web session.</summary>
 public sealed record ProviderAttempt
 {
     /// <summary>
-    /// Session is nullable: read it only when State is ready, and read PollAfter to decide when to
+    /// Session is nullable: read it only when State is SignedIn, and read PollAfter to decide when to
     /// ask again while pending.
     /// </summary>
     public required ProviderAttemptState State { get; init; }
@@ -170,6 +170,6 @@ public sealed record ProviderAttempt
     /// <summary>The earliest sensible next poll — meaningful while <see cref="State"/> is `pending`.</summary>
     public required TimeSpan PollAfter { get; init; }
 
-    /// <summary>The web session — present when <see cref="State"/> is `ready`.</summary>
+    /// <summary>The web session — present when <see cref="State"/> is `SignedIn`.</summary>
     public WebSession? Session { get; init; }
 }

@@ -221,7 +221,7 @@ namespace Badlands.WebClient
                 // A token is optional because only some states carry a session; its absence leaves
                 // `Session` null.
                 var token = WebJson.OptionalText(b, "token");
-                var signedIn = new ProviderAttempt
+                return new ProviderAttempt
                 {
                     State = WebJson.Named<ProviderAttemptState>(b, "state"),
                     PollAfter = TimeSpan.FromMilliseconds(WebJson.Number(b, "pollAfterMs")),
@@ -231,7 +231,6 @@ namespace Badlands.WebClient
                                 "the web server answered a provider attempt carrying a `token` and no " +
                                 "`expiresAt`, which `docs/WEB_SERVER.md` §10 answers together")),
                 };
-                return signedIn;
             });
         }
 
@@ -297,7 +296,7 @@ namespace Badlands.WebClient
             if (ownsHttp) http.Dispose();
         }
 
-        /// <summary>`docs/WEB_SERVER.md` §10: `LegalDocumentName` on the wire, the enum's name.</summary>
+        /// <summary>`docs/WEB_SERVER.md` §10: `LegalDocumentName` on the wire, its lower-case wire name.</summary>
         private static string WireNameOf(LegalDocumentName document) => document switch
         {
             LegalDocumentName.Terms => "terms",
@@ -305,7 +304,7 @@ namespace Badlands.WebClient
             _ => throw new ArgumentOutOfRangeException(nameof(document)),
         };
 
-        /// <summary>`docs/WEB_SERVER.md` §10: `SignInProvider` on the wire, the enum's name.</summary>
+        /// <summary>`docs/WEB_SERVER.md` §10: `SignInProvider` on the wire, its lower-case wire name.</summary>
         private static string WireNameOf(SignInProvider provider) => provider switch
         {
             SignInProvider.Google => "google",

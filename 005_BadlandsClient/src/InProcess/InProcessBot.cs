@@ -55,8 +55,8 @@ public sealed class InProcessBot : IDisposable {
   /// Opens a bot over <paramref name="duel"/> at <paramref name="tier"/>, for <paramref name="seat"/>, reseeding every
   /// random draw the bot may make from <paramref name="seed"/>.
   /// </summary>
-  /// <exception cref="BoundaryException">A value the client sent was not acted on, or the native library failed inside itself.</exception>
-  /// <exception cref="MalformedBoundaryException">The engine's answer is one the client does not know.</exception>
+  /// <exception cref="BadlandsBoundaryException">A value the client sent was not acted on, or the native library failed inside itself.</exception>
+  /// <exception cref="BadlandsProtocolException">The engine's answer is one the client does not know.</exception>
   public static InProcessBot Open(InProcessDuelSession duel, BotTier tier, PlayerId seat, long seed) {
     if (duel is null) throw new ArgumentNullException(nameof(duel));
     var document = ProtocolJson.Encode(new BotOpeningDocument {
@@ -80,8 +80,8 @@ public sealed class InProcessBot : IDisposable {
   /// Chooses the move the bot would make from its seat's view of the duel as it stands, within
   /// <see cref="MoveDeadline"/>. The engine checks its own precondition, and its refusal is the one that surfaces.
   /// </summary>
-  /// <exception cref="BoundaryException">The bot is not in a state it can act from, or its decision resists the rules it is built on.</exception>
-  /// <exception cref="MalformedBoundaryException">The engine's answer is one the client does not know.</exception>
+  /// <exception cref="BadlandsBoundaryException">The bot is not in a state it can act from, or its decision resists the rules it is built on.</exception>
+  /// <exception cref="BadlandsProtocolException">The engine's answer is one the client does not know.</exception>
   /// <exception cref="ObjectDisposedException">The bot has been closed.</exception>
   public BotMove Move() {
     if (closed) throw new ObjectDisposedException(GetType().FullName);

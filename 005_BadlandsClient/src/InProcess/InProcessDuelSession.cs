@@ -22,8 +22,8 @@ public sealed class InProcessDuelSession : IDuelSession, IDisposable {
   /// Opens a match from the command-line fragment a deck-builder prints. Only
   /// <see cref="BoundaryAnswer.DuelOpened"/> is accepted as the answer; anything else is a failure.
   /// </summary>
-  /// <exception cref="BoundaryException">The engine rejected the opening.</exception>
-  /// <exception cref="MalformedBoundaryException">The engine's answer is one the client does not know.</exception>
+  /// <exception cref="BadlandsBoundaryException">The engine rejected the opening.</exception>
+  /// <exception cref="BadlandsProtocolException">The engine's answer is one the client does not know.</exception>
   public static InProcessDuelSession Open(string openingDocument) {
     if (openingDocument is null) throw new ArgumentNullException(nameof(openingDocument));
     // Unlike the remote open there is no channel yet to dispose on failure: the channel is only
@@ -39,8 +39,8 @@ public sealed class InProcessDuelSession : IDuelSession, IDisposable {
   /// <c>CARDS=</c> expects ahead of a deck's lines. Only the outcome is recognised here, and the catalogue itself is
   /// handed back for the caller to decide what to do with it.
   /// </summary>
-  /// <exception cref="BoundaryException">The engine refused a source or found a duplicate name.</exception>
-  /// <exception cref="MalformedBoundaryException">The engine's answer is one the client does not know.</exception>
+  /// <exception cref="BadlandsBoundaryException">The engine refused a source or found a duplicate name.</exception>
+  /// <exception cref="BadlandsProtocolException">The engine's answer is one the client does not know.</exception>
   public static CataloguedCardSet Catalogue(string catalogueRequest) {
     if (catalogueRequest is null) throw new ArgumentNullException(nameof(catalogueRequest));
     // Runs without any match open, so it can be called before Open to produce the CARDS=
@@ -79,8 +79,8 @@ public sealed class InProcessDuelSession : IDuelSession, IDisposable {
   public Recount SpectatorEventsSince(int revision) => protocol.SpectatorEventsSince(revision);
 
   /// <inheritdoc />
-  /// <exception cref="BoundaryException">The submission is stale, malformed, or answers a question that was not asked.</exception>
-  /// <exception cref="MalformedBoundaryException">The engine's answer is one the client does not know.</exception>
+  /// <exception cref="BadlandsBoundaryException">The submission is stale, malformed, or answers a question that was not asked.</exception>
+  /// <exception cref="BadlandsProtocolException">The engine's answer is one the client does not know.</exception>
   public Submitted Submit(Submission submission) {
     if (submission is null) throw new ArgumentNullException(nameof(submission));
     return protocol.Submit(submission);

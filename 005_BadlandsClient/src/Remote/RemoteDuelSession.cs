@@ -35,10 +35,8 @@ public sealed class RemoteDuelSession : IDuelSession, IDisposable {
   /// line. The outcome is judged on the engine's answer to that first line, not on anything the client inferred;
   /// a channel whose opening is not accepted is disposed here.
   /// </summary>
-  /// <exception cref="MalformedBoundaryException">The answer to the opening is not one the protocol knows.</exception>
-  /// <exception cref="RefusedCommandLineException">The engine refused the command line.</exception>
-  /// <exception cref="RefusedRequestException">The opening carried a verb across, which is a client bug.</exception>
-  /// <exception cref="EngineFault">The engine rejected the opening on its own seam.</exception>
+  /// <exception cref="BadlandsProtocolException">The answer to the opening is not one the protocol knows.</exception>
+  /// <exception cref="BadlandsBoundaryException">The engine did not open the duel.</exception>
   public static RemoteDuelSession Open(IDuelChannel channel, string openingDocument) {
     if (channel is null) throw new ArgumentNullException(nameof(channel));
     if (openingDocument is null) throw new ArgumentNullException(nameof(openingDocument));

@@ -6,7 +6,7 @@ using Badlands.Client.Wire;
 namespace Badlands.Client.Session;
 
 /// <summary>
-/// One answered question: the four values a <see cref="ProtocolRequest.Submit"/> carries. Nothing about it
+/// One answered question: the four values a <see cref="ProtocolRequest"/> carries. Nothing about it
 /// mentions the offer it was drawn from, so a stale one can cross the boundary and is refused there, on its own
 /// revision.
 /// </summary>

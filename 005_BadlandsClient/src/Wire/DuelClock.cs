@@ -5,7 +5,7 @@ namespace Badlands.Client.Wire;
 /// <summary>
 /// The clock's external state at one instant — the shape both clock implementations read and
 /// write, projected over each wire event:
-/// <see cref="DuelClockStatus"/> on the quorum-decided spectator snapshot, and the player
+/// the clock status on the quorum-decided spectator snapshot, and the player
 /// snapshot's redaction prefix surfacing the receiving player's own remaining budget
 /// (Engine.Multiplayer.Adapter). The wire carries remaining budget rather than a resume
 /// timestamp — local clocks share no origin and aligning them would converge the two
