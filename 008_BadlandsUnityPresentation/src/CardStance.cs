@@ -19,8 +19,8 @@ namespace Badlands.Unity.Presentation
         /// Unity keeps serialized values per instance, so these initializers only seed new or reset
         /// objects.
         /// </summary>
-        [SerializeField] private float riseFraction = 0.6f;
-        [SerializeField] private float leanFraction = 0.1f;
+        [SerializeField] private float riseFraction = DefaultRiseFraction;
+        [SerializeField] private float leanFraction = DefaultLeanFraction;
 
         public float RiseFraction => riseFraction;
 

@@ -11,8 +11,8 @@ namespace Badlands.Unity.Presentation
     /// </remarks>
     public sealed class CardZone : MonoBehaviour
     {
-        // LAYER 01 — Contents. The cards the last snapshot put here, in zone
-        // order, and the blanks that stood here before the current pass.
+        // The cards the last snapshot put here, in zone order, and the blanks
+        // that stood here before the current pass.
         private readonly List<CardEntity> cards = new List<CardEntity>();
         /// <summary>
         /// Blanks seen in the zone at Begin, reused by TakeBlank in order; blanksTaken marks how
@@ -21,30 +21,26 @@ namespace Badlands.Unity.Presentation
         private readonly List<CardEntity> spareBlanks = new List<CardEntity>();
         private int blanksTaken;
 
-        // LAYER 01 — Address. Referenced by: DuelPresenter.Apply. The address
-        // this zone stands at on the table, set by StandAt.
+        // The address this zone stands at on the table, set by StandAt.
         private ZoneAddress address;
         public ZoneAddress Address => address;
 
-        // LAYER 01 — Contents. Referenced by: DuelPresenter.Apply. The cards the
-        // last snapshot put here, in order.
+        // The cards the last snapshot put here, in order.
         public IReadOnlyList<CardEntity> Cards => cards;
 
-        // LAYER 01 — Affordances. Referenced by: DuelPresenter.Apply,
-        // CardReading.HighlightLegalCards. The answers the last snapshot says are
-        // open to mark up to this zone: each one's slot, kind, and card. The
-        // presenter draws what this declares and declares nothing itself.
+        // The answers the last snapshot says are open to mark up to this zone:
+        // each one's slot, kind, and card. The presenter draws what this
+        // declares and declares nothing itself.
         private readonly List<AnswerAffordance> answers = new List<AnswerAffordance>();
         public IReadOnlyList<AnswerAffordance> Answers => answers;
 
-        // LAYER 01 — Scale. Referenced by: DuelPresenter.Apply. The card count the
-        // last snapshot states for this zone; null where none is stated.
-        // Recorded, not drawn.
+        // The card count the last snapshot states for this zone; null where
+        // none is stated. Recorded, not drawn.
         private int? count;
         public int? Count => count;
 
-        // The writable list behind Answers.
         internal void StandAt(ZoneAddress at) => address = at;
+        // The writable list behind Answers.
         internal List<AnswerAffordance> AnswerEntries => answers;
 
         // Starts a pass: parks the blanks already standing here as spares for

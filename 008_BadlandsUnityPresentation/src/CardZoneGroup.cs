@@ -17,45 +17,40 @@ namespace Badlands.Unity.Presentation
         // applied to all three.
         [SerializeField, HideInInspector] float uniformScale = 1f;
 
-        // LAYER 01 — Identity. Referenced by: DuelPresenter.ResolveTable.
         // The side and zone kind this group stands for.
         [SerializeField] TableSide side;
         [SerializeField] ZoneKind kind;
 
-        // LAYER 01 — Identity. Referenced by: DuelPresenter.Stations,
-        // DuelPresenter.Management. The seat each group stands
-        // for, recorded by the presenter's walk; groups of no seat keep
-        // null.
+        // The seat each group stands for, recorded by the presenter's walk;
+        // groups of no seat keep null.
         PlayerId? owner;
 
         public PlayerId? Owner => owner;
 
-        // LAYER 01 — Party. The party whose cards stand in this group.
+        // The party whose cards stand in this group.
         public TableSide Side => side;
 
-        // LAYER 01 — Kind. Which seat zone these plots stand for; the walk
-        // registers the group under (owner, kind).
+        // Which seat zone these plots stand for; the walk registers the group
+        // under (owner, kind).
         public ZoneKind Kind => kind;
 
-        // LAYER 01 — Plots. Referenced by: DuelPresenter.SlotByPath,
-        // DuelPresenter.Snapshot, CardReading. This group's zone plots.
+        // This group's zone plots.
         readonly List<CardZone> zones = new List<CardZone>();
         public IReadOnlyList<CardZone> Zones => zones;
 
-        // LAYER 01 — Size. Referenced by: DuelPresenter.Snapshot. The number of
-        // zone plots to install here for this group's kind; null for kinds the
-        // table does not fix.
+        // The number of zone plots to install here for this group's kind; null
+        // for kinds the table does not fix.
         public int? FixedSize => FixedSizeOf(kind);
 
-        // LAYER 01 — Size. Authored once by ZoneKind.
+        // Authored once by ZoneKind.
         internal static int? FixedSizeOf(ZoneKind kind) => kind switch
         {
-            ZoneKind.Army => 5,
-            ZoneKind.TrapZone => 3,
-            ZoneKind.Legend => 1,
-            ZoneKind.Arena => 1,
+            ZoneKind.Army => ViewZones.ArmySlots,
+            ZoneKind.TrapZone => ViewZones.TrapSlots,
+            ZoneKind.Legend => ViewZones.LegendZones,
+            ZoneKind.Arena => ViewZones.ArenaZones,
             ZoneKind.Discard or ZoneKind.Exile or ZoneKind.MainDeck or ZoneKind.NexusDeck
-                => 1,
+                => ViewZones.PileZones,
             _ => null,
         };
 

@@ -284,9 +284,9 @@ namespace Badlands.Unity.Presentation
                 return;
             }
             // Back down: onto the pile where there is one, shrinking away.
-            float t2 = Mathf.Clamp01((elapsed - RisingSeconds - ShowingSeconds) / FallingSeconds);
+            float fall = Mathf.Clamp01((elapsed - RisingSeconds - ShowingSeconds) / FallingSeconds);
             // Quadratic ease-in on the way down: halfway through the fall, back = 0.25.
-            float back = t2 * t2;
+            float back = fall * fall;
             var toPile = showing.Pile;
             Vector3 restedAt;
             Quaternion restedTurned;
@@ -307,10 +307,10 @@ namespace Badlands.Unity.Presentation
             {
                 // The card's pose is read live each step, so a card that moved during the showing
                 // is followed.
-                var back2 = showing.Entity.transform;
-                restedAt = eyed.InverseTransformPoint(back2.position);
-                restedTurned = Quaternion.Inverse(eyed.rotation) * back2.rotation;
-                backScale = Vector3.Scale(back2.lossyScale, Inverse(eyed.lossyScale));
+                var entityPose = showing.Entity.transform;
+                restedAt = eyed.InverseTransformPoint(entityPose.position);
+                restedTurned = Quaternion.Inverse(eyed.rotation) * entityPose.rotation;
+                backScale = Vector3.Scale(entityPose.lossyScale, Inverse(eyed.lossyScale));
             }
             arc.localPosition = Vector3.Lerp(plate, restedAt, back);
             arc.localRotation = Quaternion.Slerp(Quaternion.identity, restedTurned, back);

@@ -13,8 +13,8 @@ namespace Badlands.Unity.Presentation
     [AddComponentMenu("Badlands/Chair Names")]
     public sealed class ChairNames : MonoBehaviour
     {
-        // LAYER 01 — Two Chairs. Referenced by: Name. The name each chair has
-        // been told to go by at run time.
+        // Referenced by: Name. The name each chair has been told to go by at
+        // run time.
         string writtenOne;
         string writtenTwo;
 

@@ -21,8 +21,8 @@ namespace Badlands.Unity.Presentation
         /// <summary>The call in force when none has been made.</summary>
         public const CoinFace DefaultCall = CoinFace.Heads;
 
-        // LAYER 01 — Pure. Who called the flip, who chose the opener, the call
-        // in force, and the clock's two figures.
+        // Who called the flip, who chose the opener, the call in force, and
+        // the clock's two figures.
         public CoinToss(
             PlayerId caller, PlayerId chooser, CoinFace? call,
             double? secondsToCall, double? secondsSinceCall)
@@ -53,7 +53,7 @@ namespace Badlands.Unity.Presentation
         /// </summary>
         public double? SecondsSinceCall { get; }
 
-        // LAYER 01 — Presentation. The face that landed, once a call stands.
+        // The face that landed, once a call stands.
         public CoinFace? LandedFace =>
             Call is CoinFace call ? Landed(Caller, Chooser, call) : null;
 

@@ -300,7 +300,7 @@ namespace Badlands.Unity.Presentation
             }
             // 2.4 s is DecidedSeconds (1.8) plus LeavingSeconds (0.6). The leaving class goes on
             // at 1.8 s, and the overlay hides once the 0.6 s exit has had time to run.
-            if (!double.IsNaN(decidedAt) && at - decidedAt >= 2.4)
+            if (!double.IsNaN(decidedAt) && at - decidedAt >= DecidedSeconds + LeavingSeconds)
             {
                 Forget();
                 // Forget leaves raised set while the board has a view, so later reads return
@@ -540,7 +540,7 @@ namespace Badlands.Unity.Presentation
 
             // Ten seconds until the deadline is known, then the time left to it, shown as whole
             // seconds.
-            double left = double.IsNaN(deadline) ? 10 : Math.Max(0, deadline - now);
+            double left = double.IsNaN(deadline) ? CoinToss.CallSeconds : Math.Max(0, deadline - now);
             int shown = (int)Math.Ceiling(left);
             bool hurry = calling && left <= HurrySeconds;
 
@@ -551,7 +551,7 @@ namespace Badlands.Unity.Presentation
             Seconds.EnableInClassList(SecondsHurryClass, hurry);
 
             // 1 full .. 0 empty; Countdown reads it.
-            Timer.userData = left / 10;
+            Timer.userData = left / CoinToss.CallSeconds;
             Timer.MarkDirtyRepaint();
 
             // The tick sounds once each time the whole-second figure drops within the hurry

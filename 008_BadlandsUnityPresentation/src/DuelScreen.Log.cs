@@ -195,9 +195,9 @@ namespace Badlands.Unity.Presentation
                 // the rest play at once.
                 if (chronicleRead)
                 {
-                    for (int heard0 = chronicled; heard0 < history.Count; heard0++)
+                    for (int at = chronicled; at < history.Count; at++)
                     {
-                        SoundCue? cue = DuelSounds.For(history[heard0], presenter.Viewer);
+                        SoundCue? cue = DuelSounds.For(history[at], presenter.Viewer);
                         if (cue.HasValue)
                         {
                             if (DuelSounds.Spaced(cue.Value))
@@ -215,9 +215,9 @@ namespace Badlands.Unity.Presentation
                 // During a replay the events read are also kept in chronicledEvents.
                 if (presenter.Replaying)
                 {
-                    for (int heard0 = chronicled; heard0 < history.Count; heard0++)
+                    for (int at = chronicled; at < history.Count; at++)
                     {
-                        chronicledEvents.Add(history[heard0]);
+                        chronicledEvents.Add(history[at]);
                     }
                 }
 
@@ -306,7 +306,7 @@ namespace Badlands.Unity.Presentation
             Notices.Insert(0, said);
             notices.Insert(0, new Notice(said));
             // At most five notices are kept; the oldest, at the end, are dropped first.
-            while (notices.Count > 5)
+            while (notices.Count > MostNotices)
             {
                 Drop(notices.Count - 1);
             }

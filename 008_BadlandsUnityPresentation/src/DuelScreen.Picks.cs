@@ -184,13 +184,13 @@ namespace Badlands.Unity.Presentation
             PlayAffordance ending = null;
             // OpenSet clears what was offered to pay when the question has changed since the last
             // call. It must run before the zones are walked.
-            var countenance = OpenSet();
+            var severalPick = OpenSet();
             payingWith.Clear();
             foreach (var zone in presenter.Zones)
                 foreach (var held in zone.Cards)
                 {
                     Dealt(held, zone);
-                    if (countenance != null && held.Answers.Count > 0) Flippable(held, zone, held.Answers[0], countenance);
+                    if (severalPick != null && held.Answers.Count > 0) Flippable(held, zone, held.Answers[0], severalPick);
                 }
             // One id can appear in several hand-play options, but it gets one item only.
             var handFlip = new HashSet<CardInstanceId>();

@@ -359,10 +359,10 @@ public sealed partial class DuelScreen : IDisposable
 
     private void Connected()
     {
-        var guest = presenter != null && presenter.HasView;
-        var watching = guest && presenter.Watching;
+        var live = presenter != null && presenter.HasView;
+        var watching = live && presenter.Watching;
         // The slow notice stays hidden while concluding and when there is no view.
-        Slow.style.display = link == DuelLink.Slow && guest && !Concluding ? DisplayStyle.Flex : DisplayStyle.None;
+        Slow.style.display = link == DuelLink.Slow && live && !Concluding ? DisplayStyle.Flex : DisplayStyle.None;
 
         // A lost link ends the panel only for a player. A watcher gets a banner instead.
         var over = link is DuelLink.EndedWhileAway or DuelLink.DidNotReturnInTime || link == DuelLink.Lost && !watching;
@@ -583,7 +583,7 @@ public sealed partial class DuelScreen : IDisposable
         plate.Add(TouchPhase);
         plate.Add(TouchTurn);
         touch.Add(plate);
-        touchTransition = new(plate, TouchPhase, TouchTurn, 240f);
+        touchTransition = new(plate, TouchPhase, TouchTurn, PhaseTransition.TouchMaxNameWidth);
         TouchEndPhase = new()
         {
             name = TouchEndPhaseName

@@ -40,8 +40,8 @@ public sealed partial class DuelScreen : System.IDisposable
         // placing waiting rather than dropping it.
         if (asks is not (Asking.ArmySlot or Asking.TrapZone or Asking.EquipmentWearer)) return;
         AnswerAffordance onlyChoice = Placing(asking);
-        // With more than one admissible placement the player must pick, so the placing stays open;
-        // with none admitted at all it is dropped below, and nothing is answered.
+        // With none admitted the placing waits; with other placements admitted the player must pick,
+        // so the placing is dropped below and nothing is answered.
         if (onlyChoice == null && !presenter.AdmitsAny(asking)) return;
         placing = null;
         Action<OfferedAnswer> answered = Answered;

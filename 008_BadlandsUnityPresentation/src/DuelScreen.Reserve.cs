@@ -114,8 +114,8 @@ namespace Badlands.Unity.Presentation
             Chooser();
         }
 
-        /// <summary>The screen's reserve viewer for an owner: the usual one in a dual, the
-        /// far one beside it in a replay (PRD §User Stories 61-63, 66).</summary>
+        /// <summary>The screen's reserve viewer for an owner: the usual one in a duel, the
+        /// far one beside it in a replay.</summary>
         public Button ReserveView { get; private set; }
         public Button FarReserveView { get; private set; }
 
@@ -346,7 +346,7 @@ namespace Badlands.Unity.Presentation
         }
 
         /// <summary>Where a reserve viewer goes: one side of its own band, with a finger's
-        /// own margin, somewhere no cover already has it (PRD §User Stories 73, 120).</summary>
+        /// own margin, somewhere no cover already has it.</summary>
         private Rect? RoomBeside(Rect band, Vector2 size, List<Rect> taken, Rect whole)
         {
             var pad = screenRoot.resolvedStyle;
@@ -375,14 +375,13 @@ namespace Badlands.Unity.Presentation
         /// away from the middle of the screen first, the side toward it last.</summary>
         private static Vector2[] Beside(Rect band, Vector2 size, Rect whole)
         {
-            const float gap = 8;
             // A band taller than wide is flanked left or right; otherwise the spots go above or
             // below, mirrored by which half of the screen the band's center is in.
             if (band.height >= band.width)
             {
                 var rightward = band.center.x >= whole.center.x;
-                var outer = rightward ? band.xMax + gap : band.xMin - gap - size.x;
-                var inner = rightward ? band.xMin - gap - size.x : band.xMax + gap;
+                var outer = rightward ? band.xMax + ReserveViewGap : band.xMin - ReserveViewGap - size.x;
+                var inner = rightward ? band.xMin - ReserveViewGap - size.x : band.xMax + ReserveViewGap;
                 var centerX = band.center.x - size.x / 2;
                 var middle = band.center.y - size.y / 2;
                 var raised = band.center.y >= whole.center.y;
@@ -391,27 +390,25 @@ namespace Badlands.Unity.Presentation
                     new Vector2(outer, middle),
                     new Vector2(outer, raised ? band.yMax - size.y : band.yMin),
                     new Vector2(outer, raised ? band.yMin : band.yMax - size.y),
-                    new Vector2(centerX, raised ? band.yMax + gap : band.yMin - gap - size.y),
-                    new Vector2(centerX, raised ? band.yMin - gap - size.y : band.yMax + gap),
+                    new Vector2(centerX, raised ? band.yMax + ReserveViewGap : band.yMin - ReserveViewGap - size.y),
+                    new Vector2(centerX, raised ? band.yMin - ReserveViewGap - size.y : band.yMax + ReserveViewGap),
                     new Vector2(inner, middle)
                 };
             }
             var upward = band.center.y >= whole.center.y;
-            var nearer = upward ? band.yMax + gap : band.yMin - gap - size.y;
-            var farther = upward ? band.yMin - gap - size.y : band.yMax + gap;
-            // Despite its name this is a horizontal position: the band's center x less half the
-            // button width.
-            var centerY = band.center.x - size.x / 2;
+            var nearer = upward ? band.yMax + ReserveViewGap : band.yMin - ReserveViewGap - size.y;
+            var farther = upward ? band.yMin - ReserveViewGap - size.y : band.yMax + ReserveViewGap;
+            var centeredX = band.center.x - size.x / 2;
             var offside = band.center.y - size.y / 2;
             var right = band.center.x >= whole.center.x;
             return new[]
             {
-                new Vector2(centerY, nearer),
+                new Vector2(centeredX, nearer),
                 new Vector2(right ? band.xMax - size.x : band.xMin, nearer),
                 new Vector2(right ? band.xMin : band.xMax - size.x, nearer),
-                new Vector2(right ? band.xMax + gap : band.xMin - gap - size.x, offside),
-                new Vector2(right ? band.xMin - gap - size.x : band.xMax + gap, offside),
-                new Vector2(centerY, farther)
+                new Vector2(right ? band.xMax + ReserveViewGap : band.xMin - ReserveViewGap - size.x, offside),
+                new Vector2(right ? band.xMin - ReserveViewGap - size.x : band.xMax + ReserveViewGap, offside),
+                new Vector2(centeredX, farther)
             };
         }
 
@@ -464,7 +461,7 @@ namespace Badlands.Unity.Presentation
                    || (FarReserveView != null && (picked == FarReserveView || FarReserveView.Contains(picked)));
         }
 
-        /// <summary>The open chain list, every entry its own control (PRD §User Stories 82, 85).</summary>
+        /// <summary>The open chain list, every entry its own control.</summary>
         public VisualElement DeclareChooser { get; private set; }
         public IReadOnlyList<Button> DeclareChoices => declareChoices;
 

@@ -65,7 +65,7 @@ namespace Badlands.Unity.Presentation
         public static float MarkWidthOf(ReplayMove move) => move switch
         {
             ReplayMove.LegendKill => 6f,
-            _ => 2f,
+            _ => MarkWidth,
         };
 
         /// <summary>Takes the transport's state: where the reel is, how long it is, whether it runs,
@@ -433,7 +433,7 @@ namespace Badlands.Unity.Presentation
                 return;
             // The hold after leaving the band is three seconds on a touch layout and half a second
             // otherwise.
-            var hold = TouchLayout.On(screenRoot) ? 3d : 0.5;
+            var hold = TouchLayout.On(screenRoot) ? TransportTouchGrace : TransportMouseGrace;
             var eager = TransportPaused || Scrubbing || inBand || transportNow - bandAt < hold;
             if (eager != TransportUp)
                 Hoisted(eager);
@@ -615,17 +615,17 @@ namespace Badlands.Unity.Presentation
             foreach (var zone in group.Zones)
             {
                 var transform = zone.transform;
-                var card = new[]
+                var corners = new[]
                 {
                     transform.TransformPoint(new Vector3(-half, -halfHeight, 0f)),
                     transform.TransformPoint(new Vector3(half, -halfHeight, 0f)),
                     transform.TransformPoint(new Vector3(-half, halfHeight, 0f)),
                     transform.TransformPoint(new Vector3(half, halfHeight, 0f)),
                 };
-                round = Joined(round, Screened(card, whole));
-                foreach (var card2 in zone.Cards)
+                round = Joined(round, Screened(corners, whole));
+                foreach (var card in zone.Cards)
                 {
-                    var reached = Seen(card2, whole);
+                    var reached = Seen(card, whole);
                     // Cards projecting under a unit are left out so they do not stretch the union.
                     if (reached.width >= 1f && reached.height >= 1f)
                         round = Joined(round, reached);

@@ -790,8 +790,7 @@ namespace Badlands.Unity.Presentation
             Camera camera,
             Vector2 screenPosition)
         {
-            var meant = Meant(board, dragged, camera, screenPosition, out _);
-            return meant;
+            return Meant(board, dragged, camera, screenPosition, out _);
         }
 
         /// <summary>
@@ -916,11 +915,11 @@ namespace Badlands.Unity.Presentation
             area = default;
             var viewerHand = board.Group(board.Viewer, ZoneKind.Hand);
             var opponentHand = board.Group(board.Opponent, ZoneKind.Hand);
-            var viewerArena = board.Group(board.Viewer, ZoneKind.Reserve);
-            var opponentArena = board.Group(board.Opponent, ZoneKind.Reserve);
+            var viewerReserve = board.Group(board.Viewer, ZoneKind.Reserve);
+            var opponentReserve = board.Group(board.Opponent, ZoneKind.Reserve);
 
             if (viewerHand == null || opponentHand == null
-                || viewerArena == null || opponentArena == null)
+                || viewerReserve == null || opponentReserve == null)
             {
                 return false;
             }
@@ -928,8 +927,8 @@ namespace Badlands.Unity.Presentation
             var root = board.transform;
             var bottomRow = root.InverseTransformPoint(viewerHand.transform.position);
             var topRow = root.InverseTransformPoint(opponentHand.transform.position);
-            var bottomArena = root.InverseTransformPoint(viewerArena.transform.position);
-            var topArena = root.InverseTransformPoint(opponentArena.transform.position);
+            var bottomReserve = root.InverseTransformPoint(viewerReserve.transform.position);
+            var topReserve = root.InverseTransformPoint(opponentReserve.transform.position);
             // The area is inset by half a card height on both axes, so a card centred in it stays
             // fully inside the rows and columns. For example, hands at y = -4 and 4, a CardHeight
             // of 1.4 and reserves at x = ±5 give y from -3.3 to 3.3 and x from -4.3 to 4.3.
@@ -937,7 +936,7 @@ namespace Badlands.Unity.Presentation
             var low = Mathf.Min(bottomRow.y, topRow.y) + insetY;
             var high = Mathf.Max(bottomRow.y, topRow.y) - insetY;
             var half = Mathf.Min(
-                          Mathf.Abs(bottomArena.x), Mathf.Abs(topArena.x))
+                          Mathf.Abs(bottomReserve.x), Mathf.Abs(topReserve.x))
                        - insetY;
 
             // When the rows or columns sit too close for the inset, the rect would be empty or

@@ -165,12 +165,12 @@ namespace Badlands.Unity.Presentation
                     position,
                     Quaternion.Euler(
                         0f,
-                        cardYRotation + 180f,
-                        mirrored ? 180f + rollAngle : -rollAngle));
+                        cardYRotation + HalfTurn,
+                        mirrored ? HalfTurn + rollAngle : -rollAngle));
             }
             return new Pose(
                 new Vector3(position.x, position.y, -place * depthStep),
-                Quaternion.Euler(0f, cardYRotation, mirrored ? 180f - rollAngle : rollAngle));
+                Quaternion.Euler(0f, cardYRotation, mirrored ? HalfTurn - rollAngle : rollAngle));
         }
 
         private float SpreadOver(int cards)

@@ -89,10 +89,10 @@ namespace Badlands.Unity.Presentation
             // The card's centre sits a quarter of the view's width left of middle: half of the
             // half-width, times the aspect.
             float x = -0.5f * across * camera.aspect;
-            float height1 = -lower * across;
+            float centreY = -lower * across;
             return new Vector2(
-                Down(camera, new Vector3(x, height1 + height * across, reach)),
-                Down(camera, new Vector3(x, height1 - height * across, reach)));
+                Down(camera, new Vector3(x, centreY + height * across, reach)),
+                Down(camera, new Vector3(x, centreY - height * across, reach)));
         }
 
         private static float Down(Camera camera, Vector3 local)

@@ -45,8 +45,8 @@ namespace Badlands.Unity.Presentation
             {
                 // Army places 0–4 are index 0–4, and trap places 0–2 are index 5–7. Any slot
                 // outside these ranges is -1 and is skipped.
-                case ZoneKind.Army: return slot >= 0 && slot < 5 ? slot : -1;
-                case ZoneKind.TrapZone: return slot >= 0 && slot < 3 ? 5 + slot : -1;
+                case ZoneKind.Army: return slot >= 0 && slot < ViewZones.ArmySlots ? slot : -1;
+                case ZoneKind.TrapZone: return slot >= 0 && slot < ViewZones.TrapSlots ? 5 + slot : -1;
                 case ZoneKind.MainDeck: return 8;
                 case ZoneKind.NexusDeck: return 9;
                 // The slot is ignored, so every reserve zone maps to index 10.

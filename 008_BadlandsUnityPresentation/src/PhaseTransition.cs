@@ -41,7 +41,7 @@ namespace Badlands.Unity.Presentation
         string fitted = null;
         readonly float maxNameWidth;
 
-        public PhaseTransition(VisualElement strip, Label phase, Label turn) : this(strip, phase, turn, 500f)
+        public PhaseTransition(VisualElement strip, Label phase, Label turn) : this(strip, phase, turn, MaxNameWidth)
         {
         }
 

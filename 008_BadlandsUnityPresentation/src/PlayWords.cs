@@ -893,13 +893,13 @@ namespace Badlands.Unity.Presentation
                 return several;
             }
 
-            var several2 = new List<T>();
+            var single = new List<T>();
             if (one.HasValue)
             {
-                several2.Add(one.Value);
+                single.Add(one.Value);
             }
 
-            return several2;
+            return single;
         }
 
         /// <summary>

@@ -308,10 +308,10 @@ namespace Badlands.Unity.Presentation {
 					// Only the rise that crosses the target counts as completing it; a count that
 					// was already met and rises further pops without that flag.
 					bool complete = now[i] >= targets[i] && from < targets[i];
-					tracker.PopFrom(this, now[i] - from, complete, staggered * 0.12);
+					tracker.PopFrom(this, now[i] - from, complete, staggered * QuestTracker.Stagger);
 					// The row's light starts with its own pop, so the pops and lit rows run in
 					// order 0.12s apart: the first rise at 0, the second at 0.12 and so on.
-					rolledAt[i] = tracker.Clock + staggered * 0.12;
+					rolledAt[i] = tracker.Clock + staggered * QuestTracker.Stagger;
 					staggered++;
 				}
 			}
@@ -329,8 +329,8 @@ namespace Badlands.Unity.Presentation {
 				if (progress[i] >= targets[i])
 					continue;
 				if (animate) {
-					tracker.PopFrom(this, targets[i] - progress[i], true, staggered * 0.12);
-					rolledAt[i] = tracker.Clock + staggered * 0.12;
+					tracker.PopFrom(this, targets[i] - progress[i], true, staggered * QuestTracker.Stagger);
+					rolledAt[i] = tracker.Clock + staggered * QuestTracker.Stagger;
 				}
 				progress[i] = targets[i];
 				staggered++;
@@ -341,7 +341,7 @@ namespace Badlands.Unity.Presentation {
 			reserveBefore = reserveWas;
 			if (animate) {
 				// The seal waits out the last roll's stagger before it closes the ring.
-				sealAt = tracker.Clock + System.Math.Max(0, staggered - 1) * 0.12 + 0.4;
+				sealAt = tracker.Clock + System.Math.Max(0, staggered - 1) * QuestTracker.Stagger + QuestTracker.SealDelay;
 			} else
 				Sealed();
 			Drawn();
@@ -369,7 +369,7 @@ namespace Badlands.Unity.Presentation {
 			if (!double.IsNaN(startedAt)) {
 				// The fly-in lasts 0.3s. The badge grows to 1.15 over the first 60% and settles
 				// back to 1 over the rest; the plate fades in and drops 8px into place.
-				float t = (float) ((now - startedAt) / 0.3);
+				float t = (float) ((now - startedAt) / QuestTracker.StartSeconds);
 				if (t >= 1f) {
 					startedAt = double.NaN;
 					Badge.style.scale = StyleKeyword.Null;
@@ -405,7 +405,7 @@ namespace Badlands.Unity.Presentation {
 					row.Root.AddToClassList("duel-quest__row--lit");
 					// The count eases in over its first 0.25s, moving 6px down to rest and fading
 					// in, while the row stays lit for the full 0.7s.
-					float u = (float) System.Math.Min(1d, age / 0.25);
+					float u = (float) System.Math.Min(1d, age / QuestTracker.RollSeconds);
 					row.Count.style.translate = new Translate(0, new Length((1f - u) * -6f));
 					row.Count.style.opacity = u;
 				}
@@ -414,7 +414,7 @@ namespace Badlands.Unity.Presentation {
 			if (!double.IsNaN(endingAt)) {
 				// The melt also takes 0.3s, shrinking the badge to nothing and lifting the plate
 				// 8px as it fades; at the end the plate is hidden and the method stops.
-				float t = (float) ((now - endingAt) / 0.3);
+				float t = (float) ((now - endingAt) / QuestTracker.EndSeconds);
 				if (t >= 1f) {
 					Hide();
 					return;

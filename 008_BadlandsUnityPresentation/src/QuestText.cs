@@ -81,11 +81,11 @@ namespace Badlands.Unity.Presentation
             int[] targets = new int[count];
             for (int objective = 0; objective < count; objective++)
             {
-                bool told0 = objective < shapes.Count;
-                int at = told0 ? shapes[objective] : -1;
+                bool listed = objective < shapes.Count;
+                int at = listed ? shapes[objective] : -1;
                 // Missing rows get empty text and a target of one.
-                objectives[objective] = told0 ? Stopped(told[at]) : string.Empty; // a row past the objectives says nothing
-                targets[objective] = told0 ? FirstNumber(asked[at]) : 1;
+                objectives[objective] = listed ? Stopped(told[at]) : string.Empty; // a row past the objectives says nothing
+                targets[objective] = listed ? FirstNumber(asked[at]) : 1;
             }
 
             string chips = string.Empty;

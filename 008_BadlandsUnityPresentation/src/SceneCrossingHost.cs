@@ -41,7 +41,7 @@ namespace Badlands.Unity.Presentation
             PanelSettings panel = TouchLayout.Copy(assets.Panel);
             panel.name = "scene crossing panel";
             // Sorted at 1000 so the crossing draws over every other panel on screen.
-            panel.sortingOrder = 1000f;
+            panel.sortingOrder = SceneCrossing.PanelSortingOrder;
             panel.hideFlags = HideFlags.DontUnloadUnusedAsset;
 
             UIDocument document = host.AddComponent<UIDocument>();

@@ -71,14 +71,14 @@ public sealed class TableDressing : MonoBehaviour
         TableDressingCatalogue from = Catalogue;
         // The near result only says whether the near end wears the default; it is combined with
         // the far result for the divider.
-        bool bothShipped = Wear(nearMat, from, nearPlaymat, far: false);
+        bool nearShipped = Wear(nearMat, from, nearPlaymat, far: false);
         bool farShipped = Wear(farMat, from, farPlaymat, far: true);
 
         if (divider != null)
         {
             // Hidden only when both ends wear the default playmat; with no catalogue both report
             // true, so the divider is hidden.
-            divider.enabled = !(bothShipped && farShipped);
+            divider.enabled = !(nearShipped && farShipped);
         }
 
         // Earlier scenery goes before new roots stand, so a repeated dressing never leaves two

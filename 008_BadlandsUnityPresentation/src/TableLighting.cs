@@ -177,7 +177,7 @@ public sealed class TableLighting : MonoBehaviour
 
     private Vector4 Untone()
     {
-        bool aced = false;
+        bool neutralTonemapped = false;
         float contrast = 0f;
         float saturation = 0f;
         foreach (Volume volume in SceneVolumes())
@@ -193,7 +193,7 @@ public sealed class TableLighting : MonoBehaviour
             if (volume.sharedProfile.TryGet(out Tonemapping tonemapping) && tonemapping.active)
             {
                 // Any one active neutral tonemapper across the volumes sets the flag.
-                aced |= tonemapping.mode.value == TonemappingMode.Neutral;
+                neutralTonemapped |= tonemapping.mode.value == TonemappingMode.Neutral;
             }
 
             if (volume.sharedProfile.TryGet(out ColorAdjustments color) && color.active)
@@ -205,9 +205,9 @@ public sealed class TableLighting : MonoBehaviour
 
         // Contrast and saturation are percentages: a summed contrast of 20 gives a factor of 1.2,
         // and -50 saturation gives 0.5.
-        return !aced && contrast == 0f && saturation == 0f
+        return !neutralTonemapped && contrast == 0f && saturation == 0f
             ? Vector4.zero
-            : new Vector4(aced ? 1f : 0f, 1f + contrast / 100f, 1f + saturation / 100f, 1f);
+            : new Vector4(neutralTonemapped ? 1f : 0f, 1f + contrast / 100f, 1f + saturation / 100f, 1f);
     }
 
     private IEnumerable<Volume> SceneVolumes()

@@ -267,8 +267,7 @@ namespace Badlands.Unity.Presentation.LiveCard
             LineMetrics lines = MetricsOf(face);
             // Title and every other face each get their own copy of a cut, because the metrics
             // differ and one asset cannot carry both.
-            FontAsset fallback = Dynamic(CjkFiles[cut], lines, Family(face));
-            return fallback;
+            return Dynamic(CjkFiles[cut], lines, Family(face));
         }
 
         private static string Family(CardTypeface face)

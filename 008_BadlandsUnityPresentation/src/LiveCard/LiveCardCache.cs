@@ -212,8 +212,8 @@ namespace Badlands.Unity.Presentation.LiveCard
             // so it still never goes past Tallest.
             this.Draw(this.ahead
                 ? Fit(new Vector2Int(
-                      Mathf.CeilToInt(seen.x * 1.25f),
-                      Mathf.CeilToInt(seen.y * 1.25f)))
+                      Mathf.CeilToInt(seen.x * Headroom),
+                      Mathf.CeilToInt(seen.y * Headroom)))
                 : exact);
             return true;
         }
@@ -673,15 +673,15 @@ namespace Badlands.Unity.Presentation.LiveCard
                     // The top and bottom edges are shifted sideways by different amounts, which
                     // gives the text its lean. The corners run top-left, top-right, bottom-right,
                     // bottom-left.
-                    var top = quad.Card.xMin + quad.SkewTop;
+                    var topLeft = quad.Card.xMin + quad.SkewTop;
                     var topRight = quad.Card.xMax + quad.SkewTop;
-                    var bottom = quad.Card.xMin + quad.SkewBottom;
+                    var bottomLeft = quad.Card.xMin + quad.SkewBottom;
                     var bottomRight = quad.Card.xMax + quad.SkewBottom;
                     Corner(
                         vertices,
                         uvs,
                         codes,
-                        top,
+                        topLeft,
                         quad.Card.yMin,
                         quad.Atlas.xMin,
                         quad.Atlas.yMax,
@@ -708,7 +708,7 @@ namespace Badlands.Unity.Presentation.LiveCard
                         vertices,
                         uvs,
                         codes,
-                        bottom,
+                        bottomLeft,
                         quad.Card.yMax,
                         quad.Atlas.xMin,
                         quad.Atlas.yMin,

@@ -387,8 +387,8 @@ namespace Badlands.Unity.Presentation.LiveCard
          var panelLeft = left + X( inset ) ;
          var panelWidth = X( panel - inset ) ;
          var indent = X( 1f ) ;
-         var plate = CardFonts.MetricsOf( CardTypeface.TextBoldItalic ) ;
-         var glyphHeight = plate.Height * RequirementSize ;
+         var metrics = CardFonts.MetricsOf( CardTypeface.TextBoldItalic ) ;
+         var glyphHeight = metrics.Height * RequirementSize ;
          var gap = Y( 0.43216082f ) ;
          var border = Y( 0.1f ) ;
 
@@ -418,7 +418,7 @@ namespace Badlands.Unity.Presentation.LiveCard
             ceiling.Insert( 0 , bar ) ;
 
             face.Place(
-               set[ i ] , CardElement.Requirement , i , panelLeft , top + border + plate.Ascent * RequirementSize ,
+               set[ i ] , CardElement.Requirement , i , panelLeft , top + border + metrics.Ascent * RequirementSize ,
                RequirementSize , White , Black , Y( 0.3f ) , true , 1f , indent ) ;
 
             // The hit area is clipped at RequirementCeiling, so a tall stack cannot claim space
