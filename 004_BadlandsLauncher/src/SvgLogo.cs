@@ -25,7 +25,6 @@ namespace Badlands.Launcher
         public const string Resource = "logo.svg";
 
         private readonly List<Shape> shapes = new List<Shape>();
-        private string inheritedFill = "#000";                  /* SVG's own default, until a group names one */
 
         private SvgLogo(RectangleF viewBox) => ViewBox = viewBox;
 
@@ -63,7 +62,7 @@ namespace Badlands.Launcher
                 clips[clip.GetAttribute("id")] = rectangles.ToArray();
             }
 
-            logo.Walk(root, null, clips);
+            logo.Walk(root, null, "#000", clips);                  /* SVG's own default fill */
             return logo;
         }
 
@@ -107,7 +106,7 @@ namespace Badlands.Launcher
             g.Restore(state);
         }
 
-        private void Walk(XmlElement element, RectangleF[] clip, Dictionary<string, RectangleF[]> clips)
+        private void Walk(XmlElement element, RectangleF[] clip, string fill, Dictionary<string, RectangleF[]> clips)
         {
             foreach (var node in element.ChildNodes)
             {
@@ -123,30 +122,24 @@ namespace Badlands.Launcher
                     if (!id.Success || !clips.TryGetValue(id.Groups[1].Value, out childClip))
                         throw new FormatException("The logo clips to " + reference + ", which it does not define.");
                 }
+                // A child's fill, like its clip, is its parent's unless it names its own.
+                var childFill = style.TryGetValue("fill", out var own) ? own : fill;
 
                 switch (child.LocalName)
                 {
                     case "defs": break;                                 /* read where it is referenced */
                     case "clipPath": break;
                     case "metadata": break;                             /* what it says about itself */
-                    case "g":
-                    {
-                        var outerFill = inheritedFill;
-                        if (style.TryGetValue("fill", out var groupFill)) inheritedFill = groupFill;
-                        Walk(child, childClip, clips);
-                        inheritedFill = outerFill;
-                        break;
-                    }
-                    case "path": Add(PathOf(child.GetAttribute("d")), style, childClip); break;
-                    case "polygon": Add(PolygonOf(child.GetAttribute("points")), style, childClip); break;
+                    case "g": Walk(child, childClip, childFill, clips); break;
+                    case "path": Add(PathOf(child.GetAttribute("d")), childFill, childClip); break;
+                    case "polygon": Add(PolygonOf(child.GetAttribute("points")), childFill, childClip); break;
                     default: throw new FormatException("The logo draws a <" + child.LocalName + ">, which the launcher does not read.");
                 }
             }
         }
 
-        private void Add(GraphicsPath path, Dictionary<string, string> style, RectangleF[] clip)
+        private void Add(GraphicsPath path, string fill, RectangleF[] clip)
         {
-            var fill = style.TryGetValue("fill", out var f) ? f : inheritedFill;      /* the group's, else SVG's own default */
             // A shape with no fill draws nothing, so its path is disposed here, since no Shape
             // will own it.
             if (fill == "none") { path.Dispose(); return; }
