@@ -155,13 +155,6 @@ public sealed class TableLighting : MonoBehaviour
         float tint = 0f;
         foreach (Volume volume in SceneVolumes())
         {
-            // Only enabled global volumes with a profile affect the whole scene's colour.
-            if (volume == gradeVolume || volume == bloomVolume || !volume.isGlobal
-                || !volume.enabled || volume.sharedProfile == null)
-            {
-                continue;
-            }
-
             if (volume.sharedProfile.TryGet(out WhiteBalance balance) && balance.active)
             {
                 temperature += balance.temperature.overrideState
@@ -182,14 +175,6 @@ public sealed class TableLighting : MonoBehaviour
         float saturation = 0f;
         foreach (Volume volume in SceneVolumes())
         {
-            // The table's own grade and bloom volumes are skipped so the mats undo only the rest
-            // of the scene's grading.
-            if (volume == gradeVolume || volume == bloomVolume || !volume.isGlobal
-                || !volume.enabled || volume.sharedProfile == null)
-            {
-                continue;
-            }
-
             if (volume.sharedProfile.TryGet(out Tonemapping tonemapping) && tonemapping.active)
             {
                 // Any one active neutral tonemapper across the volumes sets the flag.
@@ -216,8 +201,12 @@ public sealed class TableLighting : MonoBehaviour
                      FindObjectsInactive.Exclude, FindObjectsSortMode.None))
         {
             // Only volumes in this component's own scene are read, so other loaded scenes do not
-            // affect the untone.
-            if (volume.gameObject.scene == gameObject.scene)
+            // affect the untone. Only enabled global volumes with a profile affect the whole
+            // scene's colour, and the table's own grade and bloom volumes are skipped so the mats
+            // undo only the rest of the scene's grading.
+            if (volume.gameObject.scene == gameObject.scene && volume != gradeVolume
+                && volume != bloomVolume && volume.isGlobal && volume.enabled
+                && volume.sharedProfile != null)
             {
                 yield return volume;
             }
