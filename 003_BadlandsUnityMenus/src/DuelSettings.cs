@@ -151,7 +151,8 @@ namespace Badlands.Unity.Menus
             if (touch) TouchLayout.Lay(Panel, null, dpi, widePixels, tallPixels, true);
             var holder = new GameObject("Duel settings document") { hideFlags = HideFlags.DontSave };
             // The holder stays inactive while the UIDocument is added and given its panel, and is
-            // activated only once its panel is set, so the document comes up on this panel rather than on none.
+            // activated only once its panel is set, so the document comes up on this panel rather
+            // than on none.
             holder.SetActive(false);
             holder.transform.SetParent(transform, false);
             document = holder.AddComponent<UIDocument>();
