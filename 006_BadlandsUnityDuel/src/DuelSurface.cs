@@ -567,10 +567,12 @@ namespace Badlands.Unity.Duel
                     continue;
                 }
                 // An answer naming no offered option gets one more answer to the same question,
-                // redrawn from choices, instead of a refused command.
+                // redrawn from choices, instead of a refused command; a second such refusal means
+                // the question went stale, so the command is reported as not standing.
                 if (outcome is Submitted.Refused refused && refused.Rule == ProtocolRule.NoSuchOption && asked != null)
                 {
                     submission = Answered(choices, player, asked);
+                    asked = null;
                     if (submission == null)
                     {
                         break;
