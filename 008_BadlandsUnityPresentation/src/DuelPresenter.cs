@@ -1528,9 +1528,9 @@ namespace Badlands.Unity.Presentation
             if (!regardless && offer != null && now.Equals(stood)) { return; }
             stood = now;
             // The events are recounted before Show, so the view drawn carries the events that led
-            // to it in Since.
+            // to it in Since, and Show adds them to the history.
             Recounted(now.Revision);
-            Show(playing.View(seat), playing.Revealed(seat), printed);
+            Show(playing.View(seat), playing.Revealed(seat), printed, sinceDrawn);
             offer = playing.Actions(seat);
             question = null;
             redirecting = null;
@@ -1541,7 +1541,7 @@ namespace Badlands.Unity.Presentation
         /// <summary>Hear what the session recorded past the revision already heard.</summary>
         private void Recounted(int revision)
         {
-            if (revision == heard) { return; }
+            if (revision == heard) { sinceDrawn = null; return; }
             // The recount is asked from the revision already heard, so events are never added to
             // the history twice; heard moves on even when the recount has an unexpected type.
             Recount.Since recount = playing.EventsSince(heard, seat) as Recount.Since;
@@ -1552,7 +1552,6 @@ namespace Badlands.Unity.Presentation
             if (recount != null && recount.Events.Count > 0)
             {
                 recent = recount.Events;
-                history.AddRange(recount.Events);
             }
         }
 

@@ -64,6 +64,9 @@ namespace Badlands.Unity.Presentation
             string joined = string.Join("\n", names);
             if (joined == fitted) return;
 
+            // Clears any earlier shrink first, so the names are measured, and resolvedStyle
+            // reports, the stylesheet size that the scale is based on.
+            phase.style.fontSize = StyleKeyword.Null;
             float widest = 0f;
             foreach (string name in names)
                 widest = Mathf.Max(widest, phase.MeasureTextSize(name, 0, VisualElement.MeasureMode.Undefined, 0, VisualElement.MeasureMode.Undefined).x);
@@ -72,9 +75,6 @@ namespace Badlands.Unity.Presentation
             if (widest <= 1f || float.IsNaN(widest)) return;
 
             fitted = joined;
-            // Clears any earlier shrink so resolvedStyle reports the stylesheet size that the
-            // scale is based on.
-            phase.style.fontSize = StyleKeyword.Null;
             if (widest > maxNameWidth)
             {
                 // Scales the font by the overflow ratio, e.g. 32px with a 750px widest name and a

@@ -440,9 +440,10 @@ namespace Badlands.Unity.Presentation
         {
             Debug.LogError($"the scene crossing failed: {why}. The plate is lifted off the scene that is still there");
             Passage failed = passage;
-            // The passage is cleared before Undo and the handlers run, so a crossing asked for
-            // from Failed is not turned away as in flight.
+            // The passage is cleared and the cover lowered before Undo and the handlers run, so a
+            // crossing asked for from Failed is not turned away as in flight and keeps its cover.
             passage = null;
+            Lower();
             if (failed != null && failed.Entry)
             {
                 // A load that was started is let activate and then unloaded, because a held-back
@@ -451,7 +452,6 @@ namespace Badlands.Unity.Presentation
                 Action failed_failed = Failed;
                 failed_failed?.Invoke();
             }
-            Lower();
         }
 
         /// <summary>The cover a crossing stands for while its cover is up.</summary>

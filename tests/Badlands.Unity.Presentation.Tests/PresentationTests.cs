@@ -115,6 +115,24 @@ public class PresentationTests
         {
             Event: DisclosedEvent.CardMoved { Card: var moved, To: ZoneRef.Army }
         } && moved == played);
+        // What the move's view was drawn with is the events that led to it, each heard once.
+        Assert.Equal(board.History.Skip(heard), board.Since!);
+    }
+
+    [Fact]
+    public void ThePhaseLabelIsFittedAnewToANewNameList()
+    {
+        var phase = new Label();
+        var fitting = new PhaseTransition(null!, phase, new Label(), 100f);
+
+        // At the stylesheet's 12px a glyph is 6.6px wide: thirty take 198px, shrunk to fit 100px.
+        fitting.Fit([new string('a', 30)]);
+        Assert.Equal(6f, phase.style.fontSize.value.value);
+
+        // Twenty take 132px at the stylesheet size, whatever the earlier list shrank the font to.
+        fitting.Fit([new string('b', 20)]);
+        Assert.Equal(9f, phase.style.fontSize.value.value);
+        Assert.Equal(102f, phase.style.minWidth.value.value);
     }
 
     [Fact]
@@ -184,5 +202,28 @@ public class PresentationTests
         crossing.Return("Menus");
         Assert.True(UnityHost.RunUntil(() => { crossing.Tick(1f / 60f); return SceneManager.GetActiveScene().name == "Menus"; }));
         Assert.True(UnityHost.RunUntil(() => { crossing.Tick(1f / 60f); return crossing.Idle; }));
+    }
+
+    [Fact]
+    public void AReturnAskedForWhenAnEntryFailsIsCarriedOut()
+    {
+        var plate = UnityHost.LoadUxml(Path.Combine(Part, "UI", "components", "CrossingPlate.uxml"));
+        UnityHost.RegisterScene("Menus", () => new GameObject("menus"));
+        Enter("Failing", () => UnityEngine.Object.DontDestroyOnLoad(new GameObject("cover").AddComponent<UIDocument>().gameObject));
+        var cover = UnityHost.Roots().First();
+        using var scenes = new UnityScenes();
+        using var crossing = new SceneCrossing(scenes, new CrossingPlate(cover, plate));
+        Action back = () => crossing.Return("Menus");
+        SceneCrossing.Failed += back;
+        try
+        {
+            // No scene is registered by this name, so the entry fails at once, and its handler goes back.
+            crossing.Enter("Nowhere", new CrossingSide("near", null), new CrossingSide("far", null));
+            Assert.True(UnityHost.RunUntil(() => { crossing.Tick(1f / 60f); return SceneManager.GetActiveScene().name == "Menus"; }));
+        }
+        finally
+        {
+            SceneCrossing.Failed -= back;
+        }
     }
 }
