@@ -175,8 +175,9 @@ namespace Badlands.Unity.Presentation
         /// </summary>
         private static readonly Dictionary<Phrase, Counts> RussianCounts = new Dictionary<Phrase, Counts>
         {
-            { Phrase.YourDualBoot, new Counts("_i", "_a") }, { Phrase.OpponentDualBoot, new Counts("_i", "_a") },
             // The Russian table holds the English sentences, so each form is the English many form.
+            { Phrase.YourDualBoot, new Counts("Your dual boot: {n}", "Your dual boot: {n}") },
+            { Phrase.OpponentDualBoot, new Counts("Opponent's dual boot: {n}", "Opponent's dual boot: {n}") },
             { Phrase.LineTriggersWaiting, new Counts("{n} triggers waiting", "{n} triggers waiting") },
             { Phrase.InspectForMoreTurns, new Counts("for {n} more turns", "for {n} more turns") },
             { Phrase.OptionDraws, new Counts("Draw {n} cards", "Draw {n} cards") },

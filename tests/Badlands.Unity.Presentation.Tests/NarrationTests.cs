@@ -32,6 +32,7 @@ public class NarrationTests : IDisposable
         Narration.Language = GameLanguage.Russian;
         Assert.Equal("21 triggers waiting", Narration.Counted(Phrase.LineTriggersWaiting, 21, "21"));
         Assert.Equal("22 triggers waiting", Narration.Counted(Phrase.LineTriggersWaiting, 22, "22"));
+        Assert.Equal("Your dual boot: 1", Narration.Counted(Phrase.YourDualBoot, 1, "1"));
     }
 
     [Fact]
